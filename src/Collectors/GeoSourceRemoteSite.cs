@@ -1,0 +1,30 @@
+using System;
+
+
+
+using SolmeRix.Devices;
+using SolmeRix.Communications;
+
+namespace SolmeRix.Collectors
+{
+    [Serializable()]
+    public class GeoSourceRemoteSite : GeoSourceWithConnection
+    {
+        public GeoSourceRemoteSite(GeoSourceData sd)
+            : base(sd)
+        { }
+
+        
+        /// <summary>
+        /// This is set by callers and is not persisted. The base class's GetObjectData does not
+        /// write it.
+        /// </summary>
+        private RemoteDF remoteDF;
+
+        public RemoteDF RemoteDF
+        {
+            get { return remoteDF; }
+            set { remoteDF = value; }
+        }
+    }
+}

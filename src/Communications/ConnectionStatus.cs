@@ -1,0 +1,15 @@
+using NumTextLibrary;
+
+namespace SolmeRix.Communications
+{
+    public enum ConnectionStatus : int
+    {
+        Down,
+        Idle,
+        Connecting,
+        Connected,
+        Ready,
+        Disconnecting,
+        Error
+    };
+}

@@ -1,0 +1,4 @@
+namespace SolmeRix.Targeting
+{
+    public delegate void UpdateAverageBearingDisplayForTarget(AverageBeariingArgs e);
+}
