@@ -4,11 +4,11 @@ using System.Timers;
 using System.Windows.Forms;
 using SolmeRix.Communications;
 using SolmeRix.Data;
+using SolmeRix.Devices;
 
 using Doppler.DopControls;
 using Doppler.GeoConversion;
 using SolmeRix.Properties;
-using Doppler.NumTextLibrary;
 
 namespace SolmeRix
 {

@@ -1,4 +1,4 @@
-using SolmeRix.Collectors.GeoSource;
+using static SolmeRix.Collectors.GeoSource;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,5 +1,6 @@
 using Doppler.GeoConversion;
 using SolmeRix.Communications;
+using SolmeRix.Data;
 using SolmeRix.Devices;
 using System;
 

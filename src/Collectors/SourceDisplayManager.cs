@@ -1,4 +1,3 @@
-using SolmeRix.Configuration;
 using SolmeRix.Data;
 using System;
 using System.Collections.Generic;
@@ -68,7 +67,7 @@ namespace SolmeRix.Collectors
             newSD.MouseClick += sourceDisplay_MouseClick;
             
             // Only local sources can be selected with a click.
-            if (s.Locality == GeoSource.LOCALITY.LOCAL)
+            if (s.Locality == GeoSource.GeoSourceLocality.LOCAL)
             {
                 newSD.Selectable = true;
             }

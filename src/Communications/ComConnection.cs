@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Linq;
 
-using SolmeRix.Settings;
 
 namespace SolmeRix.Communications
 {

@@ -12,7 +12,6 @@ using SolmeRix.Collectors;
 using SolmeRix.Data;
 using System.IO;
 using System.Windows.Forms;
-using CRC;
 using SolmeRix.Logging;
 using Doppler.GeoConversion;
 

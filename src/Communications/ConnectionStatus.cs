@@ -1,4 +1,3 @@
-using NumTextLibrary;
 
 namespace SolmeRix.Communications
 {

@@ -11,7 +11,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using Doppler.NumTextLibrary;
 using SolmeRix.Collectors;
 using SolmeRix.SiteDialogs;
 using SolmeRix.Logging;

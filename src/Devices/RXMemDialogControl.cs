@@ -173,7 +173,7 @@ namespace SolmeRix.Devices
             Receiver.ChannelData.ChannelStatus rms = (dataGridView1.Rows[e.RowIndex].DataBoundItem as Receiver.ChannelData).Status;
             switch (rms)
             {
-                case Receiver.ChannelData.ChannelStatus.IN_SYNC:
+                case Receiver.ChannelData.ChannelStatus.VALID:
                     e.CellStyle.ForeColor = Color.Blue;
                     break;
                 case Receiver.ChannelData.ChannelStatus.REQUIRES_DOWNLOAD:

@@ -8,8 +8,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Collections.Generic;
 using SolmeRix.Communications;
-using SolmeRix.Utilities;
-using NumTextLibrary;
 using Timer = System.Threading.Timer;
 
 namespace SolmeRix.Devices

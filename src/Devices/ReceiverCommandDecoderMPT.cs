@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using SolmeRix.Communications;
 using SolmeRix.Logging;
 

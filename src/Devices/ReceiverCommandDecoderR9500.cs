@@ -90,27 +90,27 @@ namespace SolmeRix.Devices
             {
                 case 00: // LSB
                     {
-                        Mode = ReceiveMode.LSB;
+                        Mode = Receiver.ReceiveMode.LSB;
                         return true;
                     }
                 case 01: // UBS
                     {
-                        Mode = ReceiveMode.USB;
+                        Mode = Receiver.ReceiveMode.USB;
                         return true;
                     }
                 case 02: // AM
                     {
-                        Mode = ReceiveMode.AM;
+                        Mode = Receiver.ReceiveMode.AM;
                         return true;
                     }
                 case 03: // CW
                     {
-                        Mode = ReceiveMode.CW;
+                        Mode = Receiver.ReceiveMode.CW;
                         return true;
                     }
                 case 04: // FM
                     {
-                        Mode = ReceiveMode.FM;
+                        Mode = Receiver.ReceiveMode.FM;
                         // For FM, the filter codes 0, 1 and 2 map to 50, 15 and 7 kHz. Other codes
                         // leave ifBandwidth unchanged.
                         switch (rcvdBytes[2])
@@ -129,7 +129,7 @@ namespace SolmeRix.Devices
                     }
                 case 05: // FM-N
                     {
-                        Mode = ReceiveMode.FM;
+                        Mode = Receiver.ReceiveMode.FM;
                         // FM-N uses codes shifted by one (1, 2, 3) for the same three widths. It
                         // is reported as plain FM.
                         switch (rcvdBytes[2])
@@ -148,11 +148,11 @@ namespace SolmeRix.Devices
                     }
                 case 06: // WFM
                     {
-                        Mode = ReceiveMode.WFM;
+                        Mode = Receiver.ReceiveMode.WFM;
                         return true;
                     }
                 default:
-                    Mode = ReceiveMode.UNDEFINED;
+                    Mode = Receiver.ReceiveMode.UNDEFINED;
                     return true;
             }
         }
