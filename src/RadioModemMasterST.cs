@@ -113,7 +113,7 @@ namespace SolmeRix
                         return false;
                     }
                     byte numBearings = rcvdData[bytePointer];
-                    if (bytePointer + 3 * numBearings + 1 >= rcvdData.Length)
+                    if (bytePointer + 4 * numBearings + 1 >= rcvdData.Length)
                     {
                         return false;
                     }
@@ -122,7 +122,7 @@ namespace SolmeRix
                         for (int i = 0; i < numBearings; i++)
                         {
                             Bearing receivedBearing = new Bearing();
-                            int bearingValue = rcvdData[bytePointer] | (rcvdData[++bytePointer] << 8);
+                            int bearingValue = rcvdData[++bytePointer] | (rcvdData[++bytePointer] << 8);
                             receivedBearing.Value = (double)bearingValue / 10;
 
                             receivedBearing.SMeter = rcvdData[++bytePointer];

@@ -45,6 +45,7 @@ namespace SolmeRix {
       }
 
       // Every successful fix pushes the 10-second deadline forward again.
+      gpsUpdated = true;
       gpsCheckTimer.Change(10000, Timeout.Infinite); // Restart timer
       System.Diagnostics.Debug.WriteLine("Calibration: Difference {0}", TimeDifference.TotalMilliseconds);
     }

@@ -21,6 +21,25 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
+		/// Runs the body with a Windows Forms synchronization context on the calling thread and
+		/// puts the previous context back afterwards, so that xunit's own continuations after the
+		/// test are not posted to a loop that nobody pumps any more.
+		/// </summary>
+		public static void Run(Action body)
+		{
+			SynchronizationContext previous = SynchronizationContext.Current;
+			Install();
+			try
+			{
+				body();
+			}
+			finally
+			{
+				SynchronizationContext.SetSynchronizationContext(previous);
+			}
+		}
+
+		/// <summary>
 		/// Pumps messages until the condition holds or the time runs out; returns the condition.
 		/// </summary>
 		public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)

@@ -88,6 +88,8 @@ namespace SolmeRix.Collectors
 					StdDev = directionFinder.StdDev;
 				if (randomStdDevBase == 0)
 					randomStdDevBase = directionFinder.RandomStdDevBase;
+				else
+					directionFinder.RandomStdDevBase = randomStdDevBase;
 				return true;
 			}
 			else

@@ -379,6 +379,9 @@ namespace SolmeRix.Communications
 
         private void comThread_DoWork(object sender, DoWorkEventArgs e)
         {
+            // A worker that ended on an error skipped CleanupThread, so its handler is still
+            // registered; it is removed first so that each message is delivered once.
+            decoder.DecodeComplete -= new MessageEventHandler(decoder_DecodeComplete);
             decoder.DecodeComplete += new MessageEventHandler(decoder_DecodeComplete);
 
             InitializeThread();

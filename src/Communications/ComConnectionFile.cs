@@ -149,22 +149,22 @@ namespace SolmeRix.Communications
         protected override bool Receive(ref byte[] data)
         {
             // Checked in priority order, bearing then location then heading; each call returns at
-            // most one line.
+            // most one line, ended with the carriage return that the text decoder completes on.
             if (!string.IsNullOrEmpty(bearingSendString))
             {
-                data = System.Text.Encoding.ASCII.GetBytes(bearingSendString);
+                data = System.Text.Encoding.ASCII.GetBytes(bearingSendString + "\r");
                 bearingSendString = null; // no more until bearingTimer fires
                 return true;
             }
             if (!string.IsNullOrEmpty(locationSendString))
             {
-                data = System.Text.Encoding.ASCII.GetBytes(locationSendString);
+                data = System.Text.Encoding.ASCII.GetBytes(locationSendString + "\r");
                 locationSendString = null;
                 return true;
             }
             if (!string.IsNullOrEmpty(headingSendString))
             {
-                data = System.Text.Encoding.ASCII.GetBytes(headingSendString);
+                data = System.Text.Encoding.ASCII.GetBytes(headingSendString + "\r");
                 headingSendString = null;
                 return true;
             }

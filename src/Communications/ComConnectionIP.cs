@@ -29,9 +29,9 @@ namespace SolmeRix.Communications
         public override void Disconnect(bool delOnClose)
         {
             base.Disconnect(delOnClose);
-            // The socket is disposed at once while the worker may still be draining the send
-            // queue.
-            if (deleteOnClose && deleteOnClose)
+            // With a worker running, the socket is disposed once it has drained the send queue
+            // and stopped (OnThreadStopped).
+            if (delOnClose && (comThread == null || !comThread.IsBusy))
                 socket.Dispose();
         }
 
@@ -83,6 +83,8 @@ namespace SolmeRix.Communications
             // connection.
             socket.LastError = 0;
             socket.Blocking = false;
+            if (deleteOnClose)
+                socket.Dispose();
         }
 
 
@@ -251,6 +253,14 @@ namespace SolmeRix.Communications
                 return false;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Connects on the port given to SetIPParameters, as the sites call it.
+        /// </summary>
+        public override bool Connect()
+        {
+            return Connect(HostAddress, socket.RemotePort);
         }
 
         public override bool Connect(string name, int port)

@@ -151,8 +151,8 @@ namespace SolmeRix.Communications
             byte[] uint16Cmd = new byte[4];
             uint16Cmd[0] = (byte)(cmdNumber & 0xFF);
             uint16Cmd[1] = (byte)((cmdNumber >> 8) & 0xFF);
-            uint16Cmd[2] = 0;
-            uint16Cmd[3] = 0; 
+            uint16Cmd[2] = (byte)(cmd & 0xFF);
+            uint16Cmd[3] = (byte)((cmd >> 8) & 0xFF);
             return uint16Cmd;
         }
 
@@ -192,7 +192,11 @@ namespace SolmeRix.Communications
             sendBytes[3] = (byte)((data.Data.Length - 1) & 0xFF);
             Buffer.BlockCopy(data.Data, 1, sendBytes, 4, data.Data.Length - 1);
 
-            uint crc = Doppler.CRC.CRCCalculator.CalcCRC(sendBytes, 4, (uint)sendBytes.Length - 4);
+            byte[] crcBytes = new byte[data.Data.Length + 2];
+            crcBytes[0] = (byte)(data.Data.Length & 0xFF);
+            crcBytes[1] = (byte)((data.Data.Length >> 8) & 0xFF);
+            Buffer.BlockCopy(data.Data, 0, crcBytes, 2, data.Data.Length);
+            uint crc = Doppler.CRC.CRCCalculator.CalcCRC(crcBytes);
 
             AddCRC(sendBytes, crc);
 

@@ -76,7 +76,7 @@ namespace SolmeRix.Data
                         // The file is created lazily on the first overflow; Clear deletes it and
                         // resets the formatter.
                         overFlowFileName = Path.GetTempFileName();
-                        overFlowStream = new FileStream(overFlowFileName, FileMode.CreateNew);
+                        overFlowStream = new FileStream(overFlowFileName, FileMode.Create);
                         overFlowFormatter = new BinaryFormatter();
                     }
                     overFlowFormatter.Serialize(overFlowStream, listOfBearings[0]);

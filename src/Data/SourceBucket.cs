@@ -1230,7 +1230,7 @@ namespace SolmeRix.Data
 
         public static void DisableSourcesWithSiteID(Guid guid)
         {
-            foreach (GeoSource s in SourceBucket.playbackSourceBucket.SourceList.Where(s => s.Guid == guid).Concat(
+            foreach (GeoSource s in (SourceBucket.playbackSourceBucket ?? new SourceBucket()).SourceList.Where(s => s.Guid == guid).Concat(
                 SourceBucket.RealTimeSourceBucket.SourceList.Where(s => s.Guid == guid)))
             {
                 s.Enabled = false;
@@ -1239,7 +1239,7 @@ namespace SolmeRix.Data
 
         public static void EnableSourcesWithSiteID(Guid guid)
         {
-            foreach (GeoSource s in SourceBucket.playbackSourceBucket.SourceList.Where(s => s.Guid == guid).Concat(
+            foreach (GeoSource s in (SourceBucket.playbackSourceBucket ?? new SourceBucket()).SourceList.Where(s => s.Guid == guid).Concat(
                 SourceBucket.RealTimeSourceBucket.SourceList.Where(s => s.Guid == guid)))
             {
                 s.Enabled = true;

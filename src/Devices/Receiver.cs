@@ -413,7 +413,7 @@ namespace SolmeRix.Devices
                     cmdEncoder = new ReceiverCommandEncoderICOM_R8600();
                     cmdDecoder = new ReceiverCommandDecoderR8600();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
-                    cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
+                    cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_R8600MemoryChannelReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(CmdDecoder_PassFrequencyReceivedR8600);
                     cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_R8600SearchMemoryReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);

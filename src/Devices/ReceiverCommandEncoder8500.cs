@@ -169,7 +169,7 @@ namespace SolmeRix.Devices
             return new byte[] { 0x0e, 0x22 };
         }
 
-        public byte[] MakeSetBankCommand(int bank)
+        public override byte[] MakeSelectBankCommand(int bank)
         {
             return new byte[] { 0x08, 0xA0, Convert.ToByte(bank) };
         }
