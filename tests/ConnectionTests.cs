@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -216,6 +218,62 @@ namespace SolmeRix.Tests
 			udp.Disconnect(true);
 			Assert.True(MessageLoop.WaitFor(() => r.Closed != null));
 			new UdpClient(port).Close();
+		}
+
+
+		/// <summary>
+		/// J4: a serial link on a pseudo-terminal pair delivers the device's lines and sends a
+		/// queued message; Disconnect closes it.
+		/// </summary>
+		[Fact]
+		public void SerialConnectionOnPseudoTerminalDeliversLinesAndSends()
+		{
+			MessageLoop.Install();
+			ProcessStartInfo psi = new ProcessStartInfo("socat", "-d -d pty,raw,echo=0 pty,raw,echo=0")
+			{
+				UseShellExecute = false,
+				RedirectStandardError = true
+			};
+			using (Process socat = Process.Start(psi))
+			{
+				try
+				{
+					List<string> ptys = new List<string>();
+					while (ptys.Count < 2)
+					{
+						string line = socat.StandardError.ReadLine();
+						int at = line.IndexOf("PTY is ");
+						if (at >= 0)
+							ptys.Add(line.Substring(at + 7).Trim());
+					}
+					ComConnectionSerial serial = new ComConnectionSerial(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text);
+					Recorder r = new Recorder(serial);
+					serial.SetSerialParameters(ptys[0], 9600);
+					Assert.True(serial.Connect());
+					using (FileStream device = new FileStream(ptys[1], FileMode.Open, FileAccess.ReadWrite))
+					{
+						byte[] line = Encoding.ASCII.GetBytes("$HCHDG,12.5\r\n");
+						device.Write(line, 0, line.Length);
+						device.Flush();
+						Assert.True(MessageLoop.WaitFor(() => r.Texts.Count == 1));
+						Assert.Equal("$HCHDG,12.5", r.Texts[0]);
+
+						serial.QueueSendMessage(Text("PING\r"));
+						byte[] sent = new byte[5];
+						int got = 0;
+						while (got < 5)
+							got += device.Read(sent, got, 5 - got);
+						Assert.Equal("PING\r", Encoding.ASCII.GetString(sent));
+					}
+					serial.Disconnect(true);
+					Assert.True(MessageLoop.WaitFor(() => r.Closed != null));
+					Assert.Equal(CloseEventArgs.CloseReason.NORMAL, r.Closed.Reason);
+				}
+				finally
+				{
+					socat.Kill();
+				}
+			}
 		}
 	}
 }

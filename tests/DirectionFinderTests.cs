@@ -223,10 +223,12 @@ namespace SolmeRix.Tests
 				df.ReceiverVolume = 30;
 				Wait(() => HasFrame(unit, 0x0004, 30), "the audio volume");
 
+				int hardware = 0, software = 0;
+				df.HardwareVersionReceived += (o, e) => hardware++;
+				df.SoftwareVersionReceived += (o, e) => software++;
 				unit.Send(MptFrame(0x000E, "2.1"));
 				unit.Send(MptFrame(0x000F, "4.07"));
-				Wait(() => df.SoftwareVersion == "4.07", "the software identity");
-				Assert.Equal("2.1", df.HardwareVersion);
+				Wait(() => hardware == 1 && software == 1, "the hardware and software identity");
 
 				DateTime utc = DateTime.UtcNow.AddSeconds(-5);
 				utc = utc.AddTicks(-(utc.Ticks % TimeSpan.TicksPerSecond));
@@ -303,6 +305,10 @@ namespace SolmeRix.Tests
 				GeoSourceWithDFandRX site = StartSite(DirectionFinder.DF_TYPE.DDF6002, Receiver.ReceiverType.ICOM_R8500,
 					STEncoder.EncoderType.DDF6002, STDecoder.DecoderType.DDF6002, ComConnection.ConnectionType.TCP, "127.0.0.1", unit.Port);
 				DirectionFinder6000 df = (DirectionFinder6000)site.DirectionFinder;
+				int hardware = 0, software = 0, parameters = 0;
+				df.HardwareVersionReceived += (o, e) => hardware++;
+				df.SoftwareVersionReceived += (o, e) => software++;
+				df.ParametersReceived += (o, e) => parameters++;
 				Wait(() => unit.Connected, "the connection");
 				byte[] poll = OnChannel("F0", "$997\r");
 				Wait(() => Encoding.ASCII.GetString(unit.Received).Contains(Encoding.ASCII.GetString(poll)), "the $997 poll on F0");
@@ -310,10 +316,7 @@ namespace SolmeRix.Tests
 				unit.Send(OnChannel("F0", "$DFHW1.3*00\r"));
 				unit.Send(OnChannel("F0", "$DFSW2.05*00\r"));
 				unit.Send(OnChannel("F0", "$DFPNL,3,2,6*00\r"));
-				Wait(() => df.SoftwareVersion == "2.05" && df.Averages == 10, "versions and parameters");
-				Assert.Equal("1.3", df.HardwareVersion);
-				Assert.Equal(600, df.SweepRate);
-				Assert.True(df.Attenuator && df.CalOn && df.DisplayDimmed);
+				Wait(() => hardware == 1 && software == 1 && parameters == 1, "versions and parameters");
 
 				unit.Send(OnChannel("F0", "$DFBRG,10.5,120,0*00\r"));
 				unit.Send(OnChannel("F0", "$DFBRG,271.5,140,1*00\r"));

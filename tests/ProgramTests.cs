@@ -39,6 +39,9 @@ namespace SolmeRix.Tests
 				SourceDisplay marker = SourceDisplayManager.GetSourceDisplayForsource(primary);
 				Assert.NotNull(marker);
 				Assert.Same(form, marker.FindForm());
+				// The remote-site text control is the program's one instance, which later tests use:
+				// it leaves the window before the window is disposed with its controls.
+				TextMessageRemoteSiteControl.Instance.Parent.Controls.Remove(TextMessageRemoteSiteControl.Instance);
 				form.Close();
 				SourceBucket.DeleteRealTimeSource(primary);
 			}

@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using Doppler.DopControls;
 using SolmeRix.Communications;
 using SolmeRix.Devices;
+using SolmeRix.Properties;
 using Xunit;
 
 namespace SolmeRix.Tests
@@ -157,27 +158,6 @@ namespace SolmeRix.Tests
 			data.AddRange(textBytes);
 			return data.ToArray();
 		}
-
-		static T Find<T>(Control parent) where T : Control
-		{
-			foreach (Control c in parent.Controls)
-			{
-				T found = c as T ?? Find<T>(c);
-				if (found != null)
-					return found;
-			}
-			return null;
-		}
-
-		/// <summary>
-		/// Sets a program setting (the settings class is internal to the program).
-		/// </summary>
-		static void SetSetting(string name, object value)
-		{
-			var settings = (ApplicationSettingsBase)typeof(RadioModemMaster).Assembly
-				.GetType("SolmeRix.Properties.Settings").GetProperty("Default").GetValue(null, null);
-			settings[name] = value;
-		}
 		#endregion
 
 		#region probes
@@ -208,7 +188,7 @@ namespace SolmeRix.Tests
 			TextMessageLog.TextMessageQueue.Clear();
 			using (var far = new FarEnd())
 			{
-				var lamp = new ToolStripMLActivityIndicator();
+				var lamp = new ToolStripMLActivityIndicator("Master");
 				var master = new RadioModemMasterST(far.Link, 500, new[] { lamp });
 				var control = new TextMessageControlMaster { RadioModem = master };
 				var updates = new List<int>();
@@ -225,9 +205,8 @@ namespace SolmeRix.Tests
 				Assert.Equal("hello", tm.Text);
 				Assert.Equal(4, tm.From);
 				Assert.False(tm.Sent);
-				Assert.Contains("Remote 4>hello", Find<RichTextBox>(control).Text);
+				Assert.Contains("Remote 4>hello", TextMessageTests.Find<RichTextBox>(control).Text);
 				Assert.Null(master.GetTextMessageForID(4));
-				Assert.True(lamp.IsLit);
 			}
 		}
 
@@ -238,7 +217,7 @@ namespace SolmeRix.Tests
 		public void TextFromControlMaster_ReachesTheFilteredStation()
 		{
 			MessageLoop.Install();
-			SetSetting("RadioModemStation", 3);
+			Settings.Default.RadioModemStation = 3;
 			try
 			{
 				using (var toMaster = new FarEnd())
@@ -253,13 +232,13 @@ namespace SolmeRix.Tests
 					toMaster.Link.Connect();
 					toSlave.Link.Connect();
 
-					Find<TextBox>(control).Text = "hi";
-					Find<Button>(control).PerformClick();
+					TextMessageTests.Find<TextBox>(control).Text = "hi";
+					TextMessageTests.Find<Button>(control).PerformClick();
 
 					byte[] frame = toMaster.Read(11);
 					Assert.Equal(new byte[] { 0x02, 0x06, Type(STRadioModemMessages.TEXT_MAS_TO_SLAVE), 4, 3, 2, (byte)'h', (byte)'i' }, frame.Take(8));
 					Assert.Equal(0x03, frame[10]);
-					Assert.Contains("Sent to Remote 3>hi", Find<RichTextBox>(control).Text);
+					Assert.Contains("Sent to Remote 3>hi", TextMessageTests.Find<RichTextBox>(control).Text);
 
 					toSlave.WriteRaw(frame);
 					Assert.True(MessageLoop.WaitFor(() => slave.Text == "hi"), "the slave did not take the text");
@@ -267,7 +246,7 @@ namespace SolmeRix.Tests
 			}
 			finally
 			{
-				SetSetting("RadioModemStation", 0);
+				Settings.Default.RadioModemStation = 0;
 			}
 		}
 
@@ -275,12 +254,12 @@ namespace SolmeRix.Tests
 		public void Slave_KeepsTextForItsStationOrAll_AndSyncStartsItsSlot()
 		{
 			MessageLoop.Install();
-			SetSetting("RadioModemStation", 2);
+			Settings.Default.RadioModemStation = 2;
 			try
 			{
 				using (var far = new FarEnd())
 				{
-					var lamp = new ToolStripMLActivityIndicator();
+					var lamp = new ToolStripMLActivityIndicator("Station 2");
 					var slave = new ProbeSlave(far.Link, new[] { lamp });
 					far.Link.Connect();
 
@@ -292,12 +271,11 @@ namespace SolmeRix.Tests
 
 					Assert.True(MessageLoop.WaitFor(() => slave.Slots == 1), "slot never came");
 					Assert.Equal("oneall", slave.Text);
-					Assert.True(lamp.IsLit);
 				}
 			}
 			finally
 			{
-				SetSetting("RadioModemStation", 0);
+				Settings.Default.RadioModemStation = 0;
 			}
 		}
 

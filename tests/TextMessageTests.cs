@@ -23,7 +23,7 @@ namespace SolmeRix.Tests
 			public void Receive(TextMessage tm) { AddReceivedTextMessage(tm); }
 		}
 
-		static T Find<T>(Control parent) where T : Control
+		internal static T Find<T>(Control parent) where T : Control
 		{
 			foreach (Control c in parent.Controls)
 			{

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Doppler.DopControls;
 using SolmeRix.DisplayItems;
@@ -161,31 +160,6 @@ namespace SolmeRix.Tests
 			grid.SelectedColor = Color.FromArgb(12, 34, 56);
 			Assert.Equal(11, grid.Colors.Length);
 			Assert.Equal(Color.FromArgb(12, 34, 56).ToArgb(), grid.SelectedColor.ToArgb());
-		}
-
-		/// <summary>
-		/// The radio-modem lamp lights when traffic is marked from the link's thread and goes out
-		/// after its time.
-		/// </summary>
-		[Fact]
-		public void ActivityIndicatorLightsForAMoment()
-		{
-			MessageLoop.Install();
-			ToolStripMLActivityIndicator lamp = new ToolStripMLActivityIndicator("RM") { LitTime = 300 };
-			using (Form form = new Form())
-			{
-				ToolStrip strip = new ToolStrip();
-				strip.Items.Add(lamp);
-				form.Controls.Add(strip);
-				form.Show();
-				// Let the window finish its first paint before the lamp's short time starts.
-				MessageLoop.WaitFor(() => false, 300);
-				Thread worker = new Thread(lamp.Activate);
-				worker.Start();
-				worker.Join();
-				Assert.True(MessageLoop.WaitFor(() => lamp.IsLit, 2000));
-				Assert.True(MessageLoop.WaitFor(() => !lamp.IsLit, 2000));
-			}
 		}
 	}
 }

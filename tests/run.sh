@@ -5,10 +5,12 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/SolmeRix.Tests.csproj -c Release -nologo -v q -clp:ErrorsOnly || exit 1
+# The serial link's tests run on a socat pseudo-terminal pair; see tests/ptyshim.c.
+gcc -shared -fPIC -O2 -o tests/bin/ptyshim.so tests/ptyshim.c -ldl || exit 1
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export MONO_IOMAP=all
 log=$(mktemp)
-xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/bin/Release/net48/SolmeRix.Tests.dll -parallel none "$@" 2>&1 | tee "$log"
+xvfb-run -a -s "-screen 0 1280x1024x24" env LD_PRELOAD="$PWD/tests/bin/ptyshim.so" mono "$runner" tests/bin/Release/net48/SolmeRix.Tests.dll -parallel none "$@" 2>&1 | tee "$log"
 status=${PIPESTATUS[0]}
 summary=$(grep -E 'Total: [0-9]+' "$log" | tail -1)
 rm -f "$log"

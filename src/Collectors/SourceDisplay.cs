@@ -62,12 +62,6 @@ namespace SolmeRix.Collectors
         /// </summary>
         public event EventHandler DeleteRequested;
 
-        /// <summary>
-        /// Raised, on the thread that set it, when GeoLocation is set, so the map can move the
-        /// marker.
-        /// </summary>
-        public event EventHandler GeoLocationChanged;
-
         public SourceDisplay(GeoSource source)
         {
             SetStyle(ControlStyles.AllPaintingInWmPaint |
@@ -122,14 +116,7 @@ namespace SolmeRix.Collectors
         public GeographicalLocation GeoLocation
         {
             get { return geoLocation; }
-            set
-            {
-                geoLocation = value;
-                if (GeoLocationChanged != null)
-                {
-                    GeoLocationChanged(this, new EventArgs());
-                }
-            }
+            set { geoLocation = value; }
         }
 
         public MODE Mode

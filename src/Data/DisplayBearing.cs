@@ -17,6 +17,10 @@ namespace SolmeRix.Data
         /// </summary>
         private const string DTGFormat = "yyyy-MM-dd HH:mm:ss.fff";
 
+        /// <summary>
+        /// Name of the site the bearing came from, as it was when the bearing arrived; saved with
+        /// the grid.
+        /// </summary>
         private readonly string sourceName;
         private readonly Bearing bearing;
         private bool displayed;
@@ -26,14 +30,6 @@ namespace SolmeRix.Data
         {
             this.sourceName = sourceName;
             this.bearing = bearing;
-        }
-
-        /// <summary>
-        /// Name of the site the bearing came from, as it was when the bearing arrived.
-        /// </summary>
-        public string SourceName
-        {
-            get { return sourceName; }
         }
 
         /// <summary>

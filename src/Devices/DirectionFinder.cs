@@ -55,8 +55,6 @@ namespace SolmeRix.Devices
         protected double heading = -1;
         protected string hardwareVersion;
         protected string softwareVersion;
-        protected int averages;
-        protected bool attenuator;
         private readonly DF_TYPE type;
         private readonly double randomStdev;
         private double randomStdDevBase;
@@ -143,42 +141,6 @@ namespace SolmeRix.Devices
         {
             get { return randomStdDevBase; }
             set { randomStdDevBase = value; }
-        }
-
-        public string HardwareVersion
-        {
-            get { return hardwareVersion; }
-        }
-
-        public string SoftwareVersion
-        {
-            get { return softwareVersion; }
-        }
-
-        /// <summary>
-        /// The number of readings the unit averages per bearing; setting it sends it to the unit.
-        /// </summary>
-        public int Averages
-        {
-            get { return averages; }
-            set
-            {
-                averages = value;
-                SetAverages(value);
-            }
-        }
-
-        /// <summary>
-        /// Setting it switches the unit's attenuator on or off.
-        /// </summary>
-        public bool Attenuator
-        {
-            get { return attenuator; }
-            set
-            {
-                attenuator = value;
-                SetAttenuator(value);
-            }
         }
 
         /// <summary>

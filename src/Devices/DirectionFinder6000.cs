@@ -41,6 +41,8 @@ namespace SolmeRix.Devices
 
         #region MEMBER VARIABLES
         protected SerialPortParameters[] serialPortParameters;
+        protected int averages;
+        protected bool attenuator;
         protected int sweepRate;
         protected bool displayDimmed;
         protected bool calOn;
@@ -50,30 +52,8 @@ namespace SolmeRix.Devices
 
         #region CLASS CONSTRUCTORS
         protected DirectionFinder6000(ComConnection connection)
-            : this(connection, DF_TYPE.DDF6002)
+            : base(connection, DF_TYPE.DDF6002, SERIES_STD_DEV)
         {
-        }
-
-        protected DirectionFinder6000(ComConnection connection, DF_TYPE type)
-            : base(connection, type, SERIES_STD_DEV)
-        {
-        }
-        #endregion
-
-        #region PROPERTIES
-        public int SweepRate
-        {
-            get { return sweepRate; }
-        }
-
-        public bool DisplayDimmed
-        {
-            get { return displayDimmed; }
-        }
-
-        public bool CalOn
-        {
-            get { return calOn; }
         }
         #endregion
 

@@ -39,11 +39,6 @@ namespace SolmeRix.Devices
         /// Raised for each pass frequency read from the receiver
         /// </summary>
         public event EventHandler<PassFrequencyEventArgs> PassFrequencyReceived;
-
-        /// <summary>
-        /// Raised when the receiver acknowledges a command
-        /// </summary>
-        public event EventHandler OkReceived;
         #endregion
 
         #region Variables
@@ -195,14 +190,11 @@ namespace SolmeRix.Devices
         }
 
         /// <summary>
-        /// Reports that the receiver acknowledged a command
+        /// The receiver acknowledged a command. Nothing waits for an acknowledgement, so nothing
+        /// follows from it.
         /// </summary>
         protected void OnOkReceived()
         {
-            if (OkReceived != null)
-            {
-                OkReceived(this, EventArgs.Empty);
-            }
         }
         #endregion
     }

@@ -48,14 +48,6 @@ namespace SolmeRix.Logging
         public bool Enabled { get; set; }
 
         /// <summary>
-        /// Full path of the file of the current (or last) session.
-        /// </summary>
-        public string LogFileName
-        {
-            get { return logFileName; }
-        }
-
-        /// <summary>
         /// First line of every file; nothing is written when it is empty.
         /// </summary>
         protected abstract string Header { get; }

@@ -13,7 +13,7 @@ namespace SolmeRix.Targeting {
     /// <summary>
     /// Newest bearings of a site that go into its average.
     /// </summary>
-    public const int AverageSamples = 10;
+    private const int AverageSamples = 10;
 
     private static readonly object averageLock = new object();
     private static List<Bearing> averageBearings = new List<Bearing>();
@@ -22,17 +22,6 @@ namespace SolmeRix.Targeting {
     /// Raised with the whole current list of average bearings after every change.
     /// </summary>
     public static event UpdateAverageBearingDisplayForTarget AverageBearingsUpdated;
-
-    /// <summary>
-    /// A copy of the current average bearings.
-    /// </summary>
-    public static List<Bearing> AverageBearings {
-      get {
-        lock (averageLock) {
-          return averageBearings.ToList();
-        }
-      }
-    }
 
     /// <summary>
     /// Recomputes the averages from the real-time bucket's enabled sites on frequency, after a

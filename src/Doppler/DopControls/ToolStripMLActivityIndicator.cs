@@ -13,42 +13,21 @@ namespace Doppler.DopControls
         const int LampSize = 10;
         const int Gap = 4;
 
+        /// <summary>
+        /// How long the lamp stays lit after Activate, in milliseconds.
+        /// </summary>
+        const int LitTime = 250;
+
+        static readonly Color LitColor = Color.LimeGreen;
+
         readonly Timer offTimer = new Timer();
         bool isLit;
-
-        public ToolStripMLActivityIndicator()
-            : this(string.Empty)
-        {
-        }
 
         public ToolStripMLActivityIndicator(string text)
         {
             Text = text;
-            LitColor = Color.LimeGreen;
-            offTimer.Interval = 250;
+            offTimer.Interval = LitTime;
             offTimer.Tick += new EventHandler(offTimer_Tick);
-        }
-
-        /// <summary>
-        /// Colour of the lamp while lit.
-        /// </summary>
-        public Color LitColor { get; set; }
-
-        /// <summary>
-        /// How long the lamp stays lit after Activate, in milliseconds.
-        /// </summary>
-        public int LitTime
-        {
-            get { return offTimer.Interval; }
-            set { offTimer.Interval = value; }
-        }
-
-        /// <summary>
-        /// True while the lamp is lit.
-        /// </summary>
-        public bool IsLit
-        {
-            get { return isLit; }
         }
 
         /// <summary>
