@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -102,18 +101,7 @@ namespace SolmeRix.Tests
 			/// </summary>
 			public byte[] Read(int count)
 			{
-				Task<byte[]> read = Task.Run(() =>
-				{
-					byte[] buffer = new byte[count];
-					for (int n = 0; n < count; )
-					{
-						int r = stream.Read(buffer, n, count - n);
-						if (r <= 0)
-							throw new IOException("closed");
-						n += r;
-					}
-					return buffer;
-				});
+				Task<byte[]> read = Task.Run(() => RemoteTests.ReadBytes(stream, count));
 				Assert.True(MessageLoop.WaitFor(() => read.IsCompleted, 5000), "nothing sent");
 				return read.Result;
 			}

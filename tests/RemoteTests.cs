@@ -50,7 +50,7 @@ namespace SolmeRix.Tests
 			return XElement.Parse(Encoding.UTF8.GetString(read.Result));
 		}
 
-		static byte[] ReadBytes(NetworkStream stream, int count)
+		internal static byte[] ReadBytes(NetworkStream stream, int count)
 		{
 			byte[] buffer = new byte[count];
 			for (int n = 0; n < count; )
