@@ -73,8 +73,7 @@ namespace SolmeRix
             frequencyControl.Minimum = 0;
             frequencyControl.Maximum = 3000;
             ((NumericUpDown)frequencyControl.Control).DecimalPlaces = 4;
-            frequencyControl.AutoSize = false;
-            frequencyControl.Width = 90;
+            frequencyControl.Control.MinimumSize = new Size(90, 20);
             frequencyControl.ValueChanged += frequencyControl_ValueChanged;
             volumeControl.Miniumm = 0;
             volumeControl.Maximum = 255;
