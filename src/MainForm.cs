@@ -34,6 +34,7 @@ namespace SolmeRix
         private readonly ToolStripSlider squelchControl = new ToolStripSlider();
         private readonly ToolStripStatusLabel statusLabel = new ToolStripStatusLabel();
         private readonly Timer statusTimer = new Timer();
+        private readonly DataLogger[] loggers = { BearingLogger.Logger, TargetLogger.Logger, TextMessageLogger.Logger };
         private Receiver receiver;
         private bool updatingReceiverControls;
         private string serverStatus = string.Empty;
@@ -147,7 +148,7 @@ namespace SolmeRix
                 source.StartDataCollection();
             }
 
-            foreach (DataLogger logger in new DataLogger[] { BearingLogger.Logger, TargetLogger.Logger, TextMessageLogger.Logger })
+            foreach (DataLogger logger in loggers)
             {
                 logger.Enabled = true;
                 logger.StartLogging(DateTime.Now);
@@ -224,7 +225,7 @@ namespace SolmeRix
             {
                 source.StopDataCollection();
             }
-            foreach (DataLogger logger in new DataLogger[] { BearingLogger.Logger, TargetLogger.Logger, TextMessageLogger.Logger })
+            foreach (DataLogger logger in loggers)
             {
                 logger.StopLogging();
             }

@@ -138,7 +138,7 @@ namespace SolmeRix.Tests
 		/// <summary>
 		/// An MPT frame as the unit sends it: STX, length, id, data, CRC, ETX.
 		/// </summary>
-		private static byte[] MptFrame(int id, byte[] data)
+		internal static byte[] MptFrame(int id, byte[] data)
 		{
 			byte[] body = new byte[] { (byte)id, (byte)(id >> 8) }.Concat(data).ToArray();
 			return new EncoderMPT().Encode(new MessageSend(body, Message.MessageType.MPT));

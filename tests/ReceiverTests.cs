@@ -175,11 +175,6 @@ namespace SolmeRix.Tests
 			}
 		}
 
-		static byte[] MptFrame(int id, byte[] data)
-		{
-			byte[] payload = new[] { (byte)id, (byte)(id >> 8) }.Concat(data).ToArray();
-			return new EncoderMPT().Encode(new MessageSend(payload, SolmeRix.Communications.Message.MessageType.MPT));
-		}
 		#endregion
 
 		#region helpers
@@ -335,9 +330,9 @@ namespace SolmeRix.Tests
 				byte[] data = f.Skip(3).Take(f[1] | f[2] << 8).ToArray();
 				switch (data[0])
 				{
-					case 0x14: hz = BitConverter.ToUInt32(data, 2); return MptFrame(20, BitConverter.GetBytes(hz));
-					case 0x15: sq = data[2]; return MptFrame(21, new[] { (byte)sq });
-					case 0x16: vol = data[2]; return MptFrame(22, new[] { (byte)vol });
+					case 0x14: hz = BitConverter.ToUInt32(data, 2); return DirectionFinderTests.MptFrame(20, BitConverter.GetBytes(hz));
+					case 0x15: sq = data[2]; return DirectionFinderTests.MptFrame(21, new[] { (byte)sq });
+					case 0x16: vol = data[2]; return DirectionFinderTests.MptFrame(22, new[] { (byte)vol });
 					case 0x17:
 						byte[] text = Aor(l =>
 						{
@@ -347,7 +342,7 @@ namespace SolmeRix.Tests
 							if (l.StartsWith("MD")) { if (l.Length > 2) { mode = l.Substring(2); return null; } return "MD" + mode; }
 							return null;
 						})(data.Skip(2).ToArray());
-						return MptFrame(23, text);
+						return DirectionFinderTests.MptFrame(23, text);
 				}
 				return null;
 			});

@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using SolmeRix.Communications;
 
 namespace SolmeRix.Devices
@@ -12,9 +11,9 @@ namespace SolmeRix.Devices
     public abstract class DirectionFinder6000 : DirectionFinder
     {
         #region COMMAND NUMBERS
-        // Only $997 is known from the unit's files. The other numbers are not documented: each is
-        // held here, in one place, to be corrected when the unit's list is at hand.
-        protected const int CMD_POLL_PARAMETERS = 997;
+        // Only $997 (DirectionFinder6002.PollForParameters) is known from the unit's files. The
+        // other numbers are not documented: each is held here, in one place, to be corrected when
+        // the unit's list is at hand.
         protected const int CMD_AVERAGES = 900;             // + index 0..4 (1, 2, 4, 10, 20 averages)
         protected const int CMD_ATTENUATOR_OFF = 910;
         protected const int CMD_ATTENUATOR_ON = 911;
@@ -59,13 +58,9 @@ namespace SolmeRix.Devices
 
         #region PROTECTED METHODS
         /// <summary>
-        /// Sends the numbered command as "$&lt;number&gt;\r".
+        /// Sends the numbered command as "$&lt;number&gt;\r" on the unit's link.
         /// </summary>
-        protected virtual void SendDFCommand(int cmdNumber)
-        {
-            string s = "$" + cmdNumber.ToString() + "\r";
-            SendMessage(new MessageSend(Encoding.ASCII.GetBytes(s), Message.MessageType.TEXT));
-        }
+        protected abstract void SendDFCommand(int cmdNumber);
 
         protected void OnParametersReceived()
         {
@@ -84,10 +79,7 @@ namespace SolmeRix.Devices
         #endregion
 
         #region SET-UP COMMANDS
-        public virtual void PollForParameters()
-        {
-            SendDFCommand(CMD_POLL_PARAMETERS);
-        }
+        public abstract void PollForParameters();
 
         public override void CalBearing(double value)
         {

@@ -42,23 +42,11 @@ namespace SolmeRix.Devices
         /// </summary>
         protected override void OnSentence(string type, string[] fields)
         {
-            double heading;
-            if (type == "HDM")
-            {
-                if (fields[1].Length == 0)
-                    return;
-                heading = ParseDouble(fields[1]);
-            }
-            else if (type == "HDG")
-            {
-                if (fields[1].Length == 0)
-                    return;
-                heading = ParseDouble(fields[1]);
-                if (fields.Length > 3 && fields[2].Length > 0)
-                    heading += fields[3] == "W" ? -ParseDouble(fields[2]) : ParseDouble(fields[2]);
-            }
-            else
+            if ((type != "HDM" && type != "HDG") || fields[1].Length == 0)
                 return;
+            double heading = ParseDouble(fields[1]);
+            if (type == "HDG" && fields.Length > 3 && fields[2].Length > 0)
+                heading += fields[3] == "W" ? -ParseDouble(fields[2]) : ParseDouble(fields[2]);
             magneticHeading = Wrap360(heading);
             lastHeadingTime = DateTime.Now;
             if (HeadingChanged != null)

@@ -36,9 +36,9 @@ namespace SolmeRix.Devices
         }
 
         /// <summary>
-        /// Hands one reply line to the decoder of its command letters
+        /// Hands one reply line, trimmed, to the decoder of its command letters
         /// </summary>
-        private bool DecodeLine(string line)
+        protected virtual bool DecodeLine(string line)
         {
             if (line.Contains("MX"))
             {

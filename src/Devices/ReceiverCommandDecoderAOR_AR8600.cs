@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Text;
 
 namespace SolmeRix.Devices
 {
@@ -41,42 +40,26 @@ namespace SolmeRix.Devices
         }
 
         /// <summary>
-        /// Decodes each reply line: in MemoryManual a memory read (MR) or an empty channel
-        /// ("---", reported as channel -1/-1, which Receiver puts in the channel being read), the
-        /// squelch level (DB), and everything else as the AOR base decodes it.
+        /// Decodes one reply line: in MemoryManual a memory read (MR) or an empty channel ("---",
+        /// reported as channel -1/-1, which Receiver puts in the channel being read), the squelch
+        /// level (DB), and everything else as the AOR base decodes it.
         /// </summary>
-        public override bool DecodeCommand(byte[] rcvdBytes)
+        protected override bool DecodeLine(string line)
         {
-            if ((rcvdBytes == null) || (rcvdBytes.Length == 0))
+            if ((vfoMode == Mode8600.MemoryManual) && line.Contains("---"))
             {
-                return false;
+                OnMemoryBankReceived(-1, -1, "0", string.Empty);
+                return true;
             }
-            bool handled = false;
-            string text = Encoding.ASCII.GetString(rcvdBytes);
-            foreach (string rawLine in text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            if ((vfoMode == Mode8600.MemoryManual) && line.StartsWith("MR") && line.Contains("RF"))
             {
-                string line = rawLine.Trim();
-                bool lineHandled;
-                if ((vfoMode == Mode8600.MemoryManual) && line.Contains("---"))
-                {
-                    OnMemoryBankReceived(-1, -1, "0", string.Empty);
-                    lineHandled = true;
-                }
-                else if ((vfoMode == Mode8600.MemoryManual) && line.StartsWith("MR") && line.Contains("RF"))
-                {
-                    lineHandled = DecodeMemoryChannel(line);
-                }
-                else if (line.StartsWith("DB"))
-                {
-                    lineHandled = DecodeSquelch(line);
-                }
-                else
-                {
-                    lineHandled = base.DecodeCommand(Encoding.ASCII.GetBytes(line));
-                }
-                handled |= lineHandled;
+                return DecodeMemoryChannel(line);
             }
-            return handled;
+            if (line.StartsWith("DB"))
+            {
+                return DecodeSquelch(line);
+            }
+            return base.DecodeLine(line);
         }
 
         /// <summary>

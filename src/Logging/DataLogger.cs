@@ -152,7 +152,7 @@ namespace SolmeRix.Logging
         protected string GetDefaultLogDirectory(string folderName)
         {
             string personalFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            return Path.Combine(Path.Combine(Path.Combine(personalFolder, Application.CompanyName), Application.ProductName), folderName);
+            return Path.Combine(personalFolder, Application.CompanyName, Application.ProductName, folderName);
         }
 
         /// <summary>
