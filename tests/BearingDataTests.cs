@@ -60,7 +60,8 @@ namespace SolmeRix.Tests
 
 		/// <summary>
 		/// Past its maximum the list moves its oldest bearings to a file, where ReadOverFlow finds
-		/// them oldest first; before any overflow ReadOverFlow gives null, and Clear deletes the file.
+		/// them oldest first, at most as many as asked; later spills append after the last record;
+		/// before any overflow ReadOverFlow gives null, and Clear deletes the file.
 		/// </summary>
 		[Fact]
 		public void OverflowGoesToFileAndComesBack()
@@ -75,7 +76,10 @@ namespace SolmeRix.Tests
 			trim.Invoke(list, new object[] { null });
 			Assert.Equal(new double[] { 13, 14 }, list.Select(b => b.Value));
 			Assert.True(File.Exists(list.OverFlowFileName));
-			Assert.Equal(new double[] { 10, 11, 12 }, list.ReadOverFlow(10).Select(b => b.Value));
+			Assert.Equal(new double[] { 10 }, list.ReadOverFlow(1).Select(b => b.Value));
+			list.Add(At(15, 5));
+			trim.Invoke(list, new object[] { null });
+			Assert.Equal(new double[] { 10, 11, 12, 13 }, list.ReadOverFlow(10).Select(b => b.Value));
 			list.Clear();
 			Assert.False(File.Exists(list.OverFlowFileName));
 			Assert.Equal(0, list.Count);

@@ -192,7 +192,8 @@ namespace SolmeRix.Tests
 
 		/// <summary>
 		/// J4: a UDP link set up as the sites do (SetIPParameters, Connect) delivers a datagram sent
-		/// to its port; Disconnect frees the port.
+		/// to its port, sends a queued message (SIM site's SimText encoder) to the address and port
+		/// it was given, here its own; Disconnect frees the port.
 		/// </summary>
 		[Fact]
 		public void UdpConnectionDeliversDatagramSentToItsPort()
@@ -201,7 +202,7 @@ namespace SolmeRix.Tests
 			int port;
 			using (UdpClient probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
 				port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-			ComConnectionIPUDP udp = new ComConnectionIPUDP(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text);
+			ComConnectionIPUDP udp = new ComConnectionIPUDP(STEncoder.EncoderType.SimText, STDecoder.DecoderType.SimText);
 			Recorder r = new Recorder(udp);
 			udp.SetIPParameters("127.0.0.1", port);
 			Assert.True(udp.Connect());
@@ -214,6 +215,9 @@ namespace SolmeRix.Tests
 			}
 			Assert.True(MessageLoop.WaitFor(() => r.Texts.Count == 1));
 			Assert.Equal("$GPGGA,1", r.Texts[0]);
+			udp.QueueSendMessage(Text("PING\r\n"));
+			Assert.True(MessageLoop.WaitFor(() => r.Texts.Count == 2));
+			Assert.Equal("PING", r.Texts[1]);
 
 			udp.Disconnect(true);
 			Assert.True(MessageLoop.WaitFor(() => r.Closed != null));

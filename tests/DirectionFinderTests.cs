@@ -374,6 +374,7 @@ namespace SolmeRix.Tests
 					Assert.Equal(7.5, b.Location.longitude.Value, 6);
 					Assert.Equal(7, site.RandomStdDevBase);     // the site's setting, not the unit's default
 					Assert.Equal(7, site.DirectionFinder.RandomStdDevBase);
+					Assert.Equal(7, b.RandomStdDev);
 				}
 				finally
 				{

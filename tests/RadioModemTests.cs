@@ -199,7 +199,8 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// The stand-in radio carries the master's frame, as sent, to a slave on another link.
+		/// The stand-in radio carries the master's frame, as sent, to a slave on another link; a text
+		/// longer than one frame holds is cut to 253 characters.
 		/// </summary>
 		[Fact]
 		public void TextFromControlMaster_ReachesTheFilteredStation()
@@ -230,6 +231,13 @@ namespace SolmeRix.Tests
 
 					toSlave.WriteRaw(frame);
 					Assert.True(MessageLoop.WaitFor(() => slave.Text == "hi"), "the slave did not take the text");
+
+					TextMessageTests.Find<TextBox>(control).Text = new string('x', 254);
+					TextMessageTests.Find<Button>(control).PerformClick();
+					frame = toMaster.Read(262);
+					Assert.Equal(new byte[] { 255, 3, 253 }, frame.Skip(3).Take(3));
+					toSlave.WriteRaw(frame);
+					Assert.True(MessageLoop.WaitFor(() => slave.Text == "hi" + new string('x', 253)), "the slave did not take the long text");
 				}
 			}
 			finally

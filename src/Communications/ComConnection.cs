@@ -167,6 +167,7 @@ namespace SolmeRix.Communications
                     encoder = new EncoderRadioModemTT();
                     break;
 
+                case STEncoder.EncoderType.SimText:
                 case STEncoder.EncoderType.PassThrough:
                     encoder = new EncodePassThrough(); // does nothing..
                     break;

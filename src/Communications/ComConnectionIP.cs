@@ -225,8 +225,12 @@ namespace SolmeRix.Communications
 
         protected override bool Send(byte[] data)
         {
-            // The base returns true without writing, so nothing is sent over UDP.
-            return base.Send(data);
+            if (base.Send(data))
+            {
+                socket.Write(data);
+                return true;
+            }
+            return false;
         }
 
         protected override bool Receive(ref byte[] data)

@@ -93,20 +93,15 @@ namespace SolmeRix.Data
             if (overFlowFormatter != null)
             {
                 int nBearings = 0;
-                // Rewinds the stream, so the next overflow write starts at position 0 and
-                // overwrites earlier records.
                 overFlowStream.Position = 0; // rewind
                 var bList = new List<Bearing>();
                 while (overFlowStream.Position < overFlowStream.Length)
                 {
                     bList.Add((Bearing)overFlowFormatter.Deserialize(overFlowStream));
-                    // The counter is compared before it is incremented, so up to maxBearings + 1
-                    // bearings are returned.
-                    if (nBearings++ == maxBearings)
+                    if (++nBearings == maxBearings)
                     {
-                        // Leaves the position one byte before the end, so the next write starts
-                        // there rather than at the end of the file.
-                        overFlowStream.Position = overFlowStream.Length - 1;
+                        // Leaves the position at the end, so the next write appends.
+                        overFlowStream.Position = overFlowStream.Length;
                         break;
                     }
                 }

@@ -130,11 +130,11 @@ namespace SolmeRix.Devices
         }
 
         /// <summary>
-        /// The unit class's default bearing accuracy in degrees.
+        /// The unit's current bearing accuracy in degrees, the one RandomStdDevBase sets.
         /// </summary>
         public double RandomStdev
         {
-            get { return randomStdev; }
+            get { return randomStdDevBase; }
         }
 
         public double RandomStdDevBase

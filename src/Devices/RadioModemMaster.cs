@@ -180,7 +180,7 @@ namespace SolmeRix.Devices
         public void SendTextMessage(TextMessage tm)
         {
             byte[] text = Encoding.ASCII.GetBytes(tm.Text);
-            int textLength = Math.Min(text.Length, byte.MaxValue);
+            int textLength = Math.Min(text.Length, byte.MaxValue - 2); // the remote frame's length byte also counts station and length
 
             byte[] data = new byte[3 + textLength];
             data[0] = (byte)STRadioModemMessages.TEXT_MAS_TO_SLAVE;
