@@ -136,12 +136,13 @@ namespace SolmeRix
             SourceDisplayManager.SourceDisplayAdded += SourceDisplayManager_SourceDisplayAdded;
             SourceDisplayManager.SourceDisplayRemoved += SourceDisplayManager_SourceDisplayRemoved;
             SourceBucket.RealTimeSourceBucket.PrimarySourceChanged += RealTimeSourceBucket_PrimarySourceChanged;
+            StartServers();
             if (File.Exists(siteFile))
             {
                 SourceBucket.RetrieveLocalSources(siteFile);
             }
             SourceBucket.SetActiveSourceBucket(SourceBucket.SourceBucketType.RealTime);
-            BindPrimarySource();
+            BindPrimarySource(SourceBucket.PrimarySource);
 
             foreach (GeoSourceWithConnection source in SourceBucket.SourcesWithConnections())
             {
@@ -154,13 +155,14 @@ namespace SolmeRix
                 logger.StartLogging(DateTime.Now);
             }
 
-            StartServers();
             statusTimer.Start();
         }
 
         /// <summary>
         /// Starts the remote IP control and remote-site servers on their configured ports (0 leaves
-        /// a server off). Their constructors run the socket library's licence check.
+        /// a server off), before the sites load: their constructors run the socket library's licence
+        /// check and subscribe to the site collection's events. Frequencies their clients ask for
+        /// tune the sites.
         /// </summary>
         private void StartServers()
         {
@@ -169,11 +171,13 @@ namespace SolmeRix
                 if (Settings.Default.RemoteControlPort != 0)
                 {
                     remoteControlServer = new ComConnectionIPTCPServerRemote();
+                    remoteControlServer.FrequencyChanged += remoteControlServer_FrequencyChanged;
                     remoteControlServer.StartServer(Settings.Default.RemoteControlPort);
                 }
                 if (Settings.Default.RemoteSitePort != 0)
                 {
                     remoteSiteServer = new ComConnectionIPTCPServerRemoteSite();
+                    remoteSiteServer.FrequencyChanged += remoteSiteServer_FrequencyChanged;
                     remoteSiteServer.StartServer(Settings.Default.RemoteSitePort);
                 }
             }
@@ -269,15 +273,16 @@ namespace SolmeRix
 
         private void RealTimeSourceBucket_PrimarySourceChanged(object sender, EventArgs e)
         {
-            RunOnUI(BindPrimarySource);
+            RunOnUI(() => BindPrimarySource((GeoSourceWithDFandRX)sender));
         }
 
         /// <summary>
-        /// Points the receiver controls and the compass rose at the primary site.
+        /// Points the receiver controls and the compass rose at the primary site, the one
+        /// PrimarySourceChanged names (null for none): the bucket raises it before its list
+        /// shows the change.
         /// </summary>
-        private void BindPrimarySource()
+        private void BindPrimarySource(GeoSourceWithDFandRX primary)
         {
-            GeoSourceWithDFandRX primary = SourceBucket.PrimarySource;
             if (receiver != null)
                 receiver.FrequencyChanged -= receiver_FrequencyChanged;
             receiver = primary == null ? null : primary.Receiver;
@@ -316,6 +321,21 @@ namespace SolmeRix
         {
             if (!updatingReceiverControls && receiver != null && SourceBucket.PrimarySource != null)
                 SourceBucket.PrimarySource.Frequency = (double)value;
+        }
+
+        /// <summary>
+        /// A frequency asked of a server (the remote-site server's in MHz as the sender) becomes
+        /// the workstation frequency, which tunes the primary and the other enabled local sites;
+        /// the remote-control server answers once they are all on it.
+        /// </summary>
+        private void remoteSiteServer_FrequencyChanged(object sender, EventArgs e)
+        {
+            RunOnUI(() => SourceBucket.Frequency = (double)sender);
+        }
+
+        private void remoteControlServer_FrequencyChanged(object sender, RemoteIPControlEventArgs e)
+        {
+            RunOnUI(() => SourceBucket.Frequency = e.ClientData.Frequency);
         }
 
         private void volumeControl_ValueChanged(object sender, decimal value)

@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using SolmeRix.Collectors;
 using SolmeRix.Data;
 using SolmeRix.Logging;
+using SolmeRix.Properties;
 using Xunit;
 
 namespace SolmeRix.Tests
@@ -24,6 +27,45 @@ namespace SolmeRix.Tests
 			Assert.Equal("Date,Time,Bearing,RSSI,Frequency,Site Name,Location", lines[0]);
 			Assert.True(lines.Length >= 4);
 			Assert.Contains("SIM site", lines[1]);
+		}
+
+		/// <summary>
+		/// J10 and J14: the main window makes its servers before it loads the sites whose events they
+		/// follow (the licence check refuses them here, and the status says so), and lets go of the
+		/// receiver of its last site when that site is deleted.
+		/// </summary>
+		[Fact]
+		public void MainWindowMakesItsServersBeforeTheSitesAndLetsGoOfADeletedPrimary()
+		{
+			MessageLoop.Run(() =>
+			{
+				Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+				// A copy: the window saves the changed sites at exit.
+				string siteFile = Path.GetTempFileName();
+				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sites", "SimSite.xml"), siteFile, true);
+				string statusAtLoad = null;
+				bool enabledBefore, enabledAfter;
+				using (MainForm form = new MainForm(siteFile))
+				{
+					BindingFlags field = BindingFlags.Instance | BindingFlags.NonPublic;
+					EventHandler loading = (o, e) => statusAtLoad = (string)typeof(MainForm).GetField("serverStatus", field).GetValue(form);
+					SourceBucket.RealTimeSourceBucket.PrimarySourceChanged += loading;
+					Settings.Default.RemoteSitePort = 1;
+					form.Show();
+					Settings.Default.RemoteSitePort = 0;
+					SourceBucket.RealTimeSourceBucket.PrimarySourceChanged -= loading;
+					ToolStrip receiverStrip = (ToolStrip)typeof(MainForm).GetField("receiverToolStrip", field).GetValue(form);
+					enabledBefore = receiverStrip.Enabled;
+					SourceBucket.DeleteRealTimeSource(SourceBucket.PrimarySource);
+					enabledAfter = receiverStrip.Enabled;
+					TextMessageRemoteSiteControl.Instance.Parent.Controls.Remove(TextMessageRemoteSiteControl.Instance);
+					form.Close();
+				}
+				File.Delete(siteFile);
+				Assert.Equal("Servers not started: Socket failed to initialize", statusAtLoad);
+				Assert.True(enabledBefore);
+				Assert.False(enabledAfter);
+			});
 		}
 
 		private static void RunMainWindow()

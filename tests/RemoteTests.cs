@@ -275,6 +275,56 @@ namespace SolmeRix.Tests
 			socket.Disconnect();
 		}
 
+		/// <summary>
+		/// A frequency a client asks of either server tunes the primary site through the main
+		/// window's handlers, hooked here to the servers as the window hooks them to its own.
+		/// </summary>
+		[Fact]
+		public void Servers_FrequencyRequestsTuneThePrimarySiteThroughTheMainWindow()
+		{
+			MessageLoop.Install();
+			GeoSourceWithDFandRX primary = AddPrimary();
+			MainForm form = new MainForm("none.xml");
+			SocketWrench siteSocket, controlSocket;
+			var siteClients = new Dictionary<ComConnectionIPTCPServerSession, ClientDataVPN>();
+			var controlClients = new Dictionary<ComConnectionIPTCPServerSession, ClientDataRemote>();
+			var siteServer = ServerBehindLicenceCheck<ComConnectionIPTCPServerRemoteSite>("vpnClientDictionary", siteClients, out siteSocket);
+			var controlServer = ServerBehindLicenceCheck<ComConnectionIPTCPServerRemote>("clientConnections", controlClients, out controlSocket);
+			siteServer.FrequencyChanged += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), form, typeof(MainForm).GetMethod("remoteSiteServer_FrequencyChanged", Field));
+			controlServer.FrequencyChanged += (EventHandler<RemoteIPControlEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<RemoteIPControlEventArgs>), form, typeof(MainForm).GetMethod("remoteControlServer_FrequencyChanged", Field));
+			int sitePort = FreePort(), controlPort = FreePort();
+			siteServer.StartServer(sitePort);
+			controlServer.StartServer(controlPort);
+			try
+			{
+				using (TcpClient client = ConnectTo(sitePort))
+				{
+					ReadFrame(client.GetStream());
+					byte[] ask = Frame(new XDocument(new XElement("site", new XAttribute("siteid", Guid.NewGuid()), new XElement("frequency", 433000000L))));
+					client.GetStream().Write(ask, 0, ask.Length);
+					Assert.True(MessageLoop.WaitFor(() => primary.Frequency == 433.0), "remote-site request not tuned");
+				}
+				// A collecting client (on the primary's frequency) asks for another.
+				using (TcpClient client = ConnectTo(controlPort))
+				{
+					foreach (long hz in new[] { 433000000L, 145500000L })
+					{
+						byte[] ask = Frame(XDocument.Parse("<status><frequency>" + hz + "</frequency><collect>true</collect></status>"));
+						client.GetStream().Write(ask, 0, ask.Length);
+					}
+					Assert.True(MessageLoop.WaitFor(() => primary.Frequency == 145.5), "remote-control request not tuned");
+				}
+			}
+			finally
+			{
+				Stop(siteServer, siteSocket, siteClients);
+				Stop(controlServer, controlSocket, controlClients);
+				TextMessageRemoteSiteControl.Instance.Parent.Controls.Remove(TextMessageRemoteSiteControl.Instance);
+				form.Dispose();
+				RemovePrimary(primary);
+			}
+		}
+
 		[Theory]
 		[InlineData("<status><name>Ops</name><frequency>145500000</frequency><collect>false</collect></status>", "collect=false frequency=145500000 name=Ops")]
 		[InlineData("<status><name>Ops</frequency></status>", "error")]
