@@ -557,6 +557,124 @@ namespace SolmeRix.Tests
 		}
 		#endregion
 
+		#region issue 14: receivers built for each type, levels, MPT routing, search banks
+		[Theory]
+		[InlineData(Receiver.ReceiverType.OTHER)]
+		[InlineData(Receiver.ReceiverType.MCS_2000)]
+		public void J5_ReceiverWithoutCommandsTakesItsFrequencyAsSet(Receiver.ReceiverType type)
+		{
+			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6001, STDecoder.DecoderType.DDF6001, f => null);
+			var rx = Connected(link, l => new Receiver6001(74, type, l));
+
+			rx.Frequency = 145.5;
+			Settle(link);
+
+			Assert.Equal(145.5, rx.Frequency);
+			Assert.Empty(link.Wire);
+			link.Disconnect(false);
+		}
+
+		[Fact]
+		public void J5_IcomLevelsSetWithoutReplyAreKept()
+		{
+			var icom = new Icom { Levels = { [1] = 10, [3] = 20 } };
+			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6001, STDecoder.DecoderType.DDF6001, f => Civ(f, 74, icom.Answer));
+			var rx = Connected(link, l => new Receiver6001(74, Receiver.ReceiverType.ICOM_R8500, l));
+			Wait(() => rx.Volume == 10 && rx.Squelch == 20, "levels not read on connecting");
+
+			rx.Volume = 40;
+			rx.Squelch = 30;
+			Settle(link);
+
+			Assert.Equal(40, rx.Volume);
+			Assert.Equal(30, rx.Squelch);
+			link.Disconnect(false);
+		}
+
+		[Fact]
+		public void J5_MptUnitHandsOnTheRadiosReplies()
+		{
+			var aor = new ReceiverTestLink(STEncoder.EncoderType.MPT, STDecoder.DecoderType.MPT, f => null);
+			var icom = new ReceiverTestLink(STEncoder.EncoderType.MPT, STDecoder.DecoderType.MPT, f => null);
+			var ar5001 = Connected(aor, l => new ReceiverMPT(Receiver.ReceiverType.AOR_AR5001D, l));
+			var r8500 = Connected(icom, l => new ReceiverMPT(Receiver.ReceiverType.ICOM_R8500, l));
+
+			aor.Inject(DirectionFinderTests.MptFrame(23, Encoding.ASCII.GetBytes("RF0145500000\r\n")));
+			// The unit reports the levels it was set to, then the radio answers with its own.
+			icom.Inject(new[] { DirectionFinderTests.MptFrame(22, new byte[] { 40 }), DirectionFinderTests.MptFrame(21, new byte[] { 30 }),
+				DirectionFinderTests.MptFrame(23, CivFrame(0x4A, Level(1, 75))), DirectionFinderTests.MptFrame(23, CivFrame(0x4A, Level(3, 60))) }
+				.SelectMany(b => b).ToArray());
+			Wait(() => ar5001.Frequency == 145.5, "AR5001D frequency not read");
+			Settle(icom);
+
+			Assert.Equal(75, r8500.Volume);
+			Assert.Equal(60, r8500.Squelch);
+			// A later reply naming no level leaves a level set since then.
+			r8500.Volume = 50;
+			icom.Inject(DirectionFinderTests.MptFrame(23, CivFrame(0x4A, FrequencyReply(145.5))));
+			Wait(() => r8500.Frequency == 145.5, "R8500 frequency not read");
+			Assert.Equal(50, r8500.Volume);
+			aor.Disconnect(false);
+			icom.Disconnect(false);
+		}
+
+		[Fact]
+		public void J5_R8600CommandsBehindMptAreFramedOnce()
+		{
+			var link = new ReceiverTestLink(STEncoder.EncoderType.MPT, STDecoder.DecoderType.MPT, f => DirectionFinderTests.MptFrame(23, new byte[] { 0xFB }));
+			var rx = Connected(link, l => new ReceiverMPT(Receiver.ReceiverType.ICOM_R8600, l));
+			Settle(link);
+			int before = link.Wire.Count;
+
+			rx.Mode = Receiver.ReceiveMode.WFM;     // framed by the R8600 encoder
+			rx.SetRXToVFOMode();                    // framed on the way out
+			Settle(link);
+
+			// the data of each MPT receiver command (id 0x17)
+			Assert.Equal(new[] { "FE-FE-96-E0-06-06-FD", "FE-FE-96-E0-07-FD" },
+				link.Wire.Skip(before).Select(f => BitConverter.ToString(f, 5, f.Length - 8)).ToArray());
+			link.Disconnect(false);
+		}
+
+		[Fact]
+		public void J7_PassFrequenciesAnsweredWhileTheCallerWaitsAreKept()
+		{
+			var link = new ReceiverTestLink(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text, Aor(l =>
+				l == "SR05" ? "SR05 SL0144000000 SU0146000000 ST012500 AU0 MD0 TTRPT " :
+				l == "PR05" ? "PR00 0145500000\r\nPR01 ---" : l == "RQ" ? "RQ050" : l == "AG" ? "AG05" : null));
+			var rx = Connected(link, l => new ReceiverScan(Receiver.ReceiverType.AOR_SR2200, l));
+			Settle(link);
+
+			// Called off the link's thread, so the replies to the first requests arrive while it waits.
+			var caller = new System.Threading.Thread(() => rx.RequestSearchMemory(4));
+			caller.Start();
+			Wait(() => !caller.IsAlive, "search bank not requested");
+			Settle(link);
+
+			Assert.Equal(new[] { 145.5 }, rx.SearchMemory[4].PassFrequencies.Select(p => p.PassFrequency));
+			link.Disconnect(false);
+		}
+
+		[Fact]
+		public void J7_EmptyR8600SearchBankReadFromItsOwnBank102Channels()
+		{
+			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6002, STDecoder.DecoderType.DDF6002, b => null);
+			var rx = Connected(link, l => new Receiver6002(Receiver.ReceiverType.ICOM_R8600, l));
+			int uploaded = 0;
+			rx.MemoryChannelUploaded += (s, e) => uploaded++;
+
+			// bank 102 channels 4 and 5, the lower and upper limit of search bank 1, both empty
+			foreach (byte channel in new byte[] { 4, 5 })
+				link.Inject(Channel(0xF1, CivFrame(0x96, new byte[] { 0x1A, 0x00, 0x01, 0x02, 0x00, channel, 0xFF })));
+			Wait(() => uploaded == 2, "bank 102 replies not handled");
+
+			Assert.Equal(0.0, rx.SearchMemory[1].LowerFrequency);
+			Assert.Equal(0.0, rx.SearchMemory[1].UpperFrequency);
+			Assert.Equal(Receiver.SearchData.SearchDataStatus.INVALID, rx.SearchMemory[2].Status);
+			link.Disconnect(false);
+		}
+		#endregion
+
 		#region decoder rules
 		[Fact]
 		public void AR8600EmptyChannelIsTheChannelBeingReadOnlyInMemoryMode()

@@ -430,17 +430,17 @@ namespace SolmeRix.Devices
                     break;
                 case ReceiverType.ICOM_R30:
                     cmdEncoder = new ReceiverCommandEndoderICOM_R9500();
-                    cmdDecoder = new ReceiverCommandDecoderR9500();
+                    cmdDecoder = new ReceiverCommandDecoderR30();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
                     RequiresResponse = true;
                     break;
-                // MCS_2000 and OTHER get no encoder or decoder, so members that use cmdEncoder or
-                // cmdDecoder, including the constructor's memory setup, throw
-                // NullReferenceException.
+                // MCS_2000 and OTHER have no commands of their own: the MPT encoder and decoder with
+                // no receiver chosen give them no memories and ask them nothing.
                 case ReceiverType.MCS_2000:
-                    break;
                 case ReceiverType.OTHER:
+                    cmdEncoder = new ReceiverCommandEncoderMPT();
+                    cmdDecoder = new ReceiverCommandDecoderMPT();
                     break;
                 default:
                     break;
@@ -588,11 +588,10 @@ namespace SolmeRix.Devices
                 }
                 else if (e.Bank == 102)
                 {
-                    int sb = e.Channel / 2;
-                    // e.Channel - sb is zero only for channels 0 and 1, so every other channel in
-                    // bank 102 goes to the upper-limit branch. Example: channel 4 gives sb 2 and
-                    // 4-2 = 2.
-                    if ((e.Channel - sb) == 0)
+                    // Channel 2n+2 holds the lower limit of search bank n and 2n+3 its upper one,
+                    // as SetSearchMemory writes them. Example: channels 4 and 5 are search bank 1.
+                    int sb = e.Channel / 2 - 1;
+                    if ((e.Channel % 2) == 0)
                     {
                         searchMemory[sb].LowerFrequency = double.Parse(e.ChannelData.Frequency);
                     }
@@ -869,6 +868,7 @@ namespace SolmeRix.Devices
                 if (volume != value)
                 {
                     volume = value;
+                    cmdDecoder.Volume = value;      // a set may get no reply, so it stands as the last report
                     FormatAndSend(cmdEncoder.MakeVolumeCommand(value));
                 }
             }
@@ -893,6 +893,7 @@ namespace SolmeRix.Devices
                 if (squelch != value)
                 {
                     squelch = value;
+                    cmdDecoder.Squelch = value;     // a set may get no reply, so it stands as the last report
                     FormatAndSend(cmdEncoder.MakeSquelchCommand(value));
                 }
             }
@@ -1216,15 +1217,13 @@ namespace SolmeRix.Devices
                 Thread.Sleep(100);                                                  // wait for aor to catch up
                 FormatAndSend(cmdEncoder.MakeReadSearchBank(bank));
                 Thread.Sleep(100);
+                SearchMemory[bank].ClearPassFrequencies();
                 // Marking the bank active before asking for pass frequencies lets replies with
                 // bank -1 be filed under this bank in cmdDecoder_PassFrequencyReceived.
                 SearchMemory[bank].Active = true;
                 FormatAndSend(cmdEncoder.MakeGetPassFrequencies(bank));
                 Thread.Sleep(100);
                 FormatAndSend(cmdEncoder.MakeGetPassFrequencies(bank));
-                // The list is cleared after the requests go out, so any reply handled before this
-                // line is lost.
-                SearchMemory[bank].ClearPassFrequencies();
             }
         }
 

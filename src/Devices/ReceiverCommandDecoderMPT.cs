@@ -33,7 +33,7 @@ namespace SolmeRix.Devices
                 case Receiver.ReceiverType.ICOM_R2500:
                     this.mptReceiverCommandDecoder = new ReceiverCommandDecoderICOM_PCR2500();
                     break;
-                // The R1500 shares the PCR2500 decoder, and the R30 shares the R9500 decoder.
+                // The R1500 shares the PCR2500 decoder.
                 case Receiver.ReceiverType.ICOM_R1500:
                     this.mptReceiverCommandDecoder = new ReceiverCommandDecoderICOM_PCR2500();
                     break;
@@ -46,6 +46,9 @@ namespace SolmeRix.Devices
                 case Receiver.ReceiverType.AOR_AR5000:
                     this.mptReceiverCommandDecoder = new ReceiverCommandDecoderAOR_AR5000();
                     break;
+                case Receiver.ReceiverType.AOR_AR5001D:
+                    this.mptReceiverCommandDecoder = new ReceiverCommandDecoderAOR_AR5001();
+                    break;
                 case Receiver.ReceiverType.ICOM_R9500:
                     this.mptReceiverCommandDecoder = new ReceiverCommandDecoderR9500();
                     break;
@@ -56,7 +59,7 @@ namespace SolmeRix.Devices
                     this.mptReceiverCommandDecoder = new ReceiverCommandDecoderAOR_DV1();
                     break;
                 case Receiver.ReceiverType.ICOM_R30:
-                    this.mptReceiverCommandDecoder = new ReceiverCommandDecoderR9500();
+                    this.mptReceiverCommandDecoder = new ReceiverCommandDecoderR30();
                     break;
             }
             if (this.mptReceiverCommandDecoder != null)
@@ -222,7 +225,13 @@ namespace SolmeRix.Devices
                 Buffer.BlockCopy(rcvdBytes, 2, passData, 0, rcvdBytes.Length - 2);
             }
             if (this.mptReceiverCommandDecoder != null)
+            {
+                // Volume and squelch raise no event, so the levels this reply reports are handed on.
+                this.mptReceiverCommandDecoder.Volume = this.mptReceiverCommandDecoder.Squelch = -1;
                 this.mptReceiverCommandDecoder.DecodeCommand(passData);
+                if (this.mptReceiverCommandDecoder.Volume >= 0) this.Volume = this.mptReceiverCommandDecoder.Volume;
+                if (this.mptReceiverCommandDecoder.Squelch >= 0) this.Squelch = this.mptReceiverCommandDecoder.Squelch;
+            }
         }
     }
 }

@@ -36,9 +36,9 @@ namespace SolmeRix.Devices
                 if (type != ReceiverType.MCS_2000 && type != ReceiverType.OTHER)
                 {
                     MessageSend msgSnd;
-                    // Only ICOM_R8600 payloads whose first byte is 0x17 are rewrapped. Any other
-                    // payload goes out exactly as given.
-                    if (type == ReceiverType.ICOM_R8600 && bytesToSend[0] == 0x17)
+                    // Only ICOM_R8600 payloads whose first byte is 0x17 and that its encoder has not
+                    // framed as CI-V yet are wrapped. Any other payload goes out exactly as given.
+                    if (type == ReceiverType.ICOM_R8600 && bytesToSend[0] == 0x17 && bytesToSend[2] != 0xFE)
                     {
                         //This command is built by inserting the FE FE preamble and addresses after the first two bytes and FD at the end
                         Byte[] sendingBytes = new Byte[bytesToSend.Length + 5];
