@@ -590,5 +590,43 @@ namespace SolmeRix.Tests
 			Assert.Equal(mhz > 0 ? 1 : 0, raised);
 		}
 		#endregion
+
+		#region encoder and decoder rules of each model
+		[Fact]
+		public void ModeCommandsAndStepCodesOfEachModel()
+		{
+			Assert.Equal("MD01\r\nBW\r\nMD\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_AR5001().MakeModeCommand(Receiver.ReceiveMode.WFM)));
+			Assert.Equal("MD\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_SR2200().MakeModeCommand(Receiver.ReceiveMode.UNDEFINED)));
+			Assert.Equal(new byte[] { 0x05, 0x01 }, new ReceiverCommandEndoderICOM_R9500().MakeModeCommand(Receiver.ReceiveMode.FM));
+			Assert.Equal(12.5, ReceiverCommandDecoderR8600.R8600StepSize(ReceiverCommandEncoderICOM_R8600.GetR8600StepIncrement(12.5)));
+		}
+
+		/// <summary>Events raised by a reply, then mode/squelch/IF bandwidth.</summary>
+		[Theory]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_SR2200), "MD2", "AM/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_SR2200), "MX215 RF0145500000 AU0 MD0 TMSTAGE", "M2 15 145.5 STAGE, UNDEFINED/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_SR2200), "SR05 SL0144000000 SU0146000000 ST012500 TTTWOM", "S4 144000000-146000000 12500 TWOM, UNDEFINED/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_AR5001), "SR05 SL0430000000 SU0440000000 ST025000 TTUHF", "S5 430000000-440000000 25000 UHF, UNDEFINED/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_DV1), "20SE02 SL0430.00000 SU0440.00000 ST025.00 MD0F0 PT0 TTUHF", "S2 430000000-440000000 25000 UHF, UNDEFINED/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_DV1), "SR02 ---", "S2 0-0 0 , UNDEFINED/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_DV1), "120PR0203 0145.50000", "P2 3 145500000, UNDEFINED/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_DV1), "MD0F1", "AM/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_DV1), "LQ30", "UNDEFINED/30/0")]
+		[InlineData(typeof(ReceiverCommandDecoderR8600), "\u0004\u0005\u0002", "FM/-1/15000")]
+		[InlineData(typeof(ReceiverCommandDecoderR8600), "\u0006\u0006", "WFM/-1/0")]
+		public void RepliesOfEachModelDecoded(Type type, string reply, string expected)
+		{
+			var decoder = (ReceiverCommandDecoder)Activator.CreateInstance(type);
+			var got = new List<string>();
+			decoder.MemoryChannelReceived += (s, e) => got.Add("M" + e.Bank + " " + e.Channel + " " + e.ChannelData.Frequency + " " + e.ChannelData.Name);
+			decoder.SearchMemoryReceived += (s, e) => got.Add("S" + e.Bank + " " + e.LowerFrequency + "-" + e.UpperFrequency + " " + e.StepSize + " " + e.Name);
+			decoder.PassFrequencyReceived += (s, e) => got.Add("P" + e.Bank + " " + e.Channel + " " + e.Frequency);
+
+			decoder.DecodeCommand(Encoding.ASCII.GetBytes(reply));
+
+			got.Add(decoder.Mode + "/" + decoder.Squelch + "/" + decoder.IFBandwidth);
+			Assert.Equal(expected, string.Join(", ", got));
+		}
+		#endregion
 	}
 }

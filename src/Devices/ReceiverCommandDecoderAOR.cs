@@ -8,7 +8,7 @@ namespace SolmeRix.Devices
     /// Base decoder of the AOR text protocol. A reply holds one or more lines; a line with a
     /// memory ("MX") goes whole to DecodeMemoryChannel, any other line is split into its
     /// space-separated fields and each field goes to the decoder of its command letters:
-    /// RF frequency, MD mode, BW IF bandwidth, VL volume, RQ squelch.
+    /// RF frequency, MD mode, BW IF bandwidth, VL volume, RQ or LQ squelch.
     /// </summary>
     public abstract class ReceiverCommandDecoderAOR : ReceiverCommandDecoder
     {
@@ -65,7 +65,7 @@ namespace SolmeRix.Devices
                 {
                     fieldHandled = DecodeLevel(field, false);
                 }
-                else if (field.StartsWith("RQ"))
+                else if (field.StartsWith("RQ") || field.StartsWith("LQ"))
                 {
                     fieldHandled = DecodeLevel(field, true);
                 }
@@ -146,13 +146,13 @@ namespace SolmeRix.Devices
         private static readonly int[] ifBandwidths = { 500, 3000, 6000, 15000, 30000, 110000, 220000 };
 
         /// <summary>
-        /// Decodes a volume (VL) or squelch (RQ) level, 0 to 255. A bare query echo has no number
-        /// and is not handled.
+        /// Decodes a volume (VL) or squelch (RQ, LQ) level, 0 to 255. A bare query echo has no
+        /// number and is not handled.
         /// </summary>
         private bool DecodeLevel(string field, bool isSquelch)
         {
             int level;
-            if (!ReadNumber(field, isSquelch ? "RQ" : "VL", out level))
+            if (!ReadNumber(field, field.Substring(0, 2), out level))
             {
                 return false;
             }

@@ -190,9 +190,8 @@ namespace SolmeRix.Devices
 
                 tmpIndex = rcvString.IndexOf("TT");
                 var length = rcvString.Length;
-                // Takes everything after "TT" except the last character, so a trailing terminator
-                // is dropped before the CR/LF trim.
-                var tmpTitle = rcvString.Substring(tmpIndex + 2, length - tmpIndex - 3);
+                // Takes everything after "TT"; a trailing CR/LF is trimmed.
+                var tmpTitle = rcvString.Substring(tmpIndex + 2, length - tmpIndex - 2);
                 tmpTitle = tmpTitle.Trim(new[]{'\r', '\n'});
                 this.OnSearchBankReceived(int.Parse(tmpBankStr), 
                     double.Parse(tmpLowerFreqStr), 

@@ -27,7 +27,7 @@ namespace SolmeRix.Devices
                     var tmpStepSize = tmpString.Substring(tmpIndex + 2, 6);
                     tmpIndex = tmpString.IndexOf("TT");
                     var length = tmpString.Length;
-                    var tmpTitle = tmpString.Substring(tmpIndex + 2, length - tmpIndex - 3);
+                    var tmpTitle = tmpString.Substring(tmpIndex + 2, length - tmpIndex - 2);
                     tmpTitle = tmpTitle.Trim(new[]{'\r', '\n', ' '});
                     // Limits arrive in MHz and the step in kHz; all three are scaled to Hz here,
                     // e.g. step "012.50" gives 12500.
@@ -40,13 +40,13 @@ namespace SolmeRix.Devices
 
                 if (tmpString.Contains("20PR"))
                 {
-                    // The reply may hold several CRLF-separated lines. The character before "PR"
-                    // flags whether the entry holds data.
+                    // The reply may hold several CRLF-separated lines. The character before
+                    // "20PR" flags whether the entry holds data.
                     var messages = tmpString.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var message in messages)
                     {
                         var tmpIndex = message.IndexOf("PR");
-                        var flag = message[tmpIndex - 1];
+                        var flag = message[tmpIndex - 3];
                         if (flag == '1')
                         {
                             var bank = message.Substring(tmpIndex + 2, 2);
@@ -62,6 +62,13 @@ namespace SolmeRix.Devices
                         }
                     }
                     return false;    
+                }
+                if (tmpString.Contains("SR") && tmpString.Contains("---"))
+                {
+                    // DV1 search banks are not offset, unlike the SR2200's.
+                    var tmpIndex = tmpString.IndexOf("SR");
+                    this.OnSearchBankReceived(int.Parse(tmpString.Substring(tmpIndex + 2, 2)), 0.0, 0.0, 0.0, string.Empty);
+                    return true;
                 }
                 if (tmpString.Contains("20MX"))
                 {
@@ -118,7 +125,7 @@ namespace SolmeRix.Devices
             }
         }
 
-        protected override bool DecodeMemoryChannel(string msgString)
+        protected override bool DecodeMode(string msgString)
         {
             var tmpIndex = msgString.IndexOf("MD");
             // The demodulation digit sits four characters after "MD", not directly after it.

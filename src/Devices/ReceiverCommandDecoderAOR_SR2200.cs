@@ -8,14 +8,14 @@ namespace SolmeRix.Devices
     {
         /// <summary>
         /// The branches are checked in order, and the gain check runs first so that later tags
-        /// inside a gain reply are ignored.
+        /// inside a gain reply are ignored; a memory line (MX) is left to the memory decode.
         /// </summary>
         public override bool DecodeCommand(byte[] rcvdBytes)
         {
             var rcvdString = Encoding.ASCII.GetString(rcvdBytes);
             try
             {
-                if (rcvdString.Contains("AG"))
+                if (rcvdString.Contains("AG") && !rcvdString.Contains("MX"))
                 {
                     var index = rcvdString.IndexOf("AG");
                     // Strings are immutable and Remove's result is discarded, so this loop never
@@ -57,7 +57,7 @@ namespace SolmeRix.Devices
 
                     tmpIndex = rcvdString.IndexOf("TT");
                     var length = rcvdString.Length;
-                    var tmpTitle = rcvdString.Substring(tmpIndex + 2, length - tmpIndex - 3);
+                    var tmpTitle = rcvdString.Substring(tmpIndex + 2, length - tmpIndex - 2);
                     tmpTitle = tmpTitle.Trim(new[] { '\r', '\n' });
 
                     OnSearchBankReceived(int.Parse(tmpBankStr) - 1,
@@ -112,6 +112,11 @@ namespace SolmeRix.Devices
             if (demodChar == '1')
             {
                 this.Mode = Receiver.ReceiveMode.WFM;
+                return true;
+            }
+            if (demodChar == '2')
+            {
+                this.Mode = Receiver.ReceiveMode.AM;
                 return true;
             }
             return false;

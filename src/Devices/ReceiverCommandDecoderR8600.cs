@@ -6,13 +6,13 @@ namespace SolmeRix.Devices
     /// <summary>
     /// Decodes received commands for the IC-R8600
     /// </summary>
-    public class ReceiverCommandDecoderR8600 : ReceiverCommandDecoder8500 // Dreived Class of CmdFormat base class
+    public class ReceiverCommandDecoderR8600 : ReceiverCommandDecoderR9500 // Dreived Class of CmdFormat base class
     {
         #region [ ReceiverCommandDecoderR8600 Overridden Members ]
 
         /// <summary>
         /// This maps the step code to a step size. Codes 0x00, 0x13 and any unknown code all give
-        /// 100. There are no entries for 0x0B to 0x10.
+        /// 100. There are no entries for 0x0A to 0x0F.
         /// </summary>
         public static double R8600StepSize(byte stepIncrement)
         {
@@ -38,7 +38,7 @@ namespace SolmeRix.Devices
                     return 9;
                 case 0x09:
                     return 10;
-                case 0x0A:
+                case 0x10:
                     return 12.5;
                 case 0x11:
                     return 20;
@@ -208,7 +208,7 @@ namespace SolmeRix.Devices
                     case 0xFA:
                         return true;
                     default:
-                        break;
+                        return base.DecodeCommand(rcvdBytes);
                 }
             }
             catch (Exception)

@@ -189,8 +189,7 @@ namespace SolmeRix.Devices
         }
         public override byte[] MakeModeCommand(Receiver.ReceiveMode mode)
         {
-            // The request always ends with "BW\r\nMD\r\n". UNDEFINED sends a bare "MD" first, and
-            // a mode with no case here adds nothing before that trailer, which leaves "MDBW".
+            // The request always ends with "BW\r\nMD\r\n". UNDEFINED sends a bare "MD" first.
             string outCommand = "MD";
             
             switch (mode)
@@ -205,6 +204,10 @@ namespace SolmeRix.Devices
 
                 case Receiver.ReceiveMode.FM:
                     outCommand += "00\r\n";
+                    break;
+
+                case Receiver.ReceiveMode.WFM:
+                    outCommand += "01\r\n";
                     break;
 
                 case Receiver.ReceiveMode.LSB:

@@ -211,7 +211,7 @@ namespace SolmeRix.Devices {
 		}
 
 		public override byte[] MakeModeCommand(Receiver.ReceiveMode mode) {
-			// An unlisted mode, UNDEFINED included, sends a bare "MD" with no line ending.
+			// An unlisted mode, UNDEFINED included, sends a bare "MD" query.
 			string commands = @"MD";
 			switch(mode) {
 				case Receiver.ReceiveMode.FM:
@@ -222,6 +222,9 @@ namespace SolmeRix.Devices {
 					break;
 				case Receiver.ReceiveMode.AM:
 					commands += "2" + "\r\n" + "MD" + "\r\n";
+					break;
+				default:
+					commands += "\r\n";
 					break;
 			}
 			return Encoding.ASCII.GetBytes(commands);

@@ -30,10 +30,7 @@ namespace SolmeRix.Devices {
 					return new byte[] { 0x04 };
 				//I've chosen FM-1 and WFM (narrow and wide)
 				case Receiver.ReceiveMode.FM:
-					// The FM bytes are built but never returned, so FM falls through to null like
-					// every mode other than UNDEFINED.
-					byte[] fmMode = new byte[] { 0x05, 0x01 };
-					break;
+					return new byte[] { 0x05, 0x01 };
 			}
 			return null; //WFM?
 		}
