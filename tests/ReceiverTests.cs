@@ -487,18 +487,19 @@ namespace SolmeRix.Tests
 			var link = new ReceiverTestLink(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text, Aor(l =>
 			{
 				if (l == "SR05") return "SR05 SL0144000000 SU0146000000 ST012500 AU0 MD0 TTRPT ";
-				// The pass frequency replies name no bank; "---" ends the list.
-				if (l == "PR05") return passReads++ == 0 ? "PR00 0145500000" : "PR01 ---";
+				// The pass frequency replies name no bank; "---" ends the list. The first list is
+				// read before the receiver has caught up.
+				if (l == "PR05") return passReads++ == 0 ? "PR00 ---" : "PR00 0145500000\r\nPR01 ---";
 				if (l == "RQ") return "RQ050";
 				if (l == "AG") return "AG05";
 				return null;
 			}));
 			var rx = Connected(link, l => new ReceiverScan(Receiver.ReceiverType.AOR_SR2200, l));
-			bool uploaded = false;
-			rx.AllPassFrequenciesUploaded += (s, e) => uploaded = true;
+			int uploaded = 0;
+			rx.AllPassFrequenciesUploaded += (s, e) => uploaded++;
 
 			rx.RequestSearchMemory(4);
-			Wait(() => uploaded, "pass frequencies not read");
+			Wait(() => uploaded == 2, "pass frequencies not read");
 
 			Receiver.SearchData sd = rx.SearchMemory[4];
 			Assert.Equal(Receiver.SearchData.SearchDataStatus.VALID, sd.Status);

@@ -33,6 +33,7 @@ namespace SolmeRix.Devices
         private Timer bankDownloadTimer;                    // used to download the bank memory one channel at a time
         private bool scanning = false;                      // true if the receiver is scanning
         private bool searching = false;                     // true if the receiver is searching
+        private int passListsPending;                       // pass lists asked for and not yet ended by their "---"
         private RXMemDialogControl memoryDialog = null;     // the dialog that allows editing of the receiver memory
 
         public bool Scanning
@@ -495,7 +496,8 @@ namespace SolmeRix.Devices
             }
             else
             {
-                if (!cmdEncoder.Searching)
+                // The bank stays active until the last pass list asked for has ended.
+                if (!cmdEncoder.Searching && --passListsPending <= 0)
                 {
                     foreach (var sd in SearchMemory)
                     {
@@ -1221,6 +1223,7 @@ namespace SolmeRix.Devices
                 // Marking the bank active before asking for pass frequencies lets replies with
                 // bank -1 be filed under this bank in cmdDecoder_PassFrequencyReceived.
                 SearchMemory[bank].Active = true;
+                passListsPending = 2;
                 FormatAndSend(cmdEncoder.MakeGetPassFrequencies(bank));
                 Thread.Sleep(100);
                 FormatAndSend(cmdEncoder.MakeGetPassFrequencies(bank));
