@@ -150,10 +150,11 @@ namespace SolmeRix.Tests
 			return new byte[] { 0x03 }.Concat(EncoderUtilities.freq2bcd(mhz, 5)).ToArray();
 		}
 
-		/// <summary>An ICOM receiver's CI-V state: frequency and levels.</summary>
+		/// <summary>An ICOM receiver's CI-V state: frequency, mode and levels.</summary>
 		sealed class Icom
 		{
 			public double Tuned;
+			public byte Mode = 0x02;    // AM
 			public readonly Dictionary<byte, int> Levels = new Dictionary<byte, int> { { 1, 0 }, { 3, 0 } };
 
 			public byte[] Answer(byte[] p)
@@ -165,6 +166,11 @@ namespace SolmeRix.Tests
 						return null;
 					case 0x03:
 						return FrequencyReply(Tuned);
+					case 0x06:
+						Mode = p[1];
+						return null;
+					case 0x04:
+						return new byte[] { 0x04, Mode, 0x01 };
 					case 0x14:
 						if (p.Length == 2)
 							return Level(p[1], Levels[p[1]]);
@@ -297,7 +303,7 @@ namespace SolmeRix.Tests
 			const byte address = 0x72;
 			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6002, STDecoder.DecoderType.DDF6002, b =>
 			{
-				byte[] reply = Civ(Unchannel(b, 0xF1), address, p => p[0] == 0x04 ? new byte[] { 0x04, 0x05, 0x01 } : icom.Answer(p));
+				byte[] reply = Civ(Unchannel(b, 0xF1), address, icom.Answer);
 				return Channel(0xF1, reply);
 			});
 			var rx = Connected(link, l => new Receiver6002(Receiver.ReceiverType.ICOM_R9500, l));
@@ -309,6 +315,7 @@ namespace SolmeRix.Tests
 			link.Inject(Channel(0xF1, CivFrame(0x4A, FrequencyReply(100.0))));
 			rx.Squelch = 40;
 			rx.RequestSquelch();
+			rx.Mode = Receiver.ReceiveMode.FM;
 			Assert.Equal(Receiver.ReceiveMode.UNDEFINED, rx.Mode);    // asks for it
 			Wait(() => rx.Mode == Receiver.ReceiveMode.FM, "mode not read");
 			Settle(link);
@@ -316,6 +323,7 @@ namespace SolmeRix.Tests
 			Assert.Equal(162.55, rx.Frequency);
 			Assert.Equal(40, rx.Squelch);
 			Assert.Equal(50000, rx.IFBandwidth);
+			Assert.Contains("06-05-01", Payloads(link, b => CivPayload(Unchannel(b, 0xF1))).Select(p => BitConverter.ToString(p)));
 			link.Disconnect(false);
 		}
 
@@ -716,7 +724,6 @@ namespace SolmeRix.Tests
 		{
 			Assert.Equal("MD01\r\nBW\r\nMD\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_AR5001().MakeModeCommand(Receiver.ReceiveMode.WFM)));
 			Assert.Equal("MD\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_SR2200().MakeModeCommand(Receiver.ReceiveMode.UNDEFINED)));
-			Assert.Equal(new byte[] { 0x05, 0x01 }, new ReceiverCommandEndoderICOM_R9500().MakeModeCommand(Receiver.ReceiveMode.FM));
 			Assert.Equal(12.5, ReceiverCommandDecoderR8600.R8600StepSize(ReceiverCommandEncoderICOM_R8600.GetR8600StepIncrement(12.5)));
 		}
 

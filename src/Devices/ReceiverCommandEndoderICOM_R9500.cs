@@ -30,7 +30,7 @@ namespace SolmeRix.Devices {
 					return new byte[] { 0x04 };
 				//I've chosen FM-1 and WFM (narrow and wide)
 				case Receiver.ReceiveMode.FM:
-					return new byte[] { 0x05, 0x01 };
+					return new byte[] { 0x06, 0x05, 0x01 };
 			}
 			return null; //WFM?
 		}
