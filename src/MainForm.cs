@@ -172,6 +172,7 @@ namespace SolmeRix
                 {
                     remoteControlServer = new ComConnectionIPTCPServerRemote();
                     remoteControlServer.FrequencyChanged += remoteControlServer_FrequencyChanged;
+                    remoteControlServer.CollectStatusChanged += remoteControlServer_CollectStatusChanged;
                     remoteControlServer.StartServer(Settings.Default.RemoteControlPort);
                 }
                 if (Settings.Default.RemoteSitePort != 0)
@@ -336,6 +337,16 @@ namespace SolmeRix
         private void remoteControlServer_FrequencyChanged(object sender, RemoteIPControlEventArgs e)
         {
             RunOnUI(() => SourceBucket.Frequency = e.ClientData.Frequency);
+        }
+
+        /// <summary>
+        /// A client that starts collecting tunes the sites to its frequency; one that stops
+        /// collecting or closes changes none.
+        /// </summary>
+        private void remoteControlServer_CollectStatusChanged(object sender, RemoteIPControlEventArgs e)
+        {
+            if (e.ClientData.Collect)
+                RunOnUI(() => SourceBucket.Frequency = e.ClientData.Frequency);
         }
 
         private void volumeControl_ValueChanged(object sender, decimal value)

@@ -87,9 +87,10 @@ namespace SolmeRix.Tests
 
 		#region sites
 		/// <summary>
-		/// This workstation's primary site (a SIM DF site on a file link, never connected).
+		/// This workstation's primary site (a SIM DF site on a file link, never connected; an
+		/// R1500 behind a DDF6001 reports each frequency it is set to).
 		/// </summary>
-		static GeoSourceWithDFandRX AddPrimary()
+		static GeoSourceWithDFandRX AddPrimary(DirectionFinder.DF_TYPE df = DirectionFinder.DF_TYPE.SIM, Receiver.ReceiverType rx = Receiver.ReceiverType.AOR_AR8600)
 		{
 			GeoSourceData sd = new GeoSourceData()
 			{
@@ -98,8 +99,8 @@ namespace SolmeRix.Tests
 				Name = "Home",
 				Latitude = 51.5,
 				Longitude = -0.25,
-				DFType = DirectionFinder.DF_TYPE.SIM,
-				RXType = Receiver.ReceiverType.AOR_AR8600,
+				DFType = df,
+				RXType = rx,
 				ComParms = new ComConnectionParameters() { Type = ComConnection.ConnectionType.FILE, PortName = "remote-tests.txt" }
 			};
 			GeoSourceWithDFandRX primary = new GeoSourceWithDFandRX(sd);
@@ -276,14 +277,14 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// A frequency a client asks of either server tunes the primary site through the main
-		/// window's handlers, hooked here to the servers as the window hooks them to its own.
+		/// A frequency a client asks of either server, or collects on, tunes the primary site
+		/// through the main window's handlers, hooked here to the servers as the window hooks them to its own.
 		/// </summary>
 		[Fact]
 		public void Servers_FrequencyRequestsTuneThePrimarySiteThroughTheMainWindow()
 		{
 			MessageLoop.Install();
-			GeoSourceWithDFandRX primary = AddPrimary();
+			GeoSourceWithDFandRX primary = AddPrimary(DirectionFinder.DF_TYPE.DDF6001, Receiver.ReceiverType.ICOM_R1500);
 			MainForm form = new MainForm("none.xml");
 			SocketWrench siteSocket, controlSocket;
 			var siteClients = new Dictionary<ComConnectionIPTCPServerSession, ClientDataVPN>();
@@ -292,6 +293,7 @@ namespace SolmeRix.Tests
 			var controlServer = ServerBehindLicenceCheck<ComConnectionIPTCPServerRemote>("clientConnections", controlClients, out controlSocket);
 			siteServer.FrequencyChanged += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), form, typeof(MainForm).GetMethod("remoteSiteServer_FrequencyChanged", Field));
 			controlServer.FrequencyChanged += (EventHandler<RemoteIPControlEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<RemoteIPControlEventArgs>), form, typeof(MainForm).GetMethod("remoteControlServer_FrequencyChanged", Field));
+			controlServer.CollectStatusChanged += (EventHandler<RemoteIPControlEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<RemoteIPControlEventArgs>), form, typeof(MainForm).GetMethod("remoteControlServer_CollectStatusChanged", Field));
 			int sitePort = FreePort(), controlPort = FreePort();
 			siteServer.StartServer(sitePort);
 			controlServer.StartServer(controlPort);
@@ -313,6 +315,22 @@ namespace SolmeRix.Tests
 						client.GetStream().Write(ask, 0, ask.Length);
 					}
 					Assert.True(MessageLoop.WaitFor(() => primary.Frequency == 145.5), "remote-control request not tuned");
+
+					// It stops collecting, which changes no frequency; another client starts
+					// collecting on another frequency and is answered once the sites are on it.
+					byte[] stop = Frame(XDocument.Parse("<status><frequency>433000000</frequency><collect>false</collect></status>"));
+					client.GetStream().Write(stop, 0, stop.Length);
+					Assert.True(MessageLoop.WaitFor(() => !controlClients.Values.Any(c => c.Collect)), "collecting not stopped");
+					Assert.Equal(145.5, primary.Frequency);
+					using (TcpClient other = ConnectTo(controlPort))
+					{
+						byte[] ask = Frame(XDocument.Parse("<status><name>Ops-2</name><frequency>433000000</frequency><collect>true</collect></status>"));
+						other.GetStream().Write(ask, 0, ask.Length);
+						XElement status = ReadFrame(other.GetStream());
+						Assert.Equal(433.0, primary.Frequency);
+						Assert.Equal("true", (string)status.Element("collect"));
+						Assert.Equal(433000000L, (long)status.Element("frequency"));
+					}
 				}
 			}
 			finally
