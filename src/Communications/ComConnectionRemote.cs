@@ -143,6 +143,7 @@ namespace SolmeRix.Communications
         int portNumber;
         protected SocketTools.SocketWrench socket;
         BackgroundWorker serverThread;
+        SynchronizationContext clientThread; // the starting thread, where the progress reports that use the client lists run
 
         public ComConnectionIPTCPServer()
         {
@@ -159,6 +160,7 @@ namespace SolmeRix.Communications
         public virtual void StartServer(int portNumber)
         {
             this.portNumber = portNumber;
+            clientThread = SynchronizationContext.Current;
             serverThread = new BackgroundWorker();
             serverThread.DoWork += new DoWorkEventHandler(bw_DoWork);
             serverThread.WorkerReportsProgress = true;
@@ -232,7 +234,9 @@ namespace SolmeRix.Communications
         void session_ClientConnectionMade(object sender, SessionEventArgs e)
         {
             ComConnectionIPTCPServerSession client = (ComConnectionIPTCPServerSession)sender;
-            this.OnClientConnectionMade(client, e);
+            // A new client joins the lists on the thread that also removes closed clients, so
+            // neither changes a list while the other walks it.
+            (clientThread ?? new SynchronizationContext()).Send(c => this.OnClientConnectionMade(client, e), null);
         }
 
         protected virtual void OnClientConnectionMade(ComConnectionIPTCPServerSession client, SessionEventArgs e)
