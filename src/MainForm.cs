@@ -346,7 +346,7 @@ namespace SolmeRix
         private void remoteControlServer_CollectStatusChanged(object sender, RemoteIPControlEventArgs e)
         {
             if (e.ClientData.Collect)
-                RunOnUI(() => SourceBucket.Frequency = e.ClientData.Frequency);
+                remoteControlServer_FrequencyChanged(sender, e);
         }
 
         private void volumeControl_ValueChanged(object sender, decimal value)
