@@ -51,8 +51,8 @@ namespace SolmeRix
         }
 
         /// <summary>
-        /// Every message shown passes through AppendText, so redisplaying also enqueues another log
-        /// entry for each one.
+        /// Every message shown passes through AppendText; the log entry is queued once, when the
+        /// message is sent or received, so redisplaying queues nothing.
         /// </summary>
         protected void DisplayMessages(IEnumerable<TextMessage> messages)
         {
@@ -124,6 +124,7 @@ namespace SolmeRix
 
             Color textColor = sentColor;
             AppendText(tm, textColor);
+            QueueForLog(tm);
 
             SendTextMessage(tm);
         }
@@ -137,8 +138,17 @@ namespace SolmeRix
             richTextBox1.Select(oldTextLength + 1, tm.DisplayText.Length);
             richTextBox1.SelectionColor = textColor;
             richTextBox1.ScrollToCaret();
+        }
 
-            TextMessageLog.TextMessageQueue.Enqueue(new TextMessageLog(tm));
+        /// <summary>
+        /// Queues the message for the text-message log, under the queue's lock that the logger takes.
+        /// </summary>
+        private static void QueueForLog(TextMessage tm)
+        {
+            lock (TextMessageLog.TextMessageQueue)
+            {
+                TextMessageLog.TextMessageQueue.Enqueue(new TextMessageLog(tm));
+            }
         }
 
         protected virtual void SendTextMessage(TextMessage tm)
@@ -152,6 +162,7 @@ namespace SolmeRix
         {
             textMessages.Add(tm);
             AppendText(tm, ReceivedColor);
+            QueueForLog(tm);
         }
 
         protected override void Dispose(bool disposing)

@@ -189,6 +189,7 @@ namespace SolmeRix.Tests
 
 				Assert.True(MessageLoop.WaitFor(() => TextMessageLog.TextMessageQueue.Count > 0), "no text arrived");
 				Assert.Equal(new[] { 4, 4 }, updates);		// the second REGISTER is not an update
+				control.ToFilter = -1;						// shows all again, logs nothing again
 				TextMessage tm = TextMessageLog.TextMessageQueue.Single().TextMessage;
 				Assert.Equal("hello", tm.Text);
 				Assert.Equal(4, tm.From);

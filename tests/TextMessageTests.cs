@@ -97,10 +97,10 @@ namespace SolmeRix.Tests
 
 				control.DisplayReceivedMessages();
 				Assert.Equal(new[] { "12:01:00 Master>early", "12:02:00 Remote 3>late" }, shown.Lines.Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0));
-				Assert.Equal(2, TextMessageLog.TextMessageQueue.Count);
 
 				control.DisplaySentMessages();
 				Assert.Equal("Sent to All>mine", Assert.Single(shown.Lines.Select(l => l.TrimEnd('\r')), l => l.Length > 0).Substring(9));
+				Assert.Empty(TextMessageLog.TextMessageQueue);		// shown again, not logged again
 			}
 		}
 	}
