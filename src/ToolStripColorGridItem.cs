@@ -73,9 +73,8 @@ namespace SolmeRix {
         // Returns selected color
         public Color SelectedColor {
             get { 
-                // selectedRectangle can be -1 before anything is chosen, which would throw here as
-                // an index.
-                if (selectedRectangle < colors.Length) {
+                // selectedRectangle can be -1 when no cell is chosen; white is returned then.
+                if (selectedRectangle >= 0 && selectedRectangle < colors.Length) {
                     return colors[selectedRectangle];
                 }
                 return Color.White;

@@ -88,6 +88,11 @@ namespace SolmeRix
                 // Returns to column 0 and moves down one row.
                 r.Offset(-r.Left, rowHeight);
             }
+            // A highlight past the end of a grid that shrank goes back to the first cell.
+            if (highlightedRectangle >= gridRectangles.Length)
+            {
+                highlightedRectangle = 0;
+            }
             
             // Adds 20 pixels under the grid for the text line; callers set Height just before
             // this, so the extra space is not added twice.
@@ -248,8 +253,10 @@ namespace SolmeRix
                     nCols = value;
                 }
            
-                // Width follows columns; rectangles are rebuilt for the new layout.
+                // Width follows columns; Height is reset before GenerateRectangles adds the text
+                // line space, and rectangles are rebuilt for the new layout.
                 Width = nCols * colWidth;
+                Height = nRows * rowHeight;
                 GenerateRectangles();
             }
         }
@@ -282,6 +289,7 @@ namespace SolmeRix
             {
                 colWidth = value;
                 Width = colWidth * nCols;
+                Height = rowHeight * nRows;
                 GenerateRectangles();
             }
         }

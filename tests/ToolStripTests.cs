@@ -151,6 +151,7 @@ namespace SolmeRix.Tests
 		{
 			ColorGrid grid = new ColorGrid();
 			new ContextMenuStrip().Items.Add(grid);
+			Assert.Equal(2 * 16 + 20, grid.Height);		// two rows of ten colours and the text line
 			// Third cell of the second row: 6 columns of 16 pixels.
 			grid.MoveTo(new Point(2 * 16 + 8, 16 + 8));
 			grid.PerformClick();
@@ -160,6 +161,12 @@ namespace SolmeRix.Tests
 			grid.SelectedColor = Color.FromArgb(12, 34, 56);
 			Assert.Equal(11, grid.Colors.Length);
 			Assert.Equal(Color.FromArgb(12, 34, 56).ToArgb(), grid.SelectedColor.ToArgb());
+
+			// The grid shrinks below its highlighted cell; the pointer still picks a cell.
+			grid.Colors = new[] { Color.Red };
+			grid.MoveTo(new Point(8, 8));
+			grid.PerformClick();
+			Assert.Equal(Color.Red, grid.SelectedColor);
 		}
 	}
 }
