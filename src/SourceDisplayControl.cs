@@ -55,6 +55,8 @@ namespace SolmeRix
             InitializeComponent();
             InitializeColorBox();
             InitializeSizeBox();
+            // Fills the size box with the default type's sizes, so index 0 exists.
+            SourceType = sourceType;
             siteColorBox.SelectedIndex = 0;
             lineWidthBox.SelectedIndex = 0;
             sizeComboBox.SelectedIndex = 0;
@@ -263,7 +265,6 @@ namespace SolmeRix
                     case GeoSourceType.FIXED:
                         Rectangle rect = new Rectangle(x, y, size, size);
                         e.Graphics.FillRectangle(fillBrush, rect);
-                        fillBrush.Dispose();
                         break;
                     case GeoSourceType.MOBILE:
                         Point[] vertices = Utilities.GetVerticesOfArrow(size, 45.0);
@@ -277,6 +278,7 @@ namespace SolmeRix
                         e.Graphics.FillPolygon(fillBrush, vertices);
                         break;
                 }
+                fillBrush.Dispose();
             }
         }
 

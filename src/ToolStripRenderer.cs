@@ -81,6 +81,7 @@ namespace SolmeRix
             float middle = size / 2.0f;
             float x = (e.TextRectangle.X + size / 2.0f - textSize.Width / 2.0f); // centering the text...
             e.Graphics.DrawString(letter, font, new SolidBrush(e.Item.BackColor), new PointF(x,y));
+            font.Dispose();
         }
     }
     
@@ -155,7 +156,8 @@ namespace SolmeRix
             // End X is twice the text rectangle's X, so line length depends on where the text
             // starts.
             Point pos2 = new Point(e.TextRectangle.X+e.TextRectangle.X, pos.Y);
-            e.Graphics.DrawLine(new Pen(e.Item.ForeColor, size),pos,pos2);
+            using (Pen pen = new Pen(e.Item.ForeColor, size))
+                e.Graphics.DrawLine(pen,pos,pos2);
         }
     }
     

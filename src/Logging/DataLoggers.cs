@@ -356,8 +356,17 @@ namespace SolmeRix.Logging
 
         protected override void ClearQueue()
         {
-            // Clears without taking the queue lock that Log and FlushQueue use.
-            logQueue.Clear();
+            // Takes the queue lock that Log and FlushQueue use.
+            Queue<String> queue = logQueue;
+            Monitor.Enter(queue);
+            try
+            {
+                logQueue.Clear();
+            }
+            finally
+            {
+                Monitor.Exit(queue);
+            }
         }
 
         protected override void FlushQueue()
