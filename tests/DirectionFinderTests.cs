@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -293,8 +294,8 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J8: a DDF6002 stream, channel-tagged: DFBRG gives a bearing only when its flag is "1";
-		/// the parameters are polled with $997 and DFHW, DFSW and DFPNL are read.
+		/// J8: a DDF6002 stream, channel-tagged: DFBRG gives a bearing only when its flag is "1",
+		/// whatever the culture; the parameters are polled with $997 and DFHW, DFSW and DFPNL are read.
 		/// </summary>
 		[Fact]
 		public void Ddf6002SiteStoresBearingOnlyWhenFlagIsOneAndReadsParameters()
@@ -318,10 +319,21 @@ namespace SolmeRix.Tests
 				unit.Send(OnChannel("F0", "$DFPNL,3,2,6*00\r"));
 				Wait(() => hardware == 1 && software == 1 && parameters == 1, "versions and parameters");
 
-				unit.Send(OnChannel("F0", "$DFBRG,10.5,120,0*00\r"));
-				unit.Send(OnChannel("F0", "$DFBRG,271.5,140,1*00\r"));
-				Wait(() => site.BearingList.Count == 1, "one bearing");
-				MessageLoop.WaitFor(() => site.BearingList.Count > 1, 300);
+				// The unit's dotted bearing is read the same under a culture with a decimal comma
+				// (the link's threads take the default culture).
+				CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+				CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+				try
+				{
+					unit.Send(OnChannel("F0", "$DFBRG,10.5,120,0*00\r"));
+					unit.Send(OnChannel("F0", "$DFBRG,271.5,140,1*00\r"));
+					Wait(() => site.BearingList.Count == 1, "one bearing");
+					MessageLoop.WaitFor(() => site.BearingList.Count > 1, 300);
+				}
+				finally
+				{
+					CultureInfo.DefaultThreadCurrentCulture = culture;
+				}
 				Bearing b = site.BearingList.Single();
 				Assert.Equal(271.5, b.Value);
 				Assert.Equal(140, b.SMeter);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using SolmeRix.Communications;
 
@@ -39,7 +40,7 @@ namespace SolmeRix.Devices
             switch (tokens[0])
             {
                 case "DFBRG":
-                    bearing = Double.Parse(tokens[1]);
+                    bearing = Double.Parse(tokens[1], CultureInfo.InvariantCulture);
                     sMeter = int.Parse(tokens[2]);
                     // Bearing and signal level are stored on every DFBRG reply, but the event is
                     // raised only when the fourth field is "1".
