@@ -81,12 +81,16 @@ namespace SolmeRix.Devices
                         {
                             responseTimer.Change(Timeout.Infinite, Timeout.Infinite);
                             responseTimer.Dispose();
+                            responseTimer = null;
                         }
                         // The queue is cleared but kept, so later enqueues while the flag is off
                         // never occur. Sends then go straight to the connection.
                         if (messageQueue != null)
                         {
-                            messageQueue.Clear();
+                            lock (messageQueue)
+                            {
+                                messageQueue.Clear();
+                            }
                         }
                     }
                 }
@@ -125,7 +129,10 @@ namespace SolmeRix.Devices
             }
             if (messageQueue != null)
             {
-                messageQueue.Clear();
+                lock (messageQueue)
+                {
+                    messageQueue.Clear();
+                }
             }
             // Raise the connection status changed event.
             if (ConnectionStatusChanged != null)
@@ -229,7 +236,11 @@ namespace SolmeRix.Devices
                     // to the connection directly.
                     if (requiresResponse)
                     {
-                        messageQueue.Enqueue(msg);
+                        // The queue is shared with the timer's thread-pool thread.
+                        lock (messageQueue)
+                        {
+                            messageQueue.Enqueue(msg);
+                        }
                     }
                     else
                     {
@@ -261,15 +272,18 @@ namespace SolmeRix.Devices
                 // consumed incoming message or by the timeout below.
                 if (!waitingForResponse)
                 {
-                    if (messageQueue.Count > 0)
+                    lock (messageQueue)
                     {
-                        // If QueueSendMessage throws, this message has already left the queue and
-                        // is dropped. The flag stays false, so the next tick moves on to the next
-                        // message.
-                        lastMessageSent = messageQueue.Dequeue();
-                        connection.QueueSendMessage(lastMessageSent);
-                        timeSpentWaiting = 0;
-                        waitingForResponse = true;
+                        if (messageQueue.Count > 0)
+                        {
+                            // If QueueSendMessage throws, this message has already left the queue
+                            // and is dropped. The flag stays false, so the next tick moves on to
+                            // the next message.
+                            lastMessageSent = messageQueue.Dequeue();
+                            connection.QueueSendMessage(lastMessageSent);
+                            timeSpentWaiting = 0;
+                            waitingForResponse = true;
+                        }
                     }
                 }
                 else
