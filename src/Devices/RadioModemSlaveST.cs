@@ -35,7 +35,7 @@ namespace SolmeRix.Devices
 			// text starts at byte 3.
 			int textLen = msgBytes[2];
 			int msgSlaveID = msgBytes[1];
-			if(textLen > 0) {	//ignore messages without any text
+			if(textLen > 0 && 3 + textLen <= msgBytes.Length) {	//ignore messages without any text, or with less than they announce
 				// Slave ID 0 means broadcast, so every slave accepts it.
 				if(msgSlaveID == 0 || msgSlaveID == myID) {	//if message is a broadcast or its address matches our ID
 					// Text is appended to what was already received, never replaced.
