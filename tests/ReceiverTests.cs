@@ -293,6 +293,13 @@ namespace SolmeRix.Tests
 			int polls = link.Wire.Count(f => f[4] == 0x03);
 			link.Inject(CivFrame(74, new byte[] { 0xFA }));
 			Wait(() => link.Wire.Count(f => f[4] == 0x03) > polls, "NG not followed by a frequency read");
+
+			// Continuous polling goes on after the frequency is set.
+			rx.ContinuouslyPollForFrequency = true;
+			rx.Frequency = 145.0;
+			polls = link.Wire.Count(f => f[4] == 0x03);
+			Wait(() => link.Wire.Count(f => f[4] == 0x03) > polls + 2, "polling ended when the frequency was set");
+			rx.ContinuouslyPollForFrequency = false;
 			link.Disconnect(false);
 		}
 
@@ -397,9 +404,34 @@ namespace SolmeRix.Tests
 			var rx = Connected(link, l => new ReceiverScan(Receiver.ReceiverType.AOR_AR5001D, l));
 			bool completed = false;
 			rx.MemoryUploadCompleted += (s, e) => completed = true;
+			// The memory panel shows bank 0, where a channel is edited and not yet sent.
+			var form = new System.Windows.Forms.Form();
+			form.Controls.Add(rx.MemoryDialog);
+			form.Show();
+			// Mono's grid makes no columns when its binding source gets a new list; bound again, it does.
+			var grid = (System.Windows.Forms.DataGridView)rx.MemoryDialog.Controls.Find("dataGridView1", true).Single();
+			object bound = grid.DataSource;
+			grid.DataSource = null;
+			grid.DataSource = bound;
+			rx.BankMemory[0][1] = new Receiver.ChannelData { Frequency = "150.5", Name = "EDIT", Status = Receiver.ChannelData.ChannelStatus.REQUIRES_DOWNLOAD };
 
 			rx.RequestMemoryBankChannels(2);
 			Wait(() => completed, "bank not read");
+			Assert.True(rx.MemoryDialog.Controls.Find("downloadButton", true).Single().Enabled);
+			// An out-of-range entry whose prompt the user cancels leaves the channel as it was.
+			var answer = new System.Windows.Forms.Timer { Interval = 50 };
+			answer.Tick += (s, e) => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
+				.Where(f => f.Text == "Invalid Frequency Entry").ToList().ForEach(f => f.DialogResult = System.Windows.Forms.DialogResult.Cancel);
+			answer.Start();
+			grid.CurrentCell = grid[0, 2];
+			grid.BeginEdit(true);
+			grid.EditingControl.Text = "9999";
+			grid.NotifyCurrentCellDirty(true);
+			grid.EndEdit();
+			answer.Dispose();
+			Assert.Equal("0.0", rx.BankMemory[0][2].Frequency);
+			Assert.Equal(Receiver.ChannelData.ChannelStatus.INVALID, rx.BankMemory[0][2].Status);
+			form.Dispose();
 
 			Assert.Equal(50, Lines(link).Count(l => l.StartsWith("MA02")));
 			Assert.Equal("150.0375", rx.BankMemory[2][3].Frequency);
@@ -461,6 +493,14 @@ namespace SolmeRix.Tests
 					Assert.Equal(saved.BankMemory[b][c].Name, loaded.BankMemory[b][c].Name);
 					Assert.Equal(Receiver.ChannelData.ChannelStatus.REQUIRES_DOWNLOAD, loaded.BankMemory[b][c].Status);
 				}
+
+			// A receiver with more banks than the file keeps its other banks.
+			Receiver more = new ReceiverScan(Receiver.ReceiverType.AOR_AR5001D,
+				new ReceiverTestLink(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text, b => null));
+			more.BankMemory[saved.Banks][0] = new Receiver.ChannelData { Frequency = "150.5", Name = "KEEP" };
+			using (var reader = new StreamReader(new MemoryStream(stream.ToArray())))
+				Receiver.ReadReceiverMemoriesFromStream(reader, Receiver.ChannelData.ChannelStatus.REQUIRES_DOWNLOAD, more);
+			Assert.Equal("KEEP", more.BankMemory[saved.Banks][0].Name);
 		}
 		#endregion
 

@@ -86,9 +86,9 @@ namespace SolmeRix.Devices
             buttonPanel.Enabled = true;
             //search to see if any channels have been modified:
             Boolean hasDownloadableChanges = false;
-            foreach (var item in dataGridView1.Rows)
+            foreach (DataGridViewRow item in dataGridView1.Rows)
             {
-                Receiver.ChannelData cd = item as Receiver.ChannelData;
+                Receiver.ChannelData cd = item.DataBoundItem as Receiver.ChannelData;
                 if (cd != null)
                 {
                     double freq;
@@ -204,7 +204,7 @@ namespace SolmeRix.Devices
             if (e.ColumnIndex == 0) //Frequency validation
             {
                 double val = 0;
-                // The old cell value is kept so a cancelled entry can be put back; if it does not
+                // The old cell value is kept to tell whether the entry changes it; if it does not
                 // parse, it stays 0.
                 double.TryParse(dataGridView1[e.ColumnIndex, e.RowIndex].Value.ToString(), out val);
                 // verify that the frequency is within the limits of the receiver:
@@ -226,7 +226,10 @@ namespace SolmeRix.Devices
                         }
                         else
                         {
-                            dataGridView1[e.ColumnIndex, e.RowIndex].Value = val.ToString();
+                            // The entry is dropped, so the cell keeps its old value and is not
+                            // marked for sending.
+                            dataGridView1.CancelEdit();
+                            e.Cancel = true;
                         }
                     }
                     if (!e.Cancel)
@@ -249,7 +252,8 @@ namespace SolmeRix.Devices
                     }
                     else
                     {
-                        dataGridView1[e.ColumnIndex, e.RowIndex].Value = val.ToString();
+                        dataGridView1.CancelEdit();
+                        e.Cancel = true;
                     }
                 }
             

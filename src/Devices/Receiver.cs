@@ -753,13 +753,18 @@ namespace SolmeRix.Devices
                             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.ff ") + " Commanded Frequency to " + value.ToString());
                             // Polling is paused during the send and restarted afterwards, so the
                             // first re-check comes a full recurring interval later; a reply in
-                            // cmdDecoder_FrequencyReceived cancels it.
+                            // cmdDecoder_FrequencyReceived cancels it. Continuous polling goes on
+                            // at its own interval.
                             checkFrequencyTimer.Change(Timeout.Infinite, Timeout.Infinite);
                             FormatAndSend(cmdEncoder.MakeFrequencyMessage(value));
                             onFrequency = false;
                             if (!continuouslyPollForFrequency)
                             {
                                 checkFrequencyTimer.Change(checkFrequencyRecurringInterval, checkFrequencyRecurringInterval);
+                            }
+                            else
+                            {
+                                checkFrequencyTimer.Change(checkFrequencyPollInterval, checkFrequencyPollInterval);
                             }
                             // 87.8 up to, but not including, 108.0 MHz switches to wide FM.
                             if ((value < 108.0) && (value >= 87.8))
@@ -1128,10 +1133,10 @@ namespace SolmeRix.Devices
             }
             else if (cmdEncoder is ReceiverCommandEndoderICOM_R9500)
             {
-                // R9500-style encoders keep search limits in bank 12, lower at channel bank and
-                // upper at bank+1, so adjacent search banks share a slot.
-                FormatAndSend(cmdEncoder.MakeMemorySetCommand(12, bank, sd.LowerFrequency, sd.Name, sd.StepSize));
-                FormatAndSend(cmdEncoder.MakeMemorySetCommand(12, bank + 1, sd.UpperFrequency, sd.Name, sd.StepSize));
+                // R9500-style encoders keep search limits in bank 12 in the same channel pairs as
+                // the R8600: lower limit at channel 2n+2 and upper at 2n+3 for search bank n.
+                FormatAndSend(cmdEncoder.MakeMemorySetCommand(12, 2 * bank + 2, sd.LowerFrequency, sd.Name, sd.StepSize));
+                FormatAndSend(cmdEncoder.MakeMemorySetCommand(12, 2 * bank + 3, sd.UpperFrequency, sd.Name, sd.StepSize));
             }
             else
             {
@@ -1632,11 +1637,12 @@ namespace SolmeRix.Devices
 
             var line = reader.ReadLine();
 
-            var tmp = line.Split(',');
+            var tmp = line.TrimEnd(',').Split(',');
 
             // Two columns per bank after the leading label column; an odd leftover column still
-            // counts as a bank. Example: header ",Bank0,Name,Bank1,Name," splits into 6 fields, so
-            // (6-1)/2 = 2 banks, and 5 > 4 does not add a third.
+            // counts as a bank. The trailing comma the writer ends the header with is dropped
+            // first. Example: header ",Bank0,Name,Bank1,Name," splits into 5 fields, so
+            // (5-1)/2 = 2 banks, and 4 > 4 does not add a third.
             maxBanks = (tmp.Length - 1) / 2;
             if ((tmp.Length - 1) > maxBanks * 2)
             {
