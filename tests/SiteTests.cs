@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using Doppler.GeoConversion;
 using SolmeRix.Collectors;
@@ -45,11 +46,12 @@ namespace SolmeRix.Tests
 			try { Directory.Delete(folder, true); } catch (IOException) { }
 		}
 
-		private GeoSourceWithDFandRX AddSimSite(string name)
+		private GeoSourceWithDFandRX AddSimSite(string name, double randomStdDevBase = 0)
 		{
 			SourceData sd = new SourceData();
 			GeoSourceData g = sd.GeoSourceData;
 			g.Name = name;
+			g.RandomStdDevBase = randomStdDevBase;
 			g.Latitude = 45;
 			g.Longitude = 7.5;
 			g.DFType = DirectionFinder.DF_TYPE.SIM;
@@ -132,8 +134,13 @@ namespace SolmeRix.Tests
 			TargetManager.AverageBearingsUpdated += onUpdate;
 			try
 			{
+				// J9: a DF site whose direction finder is not built yet takes its link's ready too.
+				GeoSourceWithDF bare = new GeoSourceWithDF(new GeoSourceData { ComParms = new ComConnectionParameters { Type = ComConnection.ConnectionType.FILE, PortName = simFile } });
+				bare.StartDataCollection();
 				a.StartDataCollection();
-				Assert.True(MessageLoop.WaitFor(() => a.BearingList.Count >= 2 && a.DFConnectionStatus == ConnectionStatus.Ready, 5000));
+				Assert.True(MessageLoop.WaitFor(() => a.BearingList.Count >= 2 && a.DFConnectionStatus == ConnectionStatus.Ready && bare.DFConnectionStatus == ConnectionStatus.Ready, 5000));
+				bare.StopDataCollection();
+				SourceData.SourceDictionary.Remove(bare.Guid);
 				ClickMarkerItem(b, "Enabled");
 				Assert.Equal(a.Guid, averages.Single().GeoSourceID);
 				Assert.InRange(averages.Single().Value, 41.5, 42.0);
@@ -231,12 +238,12 @@ namespace SolmeRix.Tests
 
 		/// <summary>
 		/// J11: bearings collected from the playback file, saved with their sites, come back for
-		/// playback.
+		/// playback, and the sites' settings stay as they were.
 		/// </summary>
 		[Fact]
 		public void SavedBearingsComeBackForPlayback()
 		{
-			GeoSourceWithDFandRX a = AddSimSite("A");
+			GeoSourceWithDFandRX a = AddSimSite("A", 25);
 			a.StartDataCollection();
 			Assert.True(MessageLoop.WaitFor(() => SourceBucket.RealTimeSourceBucket.BearingDisplayList.Count >= 2, 5000));
 			a.StopDataCollection();
@@ -244,12 +251,33 @@ namespace SolmeRix.Tests
 			Assert.Contains(41.5, collected.Select(b => b.Value));
 			string file = Path.Combine(folder, "bearings.bin");
 			Assert.True(SourceBucket.RealTimeSourceBucket.Save(file));
+			Assert.Equal(25, SourceData.SourceDictionary[a.Guid].GeoSourceData.RandomStdDevBase);
+			BinaryFormatter formatter = new BinaryFormatter();
+			using (MemoryStream m = new MemoryStream())
+			{
+				formatter.Serialize(m, a);
+				m.Position = 0;
+				Assert.Equal(a.Guid, ((GeoSource)formatter.Deserialize(m)).Guid);
+			}
+
+			// A radio-modem fixed site this workstation does not know comes back at its size.
+			GeoSource r = SourceBucket.GetNewRadioModemSource(GeoSource.GeoSourceType.FIXED);
+			r.GeoLocation = new GeographicalLocation(45.2, 7.7);
+			string other = Path.Combine(folder, "other.bin");
+			Assert.True(SourceBucket.Save(other, SourceBucket.RealTimeSourceBucket.BearingDisplayList, new List<GeoSource> { r }));
+			SourceData.SourceDictionary.Remove(r.Guid);
+			Assert.True(new SourceBucket().LoadFromFile(other));
+			Assert.Equal(17, SourceData.SourceDictionary[r.Guid].Size);
 
 			SourceBucket.StartPlayback(file);
 			SourceBucket.SetActiveSourceBucket(SourceBucket.SourceBucketType.PlayBack);
 			try
 			{
 				SourceBucket playback = SourceBucket.ActiveBucket;
+				Assert.Equal(25, playback.SourceList.Single().RandomStdDevBase);
+				Assert.Equal(25, SourceData.SourceDictionary[a.Guid].GeoSourceData.RandomStdDevBase);
+				SourceDisplayManager.UpdateSourceDisplays();
+				Assert.Equal(SourceDisplay.MODE.Playback, SourceDisplayManager.GetSourceDisplayForsource(a).Mode);
 				Assert.NotSame(SourceBucket.RealTimeSourceBucket, playback);
 				Assert.Equal(collected.Select(b => b.Value), playback.BearingDisplayList.Select(d => d.Bearing.Value));
 				Assert.Equal(collected.Select(b => b.SiteTimeStamp), playback.BearingDisplayList.Select(d => d.Bearing.SiteTimeStamp));

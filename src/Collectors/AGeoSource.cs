@@ -415,6 +415,7 @@ namespace SolmeRix.Collectors
             guid = s.Guid;
             name = s.Name;
             type = s.Type;
+            randomStdDevBase = s.RandomStdDevBase;
             // Frequency goes through the setter, which calls OnFrequencyChange and indexes the
             // registry by guid. An entry for s must therefore already exist.
             Frequency = s.Frequency;
@@ -550,17 +551,26 @@ namespace SolmeRix.Collectors
 
         protected GeoSource(SerializationInfo info, StreamingContext ctx)
         {
-            // The guid and type are read first because CheckForSourceInDictionary needs both to
-            // create the entry and set its size. The setters that follow write into that entry.
+            // The guid, type and locality are read first because CheckForSourceInDictionary needs
+            // them to create the entry and set its size. The setters that follow write into that
+            // entry.
             guid = new Guid(info.GetString("guid"));
             type = (GeoSourceType)info.GetInt16("type");
+            locality = (GeoSourceLocality)info.GetInt16("locality");
 
             CheckForSourceInDictionary();
 
             this.Name = info.GetString("name");
             geoLocation = (GeographicalLocation)info.GetValue("loc", typeof(GeographicalLocation));
             StdDev = info.GetDouble("stdDev");
-            locality = (GeoSourceLocality)info.GetInt16("locality");
+            // Older saved data may not hold the location error base; it then stays 0.
+            try
+            {
+                RandomStdDevBase = info.GetDouble("randomStdDevBase");
+            }
+            catch (SerializationException)
+            {
+            }
             Frequency = info.GetDouble("freq");
             NetworkID = info.GetInt32("rID");
             SourceID = info.GetInt32("sID");
@@ -594,6 +604,7 @@ namespace SolmeRix.Collectors
             info.AddValue("type", Type);
             info.AddValue("loc", geoLocation, typeof(GeographicalLocation));
             info.AddValue("stdDev", StdDev);
+            info.AddValue("randomStdDevBase", RandomStdDevBase);
             info.AddValue("locality", (short)locality);
             info.AddValue("freq", Frequency);
             info.AddValue("rID", NetworkID);
@@ -639,6 +650,11 @@ namespace SolmeRix.Collectors
             : base(sd)
         {
             MakeComConnection();
+        }
+
+        protected GeoSourceWithConnection(SerializationInfo info, StreamingContext ctx)
+            : base(info, ctx)
+        {
         }
 
          

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 
 
@@ -12,6 +13,10 @@ namespace SolmeRix.Collectors
     {
         public GeoSourceRemoteSite(GeoSourceData sd)
             : base(sd)
+        { }
+
+        protected GeoSourceRemoteSite(SerializationInfo info, StreamingContext ctx)
+            : base(info, ctx)
         { }
 
         

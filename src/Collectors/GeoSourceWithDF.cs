@@ -3,6 +3,7 @@ using SolmeRix.Communications;
 using SolmeRix.Data;
 using SolmeRix.Devices;
 using System;
+using System.Runtime.Serialization;
 
 namespace SolmeRix.Collectors
 {
@@ -18,6 +19,10 @@ namespace SolmeRix.Collectors
 		private CompassRoseDisplay compassRose;
 
 		public GeoSourceWithDF(GeoSourceData sd) : base(sd)
+		{
+		}
+
+		protected GeoSourceWithDF(SerializationInfo info, StreamingContext ctx) : base(info, ctx)
 		{
 		}
 
@@ -185,9 +190,9 @@ namespace SolmeRix.Collectors
 
 		protected override void OnConnectionChanged(object sender)
 		{
-			// The receiver type is pushed to the device only when the DF connection becomes ready
-			// and this station is still in the source dictionary.
-			if ((sender == dfConnection) && (dfConnection.Status == ConnectionStatus.Ready))
+			// The receiver type is pushed to the device only when the DF connection becomes ready,
+			// a direction finder was built and this station is still in the source dictionary.
+			if ((sender == dfConnection) && (dfConnection.Status == ConnectionStatus.Ready) && (directionFinder != null))
 			{
 				if (SourceData.SourceDictionary.ContainsKey(guid))
 				{

@@ -3,6 +3,7 @@ using SolmeRix.Communications;
 using SolmeRix.Data;
 using SolmeRix.Devices;
 using System;
+using System.Runtime.Serialization;
 
 namespace SolmeRix.Collectors
 {
@@ -81,12 +82,12 @@ namespace SolmeRix.Collectors
 				else
 					return 0;
 			}
-			// Ignored while the station is disabled. The receiver is tuned first, then the antenna
-			// band is chosen: above 500 THF, above 250 UHF, otherwise VHF; for example 300 selects
-			// UHF.
+			// Ignored while the station is disabled or has no receiver. The receiver is tuned first,
+			// then the antenna band is chosen: above 500 THF, above 250 UHF, otherwise VHF; for
+			// example 300 selects UHF.
 			set
 			{
-				if (Enabled)
+				if (Enabled && receiver != null)
 				{
 					if (receiver.RcvType == Receiver.ReceiverType.ICOM_R8600)
 					{
@@ -171,6 +172,10 @@ namespace SolmeRix.Collectors
 			{
 				antennSwitchingEnabled = true;
 			}
+		}
+
+		protected GeoSourceWithDFandRX(SerializationInfo info, StreamingContext ctx) : base(info, ctx)
+		{
 		}
 
 		protected virtual void FillInHeading(Bearing b)

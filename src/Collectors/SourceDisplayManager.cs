@@ -29,7 +29,11 @@ namespace SolmeRix.Collectors
 
         public static SourceDisplay AddSourceToSourceDisplay(GeoSource s)
         {
-            SourceDisplay sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
+            SourceDisplay sd;
+            lock (sourceDisplayListLock)
+            {
+                sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
+            }
             if (sd == null)
             {
                 sd = AddNewDisplaySource(s);
@@ -61,7 +65,10 @@ namespace SolmeRix.Collectors
         {
             // this is a new site.....add display picture and assign mouse events...
             SourceDisplay newSD = new SourceDisplay(s);
-            sourceDisplayList.Add(newSD);
+            lock (sourceDisplayListLock)
+            {
+                sourceDisplayList.Add(newSD);
+            }
 
             newSD.SourceDisplayEnableChange += sourceDisplay_SourceDisplayEnableChange;
             newSD.MouseClick += sourceDisplay_MouseClick;
@@ -146,7 +153,7 @@ namespace SolmeRix.Collectors
             else
             {
                 // if we are playing back a file then the active bucket will not be the real-time bucket...
-                return UpdateSourceDisplays(SourceBucket.ActiveBucket, SourceDisplay.MODE.RealTime);
+                return UpdateSourceDisplays(SourceBucket.ActiveBucket, SourceDisplay.MODE.Playback);
             }
         }
 
@@ -265,14 +272,22 @@ namespace SolmeRix.Collectors
 
         public static void UpdateDisplaySource(GeoSource s)
         {
-            var sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
+            SourceDisplay sd;
+            lock (sourceDisplayListLock)
+            {
+                sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
+            }
             // Throws if no panel has this source's Guid, since FirstOrDefault then returns null.
             sd.Source = s;            
         }
 
         public static void RemoveDisplaySource(GeoSource s)
         {
-            var sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
+            SourceDisplay sd;
+            lock (sourceDisplayListLock)
+            {
+                sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
+            }
             // A Guid with no panel passes null, which the private overload ignores.
             RemoveDisplaySource(sd);
         }
