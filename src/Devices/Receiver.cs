@@ -1133,10 +1133,10 @@ namespace SolmeRix.Devices
             }
             else if (cmdEncoder is ReceiverCommandEndoderICOM_R9500)
             {
-                // R9500-style encoders keep search limits in bank 12 in the same channel pairs as
-                // the R8600: lower limit at channel 2n+2 and upper at 2n+3 for search bank n.
-                FormatAndSend(cmdEncoder.MakeMemorySetCommand(12, 2 * bank + 2, sd.LowerFrequency, sd.Name, sd.StepSize));
-                FormatAndSend(cmdEncoder.MakeMemorySetCommand(12, 2 * bank + 3, sd.UpperFrequency, sd.Name, sd.StepSize));
+                // R9500-style encoders keep search limits in bank 12 as channel pairs: lower
+                // limit at channel 2n and upper at 2n+1 for search bank n.
+                FormatAndSend(cmdEncoder.MakeMemorySetCommand(12, 2 * bank, sd.LowerFrequency, sd.Name, sd.StepSize));
+                FormatAndSend(cmdEncoder.MakeMemorySetCommand(12, 2 * bank + 1, sd.UpperFrequency, sd.Name, sd.StepSize));
             }
             else
             {
