@@ -68,6 +68,17 @@ namespace SolmeRix.Tests
 			return Encoding.ASCII.GetString(buffer, 0, got);
 		}
 
+		/// <summary>
+		/// Reads what the connection sent to the stand-in device on a serial link.
+		/// </summary>
+		static byte[] ReadBytes(FileStream device, int length)
+		{
+			byte[] read = new byte[length];
+			for (int got = 0; got < length; )
+				got += device.Read(read, got, length - got);
+			return read;
+		}
+
 		static ComConnectionIPTCPClient ConnectClient(TcpListener listener, string host, out Recorder r)
 		{
 			ComConnectionIPTCPClient client = new ComConnectionIPTCPClient(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text);
@@ -226,8 +237,9 @@ namespace SolmeRix.Tests
 
 
 		/// <summary>
-		/// J4: a serial link on a pseudo-terminal pair delivers the device's lines and sends a
-		/// queued message; Disconnect closes it.
+		/// J4: a serial link on a pseudo-terminal pair, connected by port name alone, delivers the
+		/// device's lines and sends a queued message; Disconnect closes it, and leaves it idle when
+		/// called again. The TT radio modem's link frames what it sends for the TT radio modem.
 		/// </summary>
 		[Fact]
 		public void SerialConnectionOnPseudoTerminalDeliversLinesAndSends()
@@ -252,8 +264,7 @@ namespace SolmeRix.Tests
 					}
 					ComConnectionSerial serial = new ComConnectionSerial(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text);
 					Recorder r = new Recorder(serial);
-					serial.SetSerialParameters(ptys[0], 9600);
-					Assert.True(serial.Connect());
+					Assert.True(serial.Connect(ptys[0]));
 					using (FileStream device = new FileStream(ptys[1], FileMode.Open, FileAccess.ReadWrite))
 					{
 						byte[] line = Encoding.ASCII.GetBytes("$HCHDG,12.5\r\n");
@@ -263,15 +274,25 @@ namespace SolmeRix.Tests
 						Assert.Equal("$HCHDG,12.5", r.Texts[0]);
 
 						serial.QueueSendMessage(Text("PING\r"));
-						byte[] sent = new byte[5];
-						int got = 0;
-						while (got < 5)
-							got += device.Read(sent, got, 5 - got);
-						Assert.Equal("PING\r", Encoding.ASCII.GetString(sent));
+						Assert.Equal(Encoding.ASCII.GetBytes("PING\r"), ReadBytes(device, 5));
 					}
 					serial.Disconnect(true);
 					Assert.True(MessageLoop.WaitFor(() => r.Closed != null));
 					Assert.Equal(CloseEventArgs.CloseReason.NORMAL, r.Closed.Reason);
+					serial.Disconnect(true);
+					Assert.Equal(ConnectionStatus.Idle, serial.Status);
+
+					ComConnectionRadioModemTT modem = new ComConnectionRadioModemTT();
+					r = new Recorder(modem);
+					Assert.True(modem.Connect(ptys[0]));
+					using (FileStream device = new FileStream(ptys[1], FileMode.Open, FileAccess.ReadWrite))
+					{
+						MessageSend data = new MessageSend(new byte[] { 0x12, 0x01 }, Message.MessageType.REMOTE);
+						modem.QueueSendMessage(data);
+						Assert.Equal(new EncoderRadioModemTT().Encode(data), ReadBytes(device, 8));
+					}
+					modem.Disconnect(true);
+					Assert.True(MessageLoop.WaitFor(() => r.Closed != null));
 				}
 				finally
 				{

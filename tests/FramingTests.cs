@@ -103,6 +103,7 @@ namespace SolmeRix.Tests
 		/// <summary>
 		/// A DDF6002 stream: chunks of at most 15 bytes, each behind its channel byte and length;
 		/// channel F0 carries NMEA, F1 CI-V, and a CI-V frame may arrive between two NMEA chunks.
+		/// A chunk of length 0 carries nothing.
 		/// </summary>
 		[Fact]
 		public void Ddf6002StreamIsSplitByItsChannelBytes()
@@ -118,7 +119,7 @@ namespace SolmeRix.Tests
 
 			Decoder6002 decoder = new Decoder6002();
 			decoder.InitializeDecoder();
-			List<MessageReceived> messages = Feed(decoder, Concat(nmea.Take(17).ToArray(), civ, nmea.Skip(17).ToArray()));
+			List<MessageReceived> messages = Feed(decoder, Concat(new byte[] { 0xF1, 0 }, nmea.Take(17).ToArray(), civ, nmea.Skip(17).ToArray()));
 
 			Assert.Equal(2, messages.Count);
 			Assert.Equal(Message.MessageType.CIV, messages[0].Type);
@@ -128,6 +129,33 @@ namespace SolmeRix.Tests
 			Assert.Equal(Message.MessageType.NMEA, messages[1].Type);
 			Assert.Equal("GPGGA,F0", messages[1].SentFrom);
 			Assert.Equal(sentence.Substring(1), Encoding.ASCII.GetString(messages[1].Data));
+		}
+
+		/// <summary>
+		/// A remote (ST radio-modem) frame: STX, ACK, the type byte, the count of data bytes after
+		/// it, those bytes, CRC, ETX; a frame of the type byte alone decodes too.
+		/// </summary>
+		[Fact]
+		public void RemoteFramesDecodeWithAndWithoutDataAfterTheTypeByte()
+		{
+			EncoderRemote encoder = new EncoderRemote();
+			byte[] sync = encoder.Encode(new MessageSend(new byte[] { 0x10 }, Message.MessageType.REMOTE));
+			Assert.Equal(new byte[] { 0x02, 0x06, 0x10, 0 }, sync.Take(4).ToArray());
+			DecoderRemoteST decoder = new DecoderRemoteST();
+			decoder.InitializeDecoder();
+			List<MessageReceived> messages = Feed(decoder, Concat(sync, encoder.Encode(new MessageSend(Payload, Message.MessageType.REMOTE))));
+			Assert.Equal(2, messages.Count);
+			Assert.Equal(new byte[] { 0x10 }, messages[0].Data);
+			Assert.Equal(Payload, messages[1].Data);
+		}
+
+		[Theory]
+		[InlineData(0.0, new byte[] { 0x00 })]
+		[InlineData(0.0001, new byte[] { 0x00 })]
+		[InlineData(123456.0, new byte[] { 0x12, 0x34, 0x56 })]
+		public void NumberEncodesAsBcdTwoDigitsPerByte(double value, byte[] bcd)
+		{
+			Assert.Equal(bcd, EncoderUtilities.double2bcd(value));
 		}
 
 		[Fact]

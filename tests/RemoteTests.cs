@@ -345,6 +345,7 @@ namespace SolmeRix.Tests
 
 		[Theory]
 		[InlineData("<status><name>Ops</name><frequency>145500000</frequency><collect>false</collect></status>", "collect=false frequency=145500000 name=Ops")]
+		[InlineData("<status><name>Ops</name><frequency>145500000</frequency><collect>false</collect><mapupdate>true</mapupdate></status>", "collect=false frequency=145500000 name=Ops")]
 		[InlineData("<status><name>Ops</frequency></status>", "error")]
 		public void RemoteControlServer_AnswersStatusRequestAndMalformedInput(string request, string expected)
 		{

@@ -25,16 +25,10 @@ namespace SolmeRix.Communications
         }
         public string DequeueMessage()
         {
-            // The count is checked outside the lock, so a concurrent dequeue between the check and
-            // the Dequeue call could leave the queue empty when Dequeue runs.
-            if (messages.Count > 0)
+            lock (messages)
             {
-               string s;
-                lock (messages)
-                {
-                    s=  messages.Dequeue();
-                }
-                return s;
+                if (messages.Count > 0)
+                    return messages.Dequeue();
             }
             // An empty string means there are no messages, so an empty message cannot be told
             // apart from an empty queue.

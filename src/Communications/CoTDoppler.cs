@@ -70,8 +70,8 @@ namespace SolmeRix.Communications
         }
 
         /// <summary>
-        /// Writes only the first point and an empty detail element; "how" and the uncertainty
-        /// ellipse are not written.
+        /// Writes only the first point and an empty detail element; the uncertainty ellipse is not
+        /// written.
         /// </summary>
         private String ConvertToXMLCoT() //only supports one location point
 
@@ -88,6 +88,7 @@ namespace SolmeRix.Communications
                             new XAttribute("time", time),
                             new XAttribute("start", start),
                             new XAttribute("stale", stale),
+                            new XAttribute("how", how),
                             new XAttribute("version", version),
                             new XElement("point",
                                 new XAttribute("lat", location.latitude),
@@ -107,8 +108,8 @@ namespace SolmeRix.Communications
         private void ConvertToCoTDoppler(String cotStr)
 
         {
-            // The attribute casts below throw if "time", "start" or a point attribute is missing
-            // or cannot be parsed.
+            // The attribute casts below throw if "time", "start", "stale" or a point attribute is
+            // missing or cannot be parsed.
             XDocument CoT_Doc = XDocument.Load(new System.IO.StringReader(cotStr));
 
             XElement cotElement = CoT_Doc.Element("event");
@@ -116,8 +117,8 @@ namespace SolmeRix.Communications
             type = (string)cotElement.Attribute("type");
             uid = (string)cotElement.Attribute("uid");
             time = (DateTime)cotElement.Attribute("time");
-            // "stale" is not read back, so it keeps its previous value.
             start = (DateTime)cotElement.Attribute("start");
+            stale = (DateTime)cotElement.Attribute("stale");
 
             how = (string)cotElement.Attribute("how");
             version = (string)cotElement.Attribute("version");

@@ -240,12 +240,13 @@ namespace SolmeRix.Communications
             if (comThread != null)
             {
                 // Status changes before the worker is cancelled; the worker keeps running until
-                // the send queue is empty.
+                // the send queue is empty. A worker that already stopped leaves the link idle.
                 status = ConnectionStatus.Disconnecting;
                 if (ConnectionDisconnecting != null)
                     ConnectionDisconnecting(this, new EventArgs());            
                 deleteOnClose = delOnClose;
                 if (comThread.IsBusy) comThread.CancelAsync();
+                else status = ConnectionStatus.Idle;
             }
             else // fail safe   
                 status = ConnectionStatus.Idle;

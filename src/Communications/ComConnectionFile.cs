@@ -109,8 +109,13 @@ namespace SolmeRix.Communications
         // This simulation Connection will connect if the file named by FileName holds bearing strings
         public override bool Connect()
         {
-            if (string.IsNullOrEmpty(fileName))
+            if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
                 return false;
+            // A new connect plays the file afresh, without the lines of an earlier one.
+            bearingStrings.Clear();
+            locationStrings.Clear();
+            headingStrings.Clear();
+            bearingIndex = headingIndex = locationIndex = -1;
             StreamReader sR = new StreamReader(fileName);
             string fileString = sR.ReadLine();
             // Reading stops at the first blank line, so lines after it are ignored.

@@ -589,9 +589,11 @@ namespace SolmeRix.Communications
                                     new XElement("status",
                                          new XAttribute(XNamespace.Xml + "lang", "en")));
 
+            // Before any map is set the request is answered without one.
             if (clData.MapUpdateRequest)
             {
-                statusDoc.Element("status").Add(GetXMLMapElement());
+                if (currentMap != null)
+                    statusDoc.Element("status").Add(GetXMLMapElement());
                 clData.MapUpdateRequest = false;
                 clData.MapHasChanged = false;
             }

@@ -6,7 +6,7 @@ namespace SolmeRix.Communications
     public class ComConnectionRadioModemTT : ComConnectionSerial
     {
         public ComConnectionRadioModemTT()
-            : base(STEncoder.EncoderType.RemoteComputer, STDecoder.DecoderType.RadioModemTT)
+            : base(STEncoder.EncoderType.RadioModemTT, STDecoder.DecoderType.RadioModemTT)
         {
             BaudRate = 9600;
         }
@@ -189,6 +189,8 @@ namespace SolmeRix.Communications
             {
                 try
                 {
+                    if (comPort == null)
+                        comPort = new SerialPort();
                     comPort.BaudRate = baudRate;
                     comPort.PortName = portName;
                     comPort.DtrEnable = true;

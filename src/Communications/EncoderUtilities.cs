@@ -78,7 +78,8 @@ namespace SolmeRix.Communications
 
         public static byte[] double2bcd(double d)
         {
-            int nBytes = (int)(Math.Log10(d) / 2.0) + 1;
+            // A value below one (zero included) has a whole part of one digit, so takes one byte.
+            int nBytes = (int)(Math.Log10(Math.Max(d, 1.0)) / 2.0) + 1;
 
             return double2bcd(d, nBytes);
         }

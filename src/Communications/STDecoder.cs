@@ -278,7 +278,8 @@ namespace SolmeRix.Communications
 
                 case 1:
                     workingMsgLen = data;
-                    state = 2;
+                    // A packet with no payload ends at its length byte.
+                    state = (workingMsgLen == 0) ? 0 : 2;
                     break;
 
                 case 2:
@@ -446,7 +447,8 @@ namespace SolmeRix.Communications
 
                 case 3:
                     length = data;
-                    state = 4;
+                    // A frame of the type byte alone goes straight on to its CRC.
+                    state = (length == 0) ? 5 : 4;
                     break;
 
                 case 4:
