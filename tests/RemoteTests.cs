@@ -344,7 +344,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Theory]
-		[InlineData("<status><name>Ops</name><frequency>145500000</frequency><collect>false</collect></status>", "collect=false frequency=145500000 name=Ops")]
+		[InlineData("<status><name>Opé</name><frequency>145500000</frequency><collect>false</collect></status>", "collect=false frequency=145500000 name=Opé")]
 		[InlineData("<status><name>Ops</name><frequency>145500000</frequency><collect>false</collect><mapupdate>true</mapupdate></status>", "collect=false frequency=145500000 name=Ops")]
 		[InlineData("<status><name>Ops</frequency></status>", "error")]
 		public void RemoteControlServer_AnswersStatusRequestAndMalformedInput(string request, string expected)
@@ -359,7 +359,7 @@ namespace SolmeRix.Tests
 			{
 				using (TcpClient client = ConnectTo(port))
 				{
-					byte[] frame = new EncoderXML().Encode(new MessageSend(Encoding.ASCII.GetBytes(request), SolmeRix.Communications.Message.MessageType.TEXT));
+					byte[] frame = new EncoderXML().Encode(new MessageSend(Encoding.UTF8.GetBytes(request), SolmeRix.Communications.Message.MessageType.TEXT));
 					client.GetStream().Write(frame, 0, frame.Length);
 
 					XElement answer = ReadFrame(client.GetStream());
@@ -397,13 +397,14 @@ namespace SolmeRix.Tests
 				}
 
 				primary = AddPrimary();
+				primary.Name = "Höme";
 				using (TcpClient client = ConnectTo(port))
 				{
 					XElement answer = ReadFrame(client.GetStream());
 					Assert.Equal("site", answer.Name.LocalName);
 					Assert.Null(answer.Element("error"));
 					Assert.Equal(primary.Guid.ToString(), (string)answer.Attribute("siteid"));
-					Assert.Equal("Home", (string)answer.Attribute("name"));
+					Assert.Equal("Höme", (string)answer.Attribute("name"));
 					Assert.Equal(51.5, (double)answer.Element("location").Attribute("latitude"));
 					Assert.Equal(-0.25, (double)answer.Element("location").Attribute("longitude"));
 				}

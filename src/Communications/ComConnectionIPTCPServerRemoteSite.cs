@@ -183,12 +183,12 @@ namespace SolmeRix.Communications
         }
 
         /// <summary>
-        /// Bytes are read as ASCII and queued; parsing happens later in OnProgressChanged with
-        /// progress 0.
+        /// Bytes are read as UTF-8, as the documents declare, and queued; parsing happens later in
+        /// OnProgressChanged with progress 0.
         /// </summary>
         protected override void OnSessionReceiveComplete(ComConnectionIPTCPServerSession client, byte[] data)
         {
-            string clientMessage = System.Text.Encoding.ASCII.GetString(data);
+            string clientMessage = System.Text.Encoding.UTF8.GetString(data);
             vpnClientDictionary[client].EnqueueMessage(clientMessage);
             base.OnSessionReceiveComplete(client, data);
         }

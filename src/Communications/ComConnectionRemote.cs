@@ -258,7 +258,7 @@ namespace SolmeRix.Communications
                     msgString = Encoding.UTF8.GetString(mStream.ToArray());
                 }
 
-                byte[] msg = new byte[msgString.Length - 1];
+                byte[] msg = new byte[Encoding.UTF8.GetByteCount(msgString.Substring(1))]; // a character may take several bytes
                 Encoding.UTF8.GetBytes(msgString, 1, msgString.Length - 1, msg, 0);
                 client.QueueSendMessage(new MessageSend(msg, Message.MessageType.TEXT));
             }
@@ -336,7 +336,7 @@ namespace SolmeRix.Communications
 
         protected override void OnSessionReceiveComplete(ComConnectionIPTCPServerSession client, byte[] data)
         {
-            string message = Encoding.ASCII.GetString(data);
+            string message = Encoding.UTF8.GetString(data);
 
             clientConnections[client].EnqueueMessage(message);
 
