@@ -518,6 +518,13 @@ namespace SolmeRix.Tests
 			Assert.False(sd.Active);
 			Assert.Equal(50, rx.Squelch);
 			Assert.Equal(5, rx.Volume);
+
+			// Pass frequencies written to two banks while no search runs each select their own bank.
+			int sent = Lines(link).Count;
+			rx.AddPassFrequency(1, 146.0);
+			rx.AddPassFrequency(2, 147.0);
+			Wait(() => Lines(link).Count >= sent + 6, "pass frequencies not written");
+			Assert.Equal(new[] { "SS02", "PW0146000000", "VA", "SS03", "PW0147000000", "VA" }, Lines(link).Skip(sent));
 			link.Disconnect(false);
 		}
 
@@ -720,11 +727,19 @@ namespace SolmeRix.Tests
 
 		#region encoder and decoder rules of each model
 		[Fact]
-		public void ModeCommandsAndStepCodesOfEachModel()
+		public void CommandsAndStepCodesOfEachModel()
 		{
 			Assert.Equal("MD01\r\nBW\r\nMD\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_AR5001().MakeModeCommand(Receiver.ReceiveMode.WFM)));
 			Assert.Equal("MD\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_SR2200().MakeModeCommand(Receiver.ReceiveMode.UNDEFINED)));
 			Assert.Equal(12.5, ReceiverCommandDecoderR8600.R8600StepSize(ReceiverCommandEncoderICOM_R8600.GetR8600StepIncrement(12.5)));
+			Assert.Equal(0x05, ReceiverCommandEncoderICOM_R8600.GetR8600StepIncrement(5.0));
+			// R8600 search bank 3: scan edge pair 4, 12.5 kHz step code
+			byte[] search = new ReceiverCommandEncoderICOM_R8600().MakeSetSearchBank(3, 430.0, 440.0, 12.5, "UHF");
+			Assert.Equal(new byte[] { 0x04, 0x00, 0x10 }, new[] { search[2], search[22], search[23] });
+			Assert.Equal(new byte[] { 0x08, 0xA0, 0x12 }, new ReceiverCommandEncoder8500().MakeSelectBankCommand(12));
+			Assert.Equal("PW03 0162550000\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_AR5000().MakeSetPassFrequencyCommand(3, 162.55)));
+			Assert.Equal("XD25\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_AR8600().MakeSetScanHoldTimeCommand(2.5)));
+			Assert.StartsWith("MQ0305\r\n", Encoding.ASCII.GetString(new ReceiverCommandEncoderAOR_DV1().MakeMemorySetCommand(3, 5, 0, string.Empty)));
 		}
 
 		/// <summary>Events raised by a reply, then mode/squelch/IF bandwidth.</summary>
@@ -733,6 +748,8 @@ namespace SolmeRix.Tests
 		[InlineData(typeof(ReceiverCommandDecoderAOR_SR2200), "MX215 RF0145500000 AU0 MD0 TMSTAGE", "M2 15 145.5 STAGE, UNDEFINED/-1/0")]
 		[InlineData(typeof(ReceiverCommandDecoderAOR_SR2200), "SR05 SL0144000000 SU0146000000 ST012500 TTTWOM", "S4 144000000-146000000 12500 TWOM, UNDEFINED/-1/0")]
 		[InlineData(typeof(ReceiverCommandDecoderAOR_AR5001), "SR05 SL0430000000 SU0440000000 ST025000 TTUHF", "S5 430000000-440000000 25000 UHF, UNDEFINED/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_AR5001), "PR05 07 ---\r\n", "P5 7 0, UNDEFINED/-1/0")]
+		[InlineData(typeof(ReceiverCommandDecoderAOR_AR5000), "MX213 ---", "M2 13 0 , UNDEFINED/-1/0")]
 		[InlineData(typeof(ReceiverCommandDecoderAOR_DV1), "20SE02 SL0430.00000 SU0440.00000 ST025.00 MD0F0 PT0 TTUHF", "S2 430000000-440000000 25000 UHF, UNDEFINED/-1/0")]
 		[InlineData(typeof(ReceiverCommandDecoderAOR_DV1), "SR02 ---", "S2 0-0 0 , UNDEFINED/-1/0")]
 		[InlineData(typeof(ReceiverCommandDecoderAOR_DV1), "120PR0203 0145.50000", "P2 3 145500000, UNDEFINED/-1/0")]

@@ -75,12 +75,10 @@ namespace SolmeRix.Devices
                 int index = msgString.IndexOf("MX");
                 if (index >= 0)
                 {
-                    // Memory Bank and memory channel
-                    string sBank = msgString.Substring(index + 2, 2);
-                    // Here MX is read as a two-digit bank and a two-digit channel, unlike the
-                    // three-digit form in DecodeMemoryChannel.
-                    string sChannel = msgString.Substring(index + 4, 2);
-                    OnMemoryBankReceived(Int32.Parse(sBank), Int32.Parse(sChannel), "0", string.Empty);
+                    // Memory Bank and memory channel: the number after MX is the bank times 100
+                    // plus the channel, as in DecodeMemoryChannel; "MX213" gives bank 2, channel 13.
+                    Int32 chanNum = Int32.Parse(msgString.Substring(index + 2).Split(' ')[0]);
+                    OnMemoryBankReceived(chanNum / 100, chanNum % 100, "0", string.Empty);
                 }
                 index = msgString.IndexOf("SR");
                 if (index >= 0)

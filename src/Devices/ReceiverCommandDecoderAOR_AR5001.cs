@@ -211,7 +211,7 @@ namespace SolmeRix.Devices
                 var bank = rcvString.Substring(tmpIndex + 2, 2);
                 if (messages.Length == 3)
                 {
-                    if (messages[2] == "---")
+                    if (messages[2].Trim() == "---")
                     {
                         this.OnPassFrequencyReceived(int.Parse(bank), int.Parse(messages[1]), 0.0);
                     }

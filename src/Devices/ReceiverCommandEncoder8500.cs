@@ -171,7 +171,7 @@ namespace SolmeRix.Devices
 
         public override byte[] MakeSelectBankCommand(int bank)
         {
-            return new byte[] { 0x08, 0xA0, Convert.ToByte(bank) };
+            return new byte[] { 0x08, 0xA0, EncoderUtilities.bcd((uint)bank) };
         }
 
         public override byte[] MakeStopScanCommand(double frequency)

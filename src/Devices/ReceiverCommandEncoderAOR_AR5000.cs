@@ -85,9 +85,9 @@ namespace SolmeRix.Devices {
 		//not sure what "Writes the receiving frequency to pass bank" means.
 		public override byte[] MakeSetPassFrequencyCommand(int bank, double frequency) {
 			double f = Math.Round(frequency * 1E6, MidpointRounding.AwayFromZero);
-			// The pass frequency is sent as ten-digit hertz with no CR LF ending, unlike the other
-			// commands here.
-			string psString = @"PW" + f.ToString(@"0000000000");
+			// The bank and the pass frequency in ten-digit hertz; bank 3 at 162.55 gives
+			// "PW03 0162550000".
+			string psString = @"PW" + bank.ToString(@"00 ") + f.ToString(@"0000000000") + "\r\n";
 			return Encoding.ASCII.GetBytes(psString);
 		}
 

@@ -93,7 +93,7 @@ namespace SolmeRix.Devices {
 		//CMN LWR  UPR STP PAS REA PP (CP/SP) AT ATS AGC COR R-Z PO DA (MOD) IF DB LL AFC CL TS DB SOFT T-M A-N (VC CH/LE/ID/DL/RD) (VL) (VN) PN (BFO) (AP)	T-B PS SS SCO C-T (CTCSS) DT (RC/XC/DS/BC) NR MCG (QMF) I-V IFS LPM NB	BL SPI PRT (IA)	SA OR
 		public override byte[] MakeSetScanHoldTimeCommand(double holdTime) {
 			//this can no longer be in programming mode to work.
-			string xdString = @"XD" + ((int)(holdTime * 10)).ToString();//We're assuming display steps in sec
+			string xdString = @"XD" + ((int)(holdTime * 10)).ToString() + "\r\n";//We're assuming display steps in sec
 			return Encoding.ASCII.GetBytes(xdString);
 		}
 

@@ -68,7 +68,7 @@ namespace SolmeRix.Devices {
 			else {//delete
 				//making no return on "RX" does not appear to loose the channel number here.
 				//the MA instruction returned is based on the last memory entered.
-				memString = @"MQ" + bank.ToString() + channel.ToString(@"d2") + "\r\n" +
+				memString = @"MQ" + bank.ToString(@"00") + channel.ToString(@"d2") + "\r\n" +
 							@"MA" + bank.ToString(@"00") + channel.ToString(@"00") + "\r\n";
 			}
 

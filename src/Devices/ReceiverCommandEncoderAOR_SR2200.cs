@@ -95,9 +95,9 @@ namespace SolmeRix.Devices {
 
 		//sets "A" volume on this unit
 		public override byte[] MakeVolumeCommand(int volLevel) {
-			// Volume is set with AG but read back with VL, while MakeGetVolumeCommand uses AG.
+			// Volume is set with AG and read back with AG, as MakeGetVolumeCommand does.
 			string vPrString = @"AG" + volLevel.ToString() + "\r\n" + 
-				@"VL" + "\r\n";
+				@"AG" + "\r\n";
 			return Encoding.ASCII.GetBytes(vPrString);
 		}
 
@@ -152,8 +152,8 @@ namespace SolmeRix.Devices {
 			string pwString = string.Empty;
 			//activation occurs second below, so
 			bool z = searching;//has to go before the change
-			// The first pass frequency written while no search runs starts one with SS, then ends
-			// it with VA after the write.
+			// A pass frequency written while no search runs starts one with SS on its bank, then
+			// ends it with VA after the write.
 			if (!searching) {
 				searching = true;
 				//only seems to deactivate if search is running?
@@ -162,8 +162,10 @@ namespace SolmeRix.Devices {
 			//DR-ZG20H's handbook squelch command on pass freq's is wrong.  This is correct.
 			double f = Math.Round(frequency * 1E6, MidpointRounding.AwayFromZero);
 			pwString += @"PW" + f.ToString("0000000000") + "\r\n";
-			if (!z)
+			if (!z) {
 				pwString += @"VA" + "\r\n";
+				searching = false;
+			}
 			//there are three things you have to do to avoid getting echoes on "quick returns" mode:
 			//ask for squelch, ask for volume and ask for frequency (in that order)
 			return Encoding.ASCII.GetBytes(pwString);

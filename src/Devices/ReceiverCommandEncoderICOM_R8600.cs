@@ -25,8 +25,7 @@ namespace SolmeRix.Devices {
 			// Anything above 25 or any input that falls through every test, such as NaN, ends up
 			// as 0x13.
 			byte res = 0x13;
-			// Thresholds are inclusive except the 5.0 test, so exactly 5.0 maps to 0x06 rather
-			// than 0x05.
+			// Thresholds are inclusive, so exactly 5.0 maps to 0x05.
 			if (stepSize <= 0.1)
 				res = 0x01;
 			else if (stepSize <= 1.0)
@@ -35,7 +34,7 @@ namespace SolmeRix.Devices {
 				res = 0x03;
 			else if (stepSize <= 3.125)
 				res = 0x04;
-			else if (stepSize < 5.0)
+			else if (stepSize <= 5.0)
 				res = 0x05;
 			else if (stepSize <= 6.25)
 				res = 0x06;
@@ -195,10 +194,11 @@ namespace SolmeRix.Devices {
 
 			//set the search bank header
 			mem[0] = 0x1a;
-			// The header is 0x1a 0x0b 0x00, then two five-byte BCD frequencies starting at
-			// position 3.
+			// The header is 0x1a 0x0b and the scan edge pair in BCD, then two five-byte BCD
+			// frequencies starting at position 3. Search bank n is pair n + 1, the bank 102
+			// channels 2n + 2 and 2n + 3 that MakeReadSearchBank reads back.
 			mem[1] = 0x0b;
-			mem[2] = 0x00;
+			mem[2] = SolmeRix.Communications.EncoderUtilities.bcd((uint)bank + 1);
 
 			//start freq
 			byte[] sf = SolmeRix.Communications.EncoderUtilities.freq2bcd(startFreq, 5);
@@ -232,8 +232,8 @@ namespace SolmeRix.Devices {
 			//pre-amp off
 			mem[pos++] = (byte)0x00;
 
-			//step
-			byte[] stepHL = SolmeRix.Communications.EncoderUtilities.int2bcd((uint)step, 2);
+			//step, the R8600 step code
+			byte[] stepHL = { 0x00, GetR8600StepIncrement(step) };
 			mem[pos++] = (byte)stepHL[0];
 			mem[pos++] = (byte)stepHL[1];
 
