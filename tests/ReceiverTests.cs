@@ -523,7 +523,7 @@ namespace SolmeRix.Tests
 			int sent = Lines(link).Count;
 			rx.AddPassFrequency(1, 146.0);
 			rx.AddPassFrequency(2, 147.0);
-			Wait(() => Lines(link).Count >= sent + 6, "pass frequencies not written");
+			Wait(() => Lines(link).Contains("PW0147000000"), "pass frequencies not written");
 			Assert.Equal(new[] { "SS02", "PW0146000000", "VA", "SS03", "PW0147000000", "VA" }, Lines(link).Skip(sent));
 			link.Disconnect(false);
 		}
