@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Doppler.GeoConversion;
+using SolmeRix.Collectors;
 using SolmeRix.Data;
 using Xunit;
 
@@ -43,7 +45,8 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// A time span includes its start and excludes its end; the enumerator walks every bearing.
+		/// A time span includes its start and excludes its end, and is a copy that the list may
+		/// grow under; the enumerator walks every bearing; an empty batch adds nothing.
 		/// </summary>
 		[Fact]
 		public void TimeSpanIncludesStartAndExcludesEnd()
@@ -56,6 +59,12 @@ namespace SolmeRix.Tests
 			Assert.Equal(new double[] { 1, 2 }, list.GetBearingsInTimeSpan(T0.AddSeconds(1), T0.AddSeconds(3)).Select(b => b.Value));
 			Assert.Equal(new double[] { 0, 1, 2, 3, 4 }, list.Select(b => b.Value));
 			Assert.Equal(4, list.LatestBearing.Value);
+			foreach (Bearing b in list.GetBearingsInTimeSpan(T0, T0.AddSeconds(2)))
+			{
+				list.Add(At(9, 9));
+			}
+			Assert.Equal(7, list.Count);
+			Assert.Empty(new BearingList(new Bearing[0]));
 		}
 
 		/// <summary>
@@ -83,6 +92,22 @@ namespace SolmeRix.Tests
 			list.Clear();
 			Assert.False(File.Exists(list.OverFlowFileName));
 			Assert.Equal(0, list.Count);
+		}
+
+		/// <summary>
+		/// A bearing written to a file reads back whole: a mobile site's bearing still adds its
+		/// heading.
+		/// </summary>
+		[Fact]
+		public void BearingFileKeepsEveryField()
+		{
+			Bearing written = new Bearing { geoSourceType = GeoSource.GeoSourceType.MOBILE, Value = 300, Heading = 90, SMeter = 182, StdDev = 2, RandomStdDev = 3, Location = new GeographicalLocation(45, 7.5) };
+			MemoryStream stream = new MemoryStream();
+			written.WriteBearingToFile(new BinaryWriter(stream));
+			stream.Position = 0;
+			Bearing read = new Bearing();
+			read.ReadBearingFromFile(new BinaryReader(stream));
+			Assert.Equal(new double[] { 30, 182, 2, 3 }, new[] { read.Value, read.SMeter, read.StdDev, read.RandomStdDev });
 		}
 
 		/// <summary>

@@ -188,6 +188,10 @@ namespace SolmeRix.Data
             bw.Write(((Angle)Location.longitude).Value);
             bw.Write(SiteTimeStamp.ToBinary());
             bw.Write(GeoSourceID.ToString());
+            bw.Write((int)geoSourceType);
+            bw.Write(SMeter);
+            bw.Write(StdDev);
+            bw.Write(RandomStdDev);
         }
         public void ReadBearingFromFile(System.IO.BinaryReader bR)
         {
@@ -201,6 +205,10 @@ namespace SolmeRix.Data
             Location = new GeographicalLocation(bR.ReadDouble(), bR.ReadDouble());
             SiteTimeStamp = DateTime.FromBinary(bR.ReadInt64());
             GeoSourceID = new Guid(bR.ReadString());
+            geoSourceType = (GeoSource.GeoSourceType)bR.ReadInt32();
+            SMeter = bR.ReadInt32();
+            StdDev = bR.ReadDouble();
+            RandomStdDev = bR.ReadDouble();
         }
         #region Serialization
         protected Bearing(SerializationInfo info, StreamingContext ctx)
@@ -322,9 +330,9 @@ namespace SolmeRix.Data
         public static IEnumerable<Bearing> GetBearingsOfTypeInTimeSpan(GeoSource.GeoSourceType type,
             DateTime startTime, DateTime endTime)
         {
-            // Throws if GetBearingsInTimeSpan returns null, which happens when there are no
-            // sources.
-            return GetBearingsInTimeSpan(startTime, endTime).Where(b => b.geoSourceType == type);
+            // GetBearingsInTimeSpan returns null when there are no sources; that gives an empty
+            // sequence here.
+            return (GetBearingsInTimeSpan(startTime, endTime) ?? Enumerable.Empty<Bearing>()).Where(b => b.geoSourceType == type);
         }
 
         public static IEnumerable<Bearing> GetLatestBearings()

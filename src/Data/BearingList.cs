@@ -90,25 +90,29 @@ namespace SolmeRix.Data
         }
         public List<Bearing> ReadOverFlow(int maxBearings)
         {
-            if (overFlowFormatter != null)
+            // Under the list lock, as the timer writes to the same stream.
+            lock (listOfBearings)
             {
-                int nBearings = 0;
-                overFlowStream.Position = 0; // rewind
-                var bList = new List<Bearing>();
-                while (overFlowStream.Position < overFlowStream.Length)
+                if (overFlowFormatter != null)
                 {
-                    bList.Add((Bearing)overFlowFormatter.Deserialize(overFlowStream));
-                    if (++nBearings == maxBearings)
+                    int nBearings = 0;
+                    overFlowStream.Position = 0; // rewind
+                    var bList = new List<Bearing>();
+                    while (overFlowStream.Position < overFlowStream.Length)
                     {
-                        // Leaves the position at the end, so the next write appends.
-                        overFlowStream.Position = overFlowStream.Length;
-                        break;
+                        bList.Add((Bearing)overFlowFormatter.Deserialize(overFlowStream));
+                        if (++nBearings == maxBearings)
+                        {
+                            // Leaves the position at the end, so the next write appends.
+                            overFlowStream.Position = overFlowStream.Length;
+                            break;
+                        }
                     }
+                    return bList;
                 }
-                return bList;
+                // Null, not an empty list, when nothing has overflowed yet.
+                return null;
             }
-            // Null, not an empty list, when nothing has overflowed yet.
-            return null;
         }
 
         public IEnumerator<Bearing> GetEnumerator()
@@ -183,11 +187,11 @@ namespace SolmeRix.Data
             IEnumerable<Bearing> resultSet;
             lock (listOfBearings)
             {
-                // The query is lazy, so it runs after the lock is released, when the caller
-                // enumerates it. The start time is included and the end time excluded.
-                resultSet = from b in listOfBearings
-                            where b.SiteTimeStamp >= startTime && b.SiteTimeStamp < endTime
-                            select b;
+                // The query runs here, under the lock, so the caller enumerates a copy. The start
+                // time is included and the end time excluded.
+                resultSet = (from b in listOfBearings
+                             where b.SiteTimeStamp >= startTime && b.SiteTimeStamp < endTime
+                             select b).ToList();
             }
             return resultSet;
         }
@@ -195,20 +199,25 @@ namespace SolmeRix.Data
         {
             get
             {
-                // This property reads the list without taking the lock.
-                if (listOfBearings.Count > 0)
+                lock (listOfBearings)
                 {
-                    return listOfBearings.Last();
+                    if (listOfBearings.Count > 0)
+                    {
+                        return listOfBearings.Last();
+                    }
+                    else 
+                        return null;
                 }
-                else 
-                    return null;
             }
         }
         public List<Bearing> GetBearingsOnFrequency(double f)
         {
-            return (from b in listOfBearings
-                    where b.Frequency == f
-                    select b).ToList();
+            lock (listOfBearings)
+            {
+                return (from b in listOfBearings
+                        where b.Frequency == f
+                        select b).ToList();
+            }
         }
 
         public void AddBearings(IEnumerable<Bearing> bearings)
@@ -220,46 +229,52 @@ namespace SolmeRix.Data
                 listOfBearings.AddRange(from b in bearings
                                         orderby b.LocalTimeStamp
                                         select b);
-                newestBearingTime = listOfBearings.Last().LocalTimeStamp;
-                oldestBearingTime = listOfBearings[0].LocalTimeStamp;
+                if (listOfBearings.Count > 0)
+                {
+                    newestBearingTime = listOfBearings.Last().LocalTimeStamp;
+                    oldestBearingTime = listOfBearings[0].LocalTimeStamp;
+                }
             }
         }
         // averages over samples up unto time
         public double CalculateAverage(DateTime time, int maxSamples, ref int nSamples)
         {
-            nSamples = 0;
-            // Newest first, so maxSamples caps the average to the most recent bearings.
-            IEnumerable<Bearing> bearingsUpToTime = (from b in listOfBearings
-                                                     where b.SiteTimeStamp <= time
-                                                     orderby b.SiteTimeStamp descending
-                                                     select b);
-
-            int c = bearingsUpToTime.Count();
-            // Sums unit vectors so that angles wrap correctly. For example, 350 and 10 average to
-            // 0, not 180.
-            if (c > 1)
+            lock (listOfBearings)
             {
-                double sumSine = 0;
-                double sumCosine = 0;
-                double average;
-                foreach (Bearing b in bearingsUpToTime)
+                nSamples = 0;
+                // Newest first, so maxSamples caps the average to the most recent bearings.
+                IEnumerable<Bearing> bearingsUpToTime = (from b in listOfBearings
+                                                         where b.SiteTimeStamp <= time
+                                                         orderby b.SiteTimeStamp descending
+                                                         select b);
+
+                int c = bearingsUpToTime.Count();
+                // Sums unit vectors so that angles wrap correctly. For example, 350 and 10 average to
+                // 0, not 180.
+                if (c > 1)
                 {
-                    sumSine += Math.Sin((b.Value * Math.PI) / 180);
-                    sumCosine += Math.Cos((b.Value * Math.PI) / 180);
-                    if (++nSamples == maxSamples)
-                        break;
+                    double sumSine = 0;
+                    double sumCosine = 0;
+                    double average;
+                    foreach (Bearing b in bearingsUpToTime)
+                    {
+                        sumSine += Math.Sin((b.Value * Math.PI) / 180);
+                        sumCosine += Math.Cos((b.Value * Math.PI) / 180);
+                        if (++nSamples == maxSamples)
+                            break;
+                    }
+                    average = (180 / Math.PI) * Math.Atan2(sumSine, sumCosine);
+                    if (average < 0)
+                    {
+                        average += 360;
+                    }
+                    return average;
                 }
-                average = (180 / Math.PI) * Math.Atan2(sumSine, sumCosine);
-                if (average < 0)
-                {
-                    average += 360;
-                }
-                return average;
+                else if (c == 1)
+                    return listOfBearings[0].Value;
+                else
+                    return -1;
             }
-            else if (c == 1)
-                return listOfBearings[0].Value;
-            else
-                return -1;
         }
     }
 }
