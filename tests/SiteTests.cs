@@ -147,12 +147,16 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J10: a new saved mobile takes the lowest free number of its kind.
+		/// J10: a new saved mobile takes the lowest free number of its kind, also with no bucket
+		/// active; its bearing is shown even when its marker is gone. J12: with no bearings, there
+		/// are none of a type and no start time.
 		/// </summary>
 		[Fact]
 		public void SavedMobileTakesTheLowestFreeNumber()
 		{
+			Assert.Empty(BearingBucket.GetBearingsOfTypeInTimeSpan(GeoSource.GeoSourceType.MOBILE, DateTime.MinValue, DateTime.MaxValue));
 			GeoSourceWithDFandRX a = AddSimSite("A");
+			Assert.Equal(DateTime.MaxValue, SourceBucket.StartCollectionTime);
 			Bearing b = new Bearing { Location = new GeographicalLocation(45.1, 7.6), Value = 10 };
 			GeoSource m1 = SourceBucket.GetNewSavedMobileSource(a, b);
 			GeoSource m2 = SourceBucket.GetNewSavedMobileSource(a, b);
@@ -161,6 +165,11 @@ namespace SolmeRix.Tests
 			Assert.NotNull(SourceDisplayManager.GetSourceDisplayForsource(m3));
 			SourceBucket.DeleteRealTimeSource(m2);
 			Assert.Equal("Saved Mobile 2", SourceBucket.GetNewSavedMobileSource(a, b).Name);
+			SourceDisplayManager.RemoveDisplaySource(m1);
+			SourceBucket.RealTimeSourceBucket.MarkBearingsForDisplayUsingLatest(DateTime.Now, SourceBucket.Frequency);
+			Assert.Contains(SourceBucket.RealTimeSourceBucket.DisplayedBearings, d => d.GeoSourceID == m1.Guid);
+			SourceBucket.SetActiveSourceBucket(SourceBucket.SourceBucketType.NullBucket);
+			Assert.Equal("Saved Mobile 4", SourceBucket.GetNewSavedMobileSource(a, b).Name);
 		}
 
 		/// <summary>

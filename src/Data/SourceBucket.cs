@@ -358,7 +358,7 @@ namespace SolmeRix.Data
                 {
                     foreach (GeoSource s in ActiveBucket.SourceList)
                     {
-                        DateTime t = s.BearingList.Select(b => b.SiteTimeStamp).Min();
+                        DateTime t = s.BearingList.Select(b => b.SiteTimeStamp).DefaultIfEmpty(DateTime.MaxValue).Min();
                         if (t < startTime)
                         {
                             startTime = t;
@@ -585,8 +585,8 @@ namespace SolmeRix.Data
             sourceData.GeoSourceData.StdDev = s.StdDev;
             sourceData.GeoSourceData.RandomStdDevBase = s.RandomStdDevBase;
             GeoSource geoSource = null;
-            // If realtime, create a real time source
-            if (ActiveBucket == RealTimeSourceBucket)
+            // If realtime or no bucket, create a real time source
+            if (ActiveBucket == RealTimeSourceBucket || ActiveBucket == null)
             {
                 geoSource = MakeRealTimeSavedMobile(sourceData);
             }
@@ -869,7 +869,11 @@ namespace SolmeRix.Data
                         source.StartDataCollection();
                     }
                 }
-                SourceBucket.UpdateSource(sd);
+                // No source when the new one was refused as a duplicate
+                if (source != null)
+                {
+                    SourceBucket.UpdateSource(sd);
+                }
             }
             #region Add/Remove RadioModem Toolstrip from parent when operations changes.
             if (sd.IsPrimary)
@@ -1276,7 +1280,10 @@ namespace SolmeRix.Data
                             if (db != null)
                             {
                                 db.Displayed = true;
-                                db.BearingColor = sourcePoint.BackColor;
+                                if (sourcePoint != null)
+                                {
+                                    db.BearingColor = sourcePoint.BackColor;
+                                }
                             }
                             if (sourcePoint != null)
                             {
@@ -1455,7 +1462,8 @@ namespace SolmeRix.Data
                 using (XmlReader reader = XmlReader.Create(s, readerSettings))
                 {
                     SourceData.SourceDictionary = (SerializableDictionary<Guid, SourceData>)(x.Deserialize(reader));
-                    foreach (KeyValuePair<Guid, SourceData> p in SourceData.SourceDictionary)
+                    // A copy, as a duplicate site is removed from the dictionary while this loop runs
+                    foreach (KeyValuePair<Guid, SourceData> p in SourceData.SourceDictionary.ToList())
                     {
                         // Only dealing with Local sources
                         if (p.Value.GeoSourceData.GUID != Guid.Empty && p.Value.GeoSourceData.Locality == GeoSource.GeoSourceLocality.LOCAL)
@@ -1583,6 +1591,7 @@ namespace SolmeRix.Data
             {
                 Clear();
                 IFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new SavedFileBinder();
                 using (Stream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     bearingDisplayList = (BindingList<DisplayBearing>)formatter.Deserialize(stream);
@@ -1595,6 +1604,28 @@ namespace SolmeRix.Data
                 System.Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.ff ") + "Unable to load file");
                 ExceptionLogger.LogException(e);
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Binds only the types that Save writes, so a file from elsewhere cannot make the
+        /// formatter build any other type; LoadFromFile then fails as for a damaged file.
+        /// </summary>
+        private sealed class SavedFileBinder : SerializationBinder
+        {
+            private static readonly Type[] savedTypes = { typeof(BindingList<DisplayBearing>), typeof(List<DisplayBearing>),
+                typeof(DisplayBearing), typeof(Color), typeof(Bearing), typeof(GeoSource.GeoSourceType), typeof(Guid),
+                typeof(GeographicalLocation), typeof(Angle), typeof(List<GeoSource>), typeof(GeoSource), typeof(BearingList),
+                typeof(List<Bearing>) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || Array.IndexOf(savedTypes, type) < 0)
+                {
+                    throw new SerializationException("A saved bearings file does not hold " + typeName);
+                }
+                return type;
             }
         }
     	#endregion
