@@ -45,7 +45,7 @@ namespace SolmeRix.Tests
 			try { Directory.Delete(folder, true); } catch (IOException) { }
 		}
 
-		private GeoSourceWithDFandRX AddSimSite(string name)
+		private GeoSourceWithDFandRX AddSimSite(string name, string tcpAddress = null)
 		{
 			SourceData sd = new SourceData();
 			GeoSourceData g = sd.GeoSourceData;
@@ -54,9 +54,37 @@ namespace SolmeRix.Tests
 			g.Longitude = 7.5;
 			g.DFType = DirectionFinder.DF_TYPE.SIM;
 			g.RXType = Receiver.ReceiverType.AOR_AR8600;
-			g.ComParms.Type = ComConnection.ConnectionType.FILE;
-			g.ComParms.PortName = simFile;
+			g.ComParms.Type = tcpAddress == null ? ComConnection.ConnectionType.FILE : ComConnection.ConnectionType.TCP;
+			g.ComParms.PortName = tcpAddress ?? simFile;
 			return SourceBucket.GetNewSourceWithDFandRX(g);
+		}
+
+		/// <summary>
+		/// Runs the action while a Forms timer answers the dialogs it opens: a site dialog gets the
+		/// address and OK, a message box is closed.
+		/// </summary>
+		private static void AnsweringDialogs(string address, Action action)
+		{
+			using (Timer timer = new Timer { Interval = 100 })
+			{
+				timer.Tick += (o, e) =>
+				{
+					foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+					{
+						if (f is SourceDialog)
+						{
+							f.Controls.Find("addressBox", true).Single().Text = address;
+							((Button)f.Controls.Find("okButton", true).Single()).PerformClick();
+						}
+						else
+						{
+							f.Close();
+						}
+					}
+				};
+				timer.Start();
+				action();
+			}
 		}
 
 		private static void ClickMarkerItem(GeoSource s, string text)
@@ -236,6 +264,27 @@ namespace SolmeRix.Tests
 			Assert.Equal(DirectionFinder.DF_TYPE.SIM, sd.GeoSourceData.DFType);
 			Assert.Equal(18, SourceDisplayManager.GetSourceDisplayForsource(primary).Width);
 			Assert.False(SourceBucket.RealTimeSourceBucket.IsDirty);
+		}
+
+		/// <summary>
+		/// J10 and J11: a site whose address another site has is refused, on load and on edit, and
+		/// the others stay.
+		/// </summary>
+		[Fact]
+		public void SiteWithTheAddressOfAnotherIsRefused()
+		{
+			GeoSourceWithDFandRX a = AddSimSite("A", "127.0.0.1");
+			GeoSourceWithDFandRX b = AddSimSite("B", "127.0.0.2");
+			SourceData.SourceDictionary[b.Guid].GeoSourceData.ComParms.PortName = "127.0.0.1";
+			string file = Path.Combine(folder, "sites.xml");
+			Assert.True(SourceBucket.SaveLocalSources(file));
+			SourceBucket.DeleteAllRealTimeSources();
+			AnsweringDialogs(null, () => Assert.True(SourceBucket.RetrieveLocalSources(file)));
+			Assert.Equal("A", SourceBucket.RealTimeSourceBucket.SourceList.Single().Name);
+
+			GeoSourceWithDFandRX c = AddSimSite("C", "127.0.0.3");
+			AnsweringDialogs("127.0.0.1", () => SourceBucket.EditSiteFromSource(c));
+			Assert.Equal("A", SourceBucket.RealTimeSourceBucket.SourceList.Single().Name);
 		}
 
 		/// <summary>
