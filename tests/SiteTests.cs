@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -289,7 +290,7 @@ namespace SolmeRix.Tests
 
 		/// <summary>
 		/// J11: bearings collected from the playback file, saved with their sites, come back for
-		/// playback.
+		/// playback; a saved mobile keeps its bearing through playbacks of a file with one bearing.
 		/// </summary>
 		[Fact]
 		public void SavedBearingsComeBackForPlayback()
@@ -314,6 +315,12 @@ namespace SolmeRix.Tests
 				Assert.All(playback.BearingDisplayList, d => Assert.True(Math.Abs((DateTime.Parse(d.DTG) - d.Bearing.SiteTimeStamp).TotalMilliseconds) < 1));
 				Assert.Equal("A", playback.SourceList.Single().Name);
 				Assert.Equal(collected.Length, playback.SourceList.Single().BearingList.ToList().Count);
+				GeoSource mobile = SourceBucket.GetNewSavedMobileSource(playback.SourceList.Single(), collected[0]);
+				string single = Path.Combine(folder, "single.bin");
+				Assert.True(SourceBucket.Save(single, new BindingList<DisplayBearing> { playback.BearingDisplayList[0] }, new List<GeoSource>()));
+				SourceBucket.StartPlayback(single);
+				SourceBucket.StartPlayback(single);
+				Assert.Single(mobile.BearingList);
 			}
 			finally
 			{

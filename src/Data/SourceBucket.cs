@@ -448,8 +448,9 @@ namespace SolmeRix.Data
                     sb.RemovePlaybackSource(mobile);
                     SourceBucket.playbackSourceBucket.AddPlaybackSource(mobile);
 
-                    // Add the saved bearing at every mobile sampling interval
-                    for (DateTime t = pbBegin; t < pbEnd; t += SamplingInterval)
+                    // Add the saved bearing at every mobile sampling interval, and at least once,
+                    // so that the source keeps a bearing for the next playback
+                    for (DateTime t = pbBegin; t <= pbEnd; t += SamplingInterval)
                     {
                         savedBearing.SiteTimeStamp = t;
                         mobile.AddNewBearing(savedBearing);
