@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -46,7 +47,7 @@ namespace SolmeRix.Tests
 			try { Directory.Delete(folder, true); } catch (IOException) { }
 		}
 
-		private GeoSourceWithDFandRX AddSimSite(string name, double randomStdDevBase = 0)
+		private GeoSourceWithDFandRX AddSimSite(string name, double randomStdDevBase = 0, string tcpAddress = null)
 		{
 			SourceData sd = new SourceData();
 			GeoSourceData g = sd.GeoSourceData;
@@ -56,9 +57,37 @@ namespace SolmeRix.Tests
 			g.Longitude = 7.5;
 			g.DFType = DirectionFinder.DF_TYPE.SIM;
 			g.RXType = Receiver.ReceiverType.AOR_AR8600;
-			g.ComParms.Type = ComConnection.ConnectionType.FILE;
-			g.ComParms.PortName = simFile;
+			g.ComParms.Type = tcpAddress == null ? ComConnection.ConnectionType.FILE : ComConnection.ConnectionType.TCP;
+			g.ComParms.PortName = tcpAddress ?? simFile;
 			return SourceBucket.GetNewSourceWithDFandRX(g);
+		}
+
+		/// <summary>
+		/// Runs the action while a Forms timer answers the dialogs it opens: a site dialog gets the
+		/// address and OK, a message box is closed.
+		/// </summary>
+		private static void AnsweringDialogs(string address, Action action)
+		{
+			using (Timer timer = new Timer { Interval = 100 })
+			{
+				timer.Tick += (o, e) =>
+				{
+					foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+					{
+						if (f is SourceDialog)
+						{
+							f.Controls.Find("addressBox", true).Single().Text = address;
+							((Button)f.Controls.Find("okButton", true).Single()).PerformClick();
+						}
+						else
+						{
+							f.Close();
+						}
+					}
+				};
+				timer.Start();
+				action();
+			}
 		}
 
 		private static void ClickMarkerItem(GeoSource s, string text)
@@ -154,12 +183,16 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J10: a new saved mobile takes the lowest free number of its kind.
+		/// J10: a new saved mobile takes the lowest free number of its kind, also with no bucket
+		/// active; its bearing is shown even when its marker is gone. J12: with no bearings, there
+		/// are none of a type and no start time.
 		/// </summary>
 		[Fact]
 		public void SavedMobileTakesTheLowestFreeNumber()
 		{
+			Assert.Empty(BearingBucket.GetBearingsOfTypeInTimeSpan(GeoSource.GeoSourceType.MOBILE, DateTime.MinValue, DateTime.MaxValue));
 			GeoSourceWithDFandRX a = AddSimSite("A");
+			Assert.Equal(DateTime.MaxValue, SourceBucket.StartCollectionTime);
 			Bearing b = new Bearing { Location = new GeographicalLocation(45.1, 7.6), Value = 10 };
 			GeoSource m1 = SourceBucket.GetNewSavedMobileSource(a, b);
 			GeoSource m2 = SourceBucket.GetNewSavedMobileSource(a, b);
@@ -168,6 +201,11 @@ namespace SolmeRix.Tests
 			Assert.NotNull(SourceDisplayManager.GetSourceDisplayForsource(m3));
 			SourceBucket.DeleteRealTimeSource(m2);
 			Assert.Equal("Saved Mobile 2", SourceBucket.GetNewSavedMobileSource(a, b).Name);
+			SourceDisplayManager.RemoveDisplaySource(m1);
+			SourceBucket.RealTimeSourceBucket.MarkBearingsForDisplayUsingLatest(DateTime.Now, SourceBucket.Frequency);
+			Assert.Contains(SourceBucket.RealTimeSourceBucket.DisplayedBearings, d => d.GeoSourceID == m1.Guid);
+			SourceBucket.SetActiveSourceBucket(SourceBucket.SourceBucketType.NullBucket);
+			Assert.Equal("Saved Mobile 4", SourceBucket.GetNewSavedMobileSource(a, b).Name);
 		}
 
 		/// <summary>
@@ -237,8 +275,30 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
+		/// J10 and J11: a site whose address another site has is refused, on load and on edit, and
+		/// the others stay.
+		/// </summary>
+		[Fact]
+		public void SiteWithTheAddressOfAnotherIsRefused()
+		{
+			GeoSourceWithDFandRX a = AddSimSite("A", tcpAddress: "127.0.0.1");
+			GeoSourceWithDFandRX b = AddSimSite("B", tcpAddress: "127.0.0.2");
+			SourceData.SourceDictionary[b.Guid].GeoSourceData.ComParms.PortName = "127.0.0.1";
+			string file = Path.Combine(folder, "sites.xml");
+			Assert.True(SourceBucket.SaveLocalSources(file));
+			SourceBucket.DeleteAllRealTimeSources();
+			AnsweringDialogs(null, () => Assert.True(SourceBucket.RetrieveLocalSources(file)));
+			Assert.Equal("A", SourceBucket.RealTimeSourceBucket.SourceList.Single().Name);
+
+			GeoSourceWithDFandRX c = AddSimSite("C", tcpAddress: "127.0.0.3");
+			AnsweringDialogs("127.0.0.1", () => SourceBucket.EditSiteFromSource(c));
+			Assert.Equal("A", SourceBucket.RealTimeSourceBucket.SourceList.Single().Name);
+		}
+
+		/// <summary>
 		/// J11: bearings collected from the playback file, saved with their sites, come back for
-		/// playback, and the sites' settings stay as they were.
+		/// playback, and the sites' settings stay as they were; a saved mobile keeps its bearing
+		/// through playbacks of a file with one bearing.
 		/// </summary>
 		[Fact]
 		public void SavedBearingsComeBackForPlayback()
@@ -284,6 +344,12 @@ namespace SolmeRix.Tests
 				Assert.All(playback.BearingDisplayList, d => Assert.True(Math.Abs((DateTime.Parse(d.DTG) - d.Bearing.SiteTimeStamp).TotalMilliseconds) < 1));
 				Assert.Equal("A", playback.SourceList.Single().Name);
 				Assert.Equal(collected.Length, playback.SourceList.Single().BearingList.ToList().Count);
+				GeoSource mobile = SourceBucket.GetNewSavedMobileSource(playback.SourceList.Single(), collected[0]);
+				string single = Path.Combine(folder, "single.bin");
+				Assert.True(SourceBucket.Save(single, new BindingList<DisplayBearing> { playback.BearingDisplayList[0] }, new List<GeoSource>()));
+				SourceBucket.StartPlayback(single);
+				SourceBucket.StartPlayback(single);
+				Assert.Single(mobile.BearingList);
 			}
 			finally
 			{
