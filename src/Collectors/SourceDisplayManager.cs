@@ -29,11 +29,7 @@ namespace SolmeRix.Collectors
 
         public static SourceDisplay AddSourceToSourceDisplay(GeoSource s)
         {
-            SourceDisplay sd;
-            lock (sourceDisplayListLock)
-            {
-                sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
-            }
+            SourceDisplay sd = GetSourceDisplayForGuid(s.Guid);
             if (sd == null)
             {
                 sd = AddNewDisplaySource(s);
@@ -250,6 +246,17 @@ namespace SolmeRix.Collectors
             return toret;
         }
 
+        /// <summary>
+        /// Finds the marker whose source has this Guid, under the list lock; null if there is none.
+        /// </summary>
+        private static SourceDisplay GetSourceDisplayForGuid(Guid guid)
+        {
+            lock (sourceDisplayListLock)
+            {
+                return sourceDisplayList.FirstOrDefault(x => x.Source.Guid == guid);
+            }
+        }
+
         private static void RemoveDisplaySource(SourceDisplay sd)
         {
 			if (sd != null)
@@ -272,22 +279,14 @@ namespace SolmeRix.Collectors
 
         public static void UpdateDisplaySource(GeoSource s)
         {
-            SourceDisplay sd;
-            lock (sourceDisplayListLock)
-            {
-                sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
-            }
+            SourceDisplay sd = GetSourceDisplayForGuid(s.Guid);
             // Throws if no panel has this source's Guid, since FirstOrDefault then returns null.
             sd.Source = s;            
         }
 
         public static void RemoveDisplaySource(GeoSource s)
         {
-            SourceDisplay sd;
-            lock (sourceDisplayListLock)
-            {
-                sd = sourceDisplayList.FirstOrDefault(x => x.Source.Guid == s.Guid);
-            }
+            SourceDisplay sd = GetSourceDisplayForGuid(s.Guid);
             // A Guid with no panel passes null, which the private overload ignores.
             RemoveDisplaySource(sd);
         }
