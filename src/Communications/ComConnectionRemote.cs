@@ -258,8 +258,7 @@ namespace SolmeRix.Communications
                     msgString = Encoding.UTF8.GetString(mStream.ToArray());
                 }
 
-                byte[] msg = new byte[Encoding.UTF8.GetByteCount(msgString.Substring(1))]; // a character may take several bytes
-                Encoding.UTF8.GetBytes(msgString, 1, msgString.Length - 1, msg, 0);
+                byte[] msg = Encoding.UTF8.GetBytes(msgString.Substring(1)); // a character may take several bytes
                 client.QueueSendMessage(new MessageSend(msg, Message.MessageType.TEXT));
             }
         }
