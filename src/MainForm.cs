@@ -76,7 +76,7 @@ namespace SolmeRix
             ((NumericUpDown)frequencyControl.Control).DecimalPlaces = 4;
             frequencyControl.Control.MinimumSize = new Size(90, 20);
             frequencyControl.ValueChanged += frequencyControl_ValueChanged;
-            volumeControl.Miniumm = 0;
+            volumeControl.Minimum = 0;
             volumeControl.Maximum = 255;
             volumeControl.ValueChanged += volumeControl_ValueChanged;
             squelchControl.Minimum = 0;

@@ -44,7 +44,7 @@ namespace SolmeRix.Tests
 					break;
 				case "display":
 					ToolStripSliderWithDisplay display = new ToolStripSliderWithDisplay();
-					display.Miniumm = 0;
+					display.Minimum = 0;
 					display.Maximum = 255;
 					display.ValueChanged += record;
 					h.Item = display;

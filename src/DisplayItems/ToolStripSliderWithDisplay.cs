@@ -47,9 +47,9 @@ namespace SolmeRix.DisplayItems
         }
 
         /// <summary>
-        /// Name is kept as it stands because callers and designer code refer to it.
+        /// Lowest value of the hosted slider.
         /// </summary>
-        public int Miniumm
+        public int Minimum
         {
 
             get
