@@ -14,8 +14,8 @@ namespace SolmeRix
 {
     public class RadioModemMasterST : RadioModemMaster
     {
-        public RadioModemMasterST(ComConnection connection, int syncTime, ToolStripMLActivityIndicator[] activiityIndicators)            
-            : base(connection, syncTime, activiityIndicators)
+        public RadioModemMasterST(ComConnection connection, int syncTime, ToolStripMLActivityIndicator[] activityIndicators)            
+            : base(connection, syncTime, activityIndicators)
         {
             InitializeRadioModemMaster(syncTime);
         }
