@@ -29,16 +29,16 @@ namespace SolmeRix
 			}
 		}
 
-		private bool hasRadiModem;
+		private bool hasRadioModem;
 		public bool HasRadioModem
 		{
 			get
 			{
-				return this.hasRadiModem;
+				return this.hasRadioModem;
 			}
 			set
 			{
-				this.hasRadiModem = value;
+				this.hasRadioModem = value;
 				this.IsDirty = true;
 			}
 		}
