@@ -48,9 +48,9 @@ namespace SolmeRix
                     }
                     stationID = rcvdData[1];
                     upDateID = stationID;
-                    if (!registeredNetworkNumbers.Contains((int)stationID))
+                    if (!registeredNetworkNumbers.Contains(stationID))
                     {
-                        registeredNetworkNumbers.Add((int)stationID);
+                        registeredNetworkNumbers.Add(stationID);
                         Bearing lastBearingData = new Bearing();
                         lastBearingData.Value = -1;
 
@@ -94,7 +94,7 @@ namespace SolmeRix
                     double lat = ByteConversion.ByteArrayToLatLong(rcvdData, ref bytePointer);
                     double lon = ByteConversion.ByteArrayToLatLong(rcvdData, ref bytePointer);
 
-                    double freq = (double)ByteConversion.ByteArrayToUINT32(rcvdData, ref bytePointer) / 1e6;
+                    double freq = ByteConversion.ByteArrayToUINT32(rcvdData, ref bytePointer) / 1e6;
 
                     DateTime measurementStartTime;
 

@@ -73,7 +73,7 @@ namespace SolmeRix
 			}
 		}
 
-		private ColorEx color = (ColorEx)System.Drawing.Color.Black;
+		private ColorEx color = System.Drawing.Color.Black;
 		public ColorEx Color
 		{
 			get { return this.color; }

@@ -90,7 +90,7 @@ namespace SolmeRix
             // SelectedSize, which looks up sizes for this type.
             SourceType = sData.GeoSourceData.SourceType;
  
-            SelectedColor = (Color)sData.Color;
+            SelectedColor = sData.Color;
             SelectedLineWidth = sData.BearingLineWidth;
             SelectedSize = sData.Size;
             SiteName = sData.GeoSourceData.Name;
