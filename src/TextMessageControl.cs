@@ -122,8 +122,7 @@ namespace SolmeRix
             var tm = MakeTextMessageForSend(msgStr);
             this.textMessages.Add(tm);
 
-            Color textColor = sentColor;
-            AppendText(tm, textColor);
+            AppendText(tm, sentColor);
             QueueForLog(tm);
 
             SendTextMessage(tm);

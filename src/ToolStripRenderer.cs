@@ -74,11 +74,8 @@ namespace SolmeRix
             // font.
             Font font = new Font(e.Item.Font.FontFamily, size * (2.0f / 3.0f), FontStyle.Bold);
             SizeF textSize = e.Graphics.MeasureString(letter, font);
-            float topMar = e.Item.Height / 2;
             // Integer division on Height, so odd heights round the centre down by half a pixel.
             float y = (e.Item.Height / 2) - textSize.Height/2.0f;
-            float leftMar = e.TextRectangle.X;
-            float middle = size / 2.0f;
             float x = (e.TextRectangle.X + size / 2.0f - textSize.Width / 2.0f); // centering the text...
             e.Graphics.DrawString(letter, font, new SolidBrush(e.Item.BackColor), new PointF(x,y));
             font.Dispose();
