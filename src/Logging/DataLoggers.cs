@@ -280,7 +280,7 @@ namespace SolmeRix.Logging
                 {
                     // Time has whole seconds only, unlike the bearing and target logs, which keep
                     // tenths.
-                    TextMessageLog queuedMessage = TextMessageLog.TextMessageQueue.Dequeue(); ;
+                    TextMessageLog queuedMessage = TextMessageLog.TextMessageQueue.Dequeue();
 
                     //Let's create the output string first
                     //TextMessageFormat: 07-20-2011,13:24:48,349ADC,3E7ADC,THIS IS TEXT 
