@@ -227,7 +227,7 @@ namespace SolmeRix.Tests
 
 		#region J5 receiver control
 		[Fact]
-		public void J5_AorOnTextLinkIsTunedAndReadBack()
+		public void AorOnTextLinkIsTunedAndReadBack()
 		{
 			double tuned = 0;
 			int vl = 0, rq = 0;
@@ -262,7 +262,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J5_IcomBehindDdf6001TakesOnlyItsOwnReplies()
+		public void IcomBehindDdf6001TakesOnlyItsOwnReplies()
 		{
 			var icom = new Icom();
 			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6001, STDecoder.DecoderType.DDF6001, f => Civ(f, 74, icom.Answer));
@@ -304,7 +304,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J5_IcomBehindDdf6002OnReceiverChannel()
+		public void IcomBehindDdf6002OnReceiverChannel()
 		{
 			var icom = new Icom();
 			const byte address = 0x72;
@@ -335,7 +335,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J5_ReceiverBehindMptUnit()
+		public void ReceiverBehindMptUnit()
 		{
 			int sq = 0, vol = 0;
 			uint hz = 0;
@@ -385,7 +385,7 @@ namespace SolmeRix.Tests
 
 		#region J6 receiver memories
 		[Fact]
-		public void J6_BankReadFromReceiverAnsweringEachRequestAndOnlyChangedChannelsWritten()
+		public void BankReadFromReceiverAnsweringEachRequestAndOnlyChangedChannelsWritten()
 		{
 			var memory = new Dictionary<string, string>();
 			var link = new ReceiverTestLink(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text, Aor(l =>
@@ -451,7 +451,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J6_BankReadChannelByChannelFromReceiverNotAnsweringEachRequest()
+		public void BankReadChannelByChannelFromReceiverNotAnsweringEachRequest()
 		{
 			var link = new ReceiverTestLink(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text, Aor(l =>
 				l.StartsWith("MA") ? "20MX" + l.Substring(2, 4) + " MP0 RF0" + (400 + int.Parse(l.Substring(4, 2))).ToString("000") + ".12500 TTCH" + l.Substring(4, 2) + "   " : null));
@@ -471,7 +471,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J6_MemoriesRoundTripThroughTheFile()
+		public void MemoriesRoundTripThroughTheFile()
 		{
 			Func<Receiver> make = () => new ReceiverScan(Receiver.ReceiverType.AOR_SR2200,
 				new ReceiverTestLink(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text, b => null));
@@ -506,7 +506,7 @@ namespace SolmeRix.Tests
 
 		#region J7 scan and search
 		[Fact]
-		public void J7_ScanOnIcomR8500SelectsItsBankAndStops()
+		public void ScanOnIcomR8500SelectsItsBankAndStops()
 		{
 			var icom = new Icom { Tuned = 120.0 };
 			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6001, STDecoder.DecoderType.DDF6001, f => Civ(f, 74, icom.Answer));
@@ -529,7 +529,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J7_SearchBankAndItsPassFrequenciesReadIntoSearchMemory()
+		public void SearchBankAndItsPassFrequenciesReadIntoSearchMemory()
 		{
 			int passReads = 0;
 			var link = new ReceiverTestLink(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text, Aor(l =>
@@ -569,7 +569,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J7_IcomR8600ScansItsBankAndReadsSearchEdgesFromBank102()
+		public void IcomR8600ScansItsBankAndReadsSearchEdgesFromBank102()
 		{
 			const byte address = 0x96;
 			var icom = new Icom();
@@ -617,7 +617,7 @@ namespace SolmeRix.Tests
 		[Theory]
 		[InlineData(Receiver.ReceiverType.OTHER)]
 		[InlineData(Receiver.ReceiverType.MCS_2000)]
-		public void J5_ReceiverWithoutCommandsTakesItsFrequencyAsSet(Receiver.ReceiverType type)
+		public void ReceiverWithoutCommandsTakesItsFrequencyAsSet(Receiver.ReceiverType type)
 		{
 			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6001, STDecoder.DecoderType.DDF6001, f => null);
 			var rx = Connected(link, l => new Receiver6001(74, type, l));
@@ -631,7 +631,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J5_IcomLevelsSetWithoutReplyAreKept()
+		public void IcomLevelsSetWithoutReplyAreKept()
 		{
 			var icom = new Icom { Levels = { [1] = 10, [3] = 20 } };
 			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6001, STDecoder.DecoderType.DDF6001, f => Civ(f, 74, icom.Answer));
@@ -648,7 +648,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J5_MptUnitHandsOnTheRadiosReplies()
+		public void MptUnitHandsOnTheRadiosReplies()
 		{
 			var aor = new ReceiverTestLink(STEncoder.EncoderType.MPT, STDecoder.DecoderType.MPT, f => null);
 			var icom = new ReceiverTestLink(STEncoder.EncoderType.MPT, STDecoder.DecoderType.MPT, f => null);
@@ -675,7 +675,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J5_R8600CommandsBehindMptAreFramedOnce()
+		public void R8600CommandsBehindMptAreFramedOnce()
 		{
 			var link = new ReceiverTestLink(STEncoder.EncoderType.MPT, STDecoder.DecoderType.MPT, f => DirectionFinderTests.MptFrame(23, new byte[] { 0xFB }));
 			var rx = Connected(link, l => new ReceiverMPT(Receiver.ReceiverType.ICOM_R8600, l));
@@ -693,7 +693,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J7_PassFrequenciesAnsweredWhileTheCallerWaitsAreKept()
+		public void PassFrequenciesAnsweredWhileTheCallerWaitsAreKept()
 		{
 			var link = new ReceiverTestLink(STEncoder.EncoderType.PassThrough, STDecoder.DecoderType.Text, Aor(l =>
 				l == "SR05" ? "SR05 SL0144000000 SU0146000000 ST012500 AU0 MD0 TTRPT " :
@@ -712,7 +712,7 @@ namespace SolmeRix.Tests
 		}
 
 		[Fact]
-		public void J7_EmptyR8600SearchBankReadFromItsOwnBank102Channels()
+		public void EmptyR8600SearchBankReadFromItsOwnBank102Channels()
 		{
 			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6002, STDecoder.DecoderType.DDF6002, b => null);
 			var rx = Connected(link, l => new Receiver6002(Receiver.ReceiverType.ICOM_R8600, l));
