@@ -73,7 +73,7 @@ namespace SolmeRix.Tests
 	}
 
 	/// <summary>
-	/// J5 receiver control, J6 receiver memories, J7 scan and search: receivers built as the sites
+	/// Receiver control, receiver memories, scan and search: receivers built as the sites
 	/// build them (ReceiverScan, Receiver6001, Receiver6002, ReceiverMPT) on a link to a stand-in
 	/// receiver; and the decoders' odd cases.
 	/// </summary>
@@ -225,7 +225,7 @@ namespace SolmeRix.Tests
 		}
 		#endregion
 
-		#region J5 receiver control
+		#region receiver control
 		[Fact]
 		public void AorOnTextLinkIsTunedAndReadBack()
 		{
@@ -383,7 +383,7 @@ namespace SolmeRix.Tests
 		}
 		#endregion
 
-		#region J6 receiver memories
+		#region receiver memories
 		[Fact]
 		public void BankReadFromReceiverAnsweringEachRequestAndOnlyChangedChannelsWritten()
 		{
@@ -504,7 +504,7 @@ namespace SolmeRix.Tests
 		}
 		#endregion
 
-		#region J7 scan and search
+		#region scan and search
 		[Fact]
 		public void ScanOnIcomR8500SelectsItsBankAndStops()
 		{
@@ -613,7 +613,7 @@ namespace SolmeRix.Tests
 		}
 		#endregion
 
-		#region issue 14: receivers built for each type, levels, MPT routing, search banks
+		#region receivers built for each type, levels, MPT routing, search banks
 		[Theory]
 		[InlineData(Receiver.ReceiverType.OTHER)]
 		[InlineData(Receiver.ReceiverType.MCS_2000)]
