@@ -10,7 +10,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J12: the rules written in BearingList and Bearing.
+	/// The rules written in BearingList and Bearing.
 	/// </summary>
 	public class BearingDataTests
 	{

@@ -12,7 +12,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J4: the first commit's connection classes on loopback links (the IP ones through the
+	/// The connection classes on loopback links (the IP ones through the
 	/// SocketTools stand-in), with a stand-in device of the test at the far end.
 	/// </summary>
 	public class ConnectionTests
@@ -91,7 +91,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J4: the client connects, sends a queued message, delivers the host's lines on the
+		/// The client connects, sends a queued message, delivers the host's lines on the
 		/// connecting thread with ConnectionMade then ConnectionReady; a message queued just
 		/// before Disconnect still goes out, then the link closes normally.
 		/// </summary>
@@ -130,7 +130,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J4: when the host closes the link the client reports the close, connects again (to the
+		/// When the host closes the link the client reports the close, connects again (to the
 		/// host named, resolved), and then delivers each line once.
 		/// </summary>
 		[Fact]
@@ -165,7 +165,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J4: a host that does not answer raises nothing until the client's timer reports the
+		/// A host that does not answer raises nothing until the client's timer reports the
 		/// time-out; the client then tries again and connects once the host listens.
 		/// </summary>
 		[Fact]
@@ -202,7 +202,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J4: a UDP link set up as the sites do (SetIPParameters, Connect) delivers a datagram sent
+		/// A UDP link set up as the sites do (SetIPParameters, Connect) delivers a datagram sent
 		/// to its port, sends a queued message (SIM site's SimText encoder) to the address and port
 		/// it was given, here its own; Disconnect frees the port.
 		/// </summary>
@@ -237,7 +237,7 @@ namespace SolmeRix.Tests
 
 
 		/// <summary>
-		/// J4: a serial link on a pseudo-terminal pair, connected by port name alone, delivers the
+		/// A serial link on a pseudo-terminal pair, connected by port name alone, delivers the
 		/// device's lines and sends a queued message; Disconnect closes it, and leaves it idle when
 		/// called again. The TT radio modem's link frames what it sends for the TT radio modem.
 		/// </summary>

@@ -16,7 +16,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J8 and J9: direction finders, GPS and compass, through GeoSourceWithDFandRX built from its
+	/// Direction finders, GPS and compass, through GeoSourceWithDFandRX built from its
 	/// GeoSourceData, on a loopback TCP stand-in for the unit or a playback file.
 	/// </summary>
 	public class DirectionFinderTests
@@ -208,7 +208,7 @@ namespace SolmeRix.Tests
 		#endregion
 
 		/// <summary>
-		/// J8: the MPT logs in with the site's user name and password, takes the receiver type and
+		/// The MPT logs in with the site's user name and password, takes the receiver type and
 		/// volume, reads its identity, and two bearing messages give two bearings with S-meter, the
 		/// unit's time and the GPS position it relays.
 		/// </summary>
@@ -252,7 +252,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J9: setting the frequency tunes the receiver through the MPT and picks the antenna by band;
+		/// Setting the frequency tunes the receiver through the MPT and picks the antenna by band;
 		/// calibration sends the bearing and starts and ends.
 		/// </summary>
 		[Fact]
@@ -294,7 +294,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J8: a DDF6002 stream, channel-tagged: DFBRG gives a bearing only when its flag is "1",
+		/// A DDF6002 stream, channel-tagged: DFBRG gives a bearing only when its flag is "1",
 		/// whatever the culture; the parameters are polled with $997 and DFHW, DFSW and DFPNL are read.
 		/// </summary>
 		[Fact]
@@ -341,7 +341,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J8: the DDF6001 on a CI-V link sends its commands to its address and takes only the
+		/// The DDF6001 on a CI-V link sends its commands to its address and takes only the
 		/// messages from that address.
 		/// </summary>
 		[Fact]
@@ -366,7 +366,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J8: the SIM site fed by a playback file stores its bearings at the GPS position.
+		/// The SIM site fed by a playback file stores its bearings at the GPS position.
 		/// </summary>
 		[Fact]
 		public void SimSiteFedByPlaybackFileStoresBearingsAtGpsPosition()
@@ -398,7 +398,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J9: a mobile site's bearings take the GPS position and the heading by the rules of
+		/// A mobile site's bearings take the GPS position and the heading by the rules of
 		/// compass_HeadingChanged and gps_HeadingChanged (compass below speed 4, GPS at 4 or more,
 		/// GPS at 1 or more when the compass is ignored, compass heading minus the GPS's variation).
 		/// </summary>

@@ -8,7 +8,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J3: frames built by the STEncoder classes and read back by the STDecoder classes, as a
+	/// Frames built by the STEncoder classes and read back by the STDecoder classes, as a
 	/// ComConnection pairs them.
 	/// </summary>
 	public class FramingTests

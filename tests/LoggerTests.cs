@@ -9,7 +9,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J13: the bearing, target, text-message and remote loggers write their files in the folder
+	/// The bearing, target, text-message and remote loggers write their files in the folder
 	/// they are given.
 	/// </summary>
 	public class LoggerTests : IDisposable

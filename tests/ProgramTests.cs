@@ -14,7 +14,7 @@ namespace SolmeRix.Tests
 	public class ProgramTests
 	{
 		/// <summary>
-		/// J2: the main window loads the shipped site file, shows the SIM site's marker, collects its
+		/// The main window loads the shipped site file, shows the SIM site's marker, collects its
 		/// playback bearings at the primary site and writes them to the bearing log.
 		/// </summary>
 		[Fact]
@@ -30,7 +30,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J10 and J14: the main window makes its servers before it loads the sites whose events they
+		/// The main window makes its servers before it loads the sites whose events they
 		/// follow (the licence check refuses them here, and the status says so), and lets go of the
 		/// receiver of its last site when that site is deleted.
 		/// </summary>

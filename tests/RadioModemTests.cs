@@ -16,7 +16,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J15: RadioModemMasterST with TextMessageControlMaster and RadioModemSlaveST on the program's
+	/// RadioModemMasterST with TextMessageControlMaster and RadioModemSlaveST on the program's
 	/// radio-modem link (ComConnectionRadioModemST: remote encoder, RadioModemST decoder), whose far
 	/// end is a loopback stand-in writing frames as DecoderRemoteST reads them.
 	/// </summary>

@@ -20,7 +20,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J14: a remote-network site (GeoSourceRemoteSite with its RemoteDF) against a loopback
+	/// A remote-network site (GeoSourceRemoteSite with its RemoteDF) against a loopback
 	/// stand-in of the other workstation's remote-site server, the remote-site text control, and
 	/// the two XML servers, started behind their licence check.
 	/// </summary>

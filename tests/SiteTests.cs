@@ -18,7 +18,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J10 and J11: sites added, edited, enabled, disabled, deleted, saved and loaded through
+	/// Sites added, edited, enabled, disabled, deleted, saved and loaded through
 	/// SourceBucket and their markers, as the workstation drives them. The sites are SIM direction
 	/// finders on a playback file link.
 	/// </summary>
@@ -97,7 +97,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J10: primary choice and re-choice, markers, frequency following, enabling from the marker
+		/// Primary choice and re-choice, markers, frequency following, enabling from the marker
 		/// and the radio-modem tool strip.
 		/// </summary>
 		[Fact]
@@ -150,7 +150,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J10: enabling, disabling and deleting sites recomputes the average bearing of every
+		/// Enabling, disabling and deleting sites recomputes the average bearing of every
 		/// enabled site on frequency and tells TargetManager's listeners.
 		/// </summary>
 		[Fact]
@@ -163,7 +163,7 @@ namespace SolmeRix.Tests
 			TargetManager.AverageBearingsUpdated += onUpdate;
 			try
 			{
-				// J9: a DF site whose direction finder is not built yet takes its link's ready too.
+				// A DF site whose direction finder is not built yet takes its link's ready too.
 				GeoSourceWithDF bare = new GeoSourceWithDF(new GeoSourceData { ComParms = new ComConnectionParameters { Type = ComConnection.ConnectionType.FILE, PortName = simFile } });
 				bare.StartDataCollection();
 				a.StartDataCollection();
@@ -183,8 +183,8 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J10: a new saved mobile takes the lowest free number of its kind, also with no bucket
-		/// active; its bearing is shown even when its marker is gone. J12: with no bearings, there
+		/// A new saved mobile takes the lowest free number of its kind, also with no bucket
+		/// active; its bearing is shown even when its marker is gone. With no bearings, there
 		/// are none of a type and no start time.
 		/// </summary>
 		[Fact]
@@ -209,7 +209,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J10: the site dialog writes back what was changed and asks for a new site only when the
+		/// The site dialog writes back what was changed and asks for a new site only when the
 		/// link or a device changed.
 		/// </summary>
 		[Theory]
@@ -242,7 +242,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J11: the site file brings the sites back with their settings, primary and markers.
+		/// The site file brings the sites back with their settings, primary and markers.
 		/// </summary>
 		[Fact]
 		public void SavedSitesComeBackWithTheirSettings()
@@ -275,7 +275,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J10 and J11: a site whose address another site has is refused, on load and on edit, and
+		/// A site whose address another site has is refused, on load and on edit, and
 		/// the others stay.
 		/// </summary>
 		[Fact]
@@ -296,7 +296,7 @@ namespace SolmeRix.Tests
 		}
 
 		/// <summary>
-		/// J11: bearings collected from the playback file, saved with their sites, come back for
+		/// Bearings collected from the playback file, saved with their sites, come back for
 		/// playback, and the sites' settings stay as they were; a saved mobile keeps its bearing
 		/// through playbacks of a file with one bearing.
 		/// </summary>

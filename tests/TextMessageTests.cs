@@ -8,7 +8,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J16: TextMessageControl itself, typed into and clicked in a shown window.
+	/// TextMessageControl itself, typed into and clicked in a shown window.
 	/// </summary>
 	public class TextMessageTests
 	{

@@ -10,7 +10,7 @@ using Xunit;
 namespace SolmeRix.Tests
 {
 	/// <summary>
-	/// J17: the tool-strip items of the receiver controls, hosted in a ToolStrip as the main window
+	/// The tool-strip items of the receiver controls, hosted in a ToolStrip as the main window
 	/// hosts them, with the Doppler controls inside them.
 	/// </summary>
 	public class ToolStripTests
