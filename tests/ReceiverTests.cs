@@ -310,8 +310,7 @@ namespace SolmeRix.Tests
 			const byte address = 0x72;
 			var link = new ReceiverTestLink(STEncoder.EncoderType.DDF6002, STDecoder.DecoderType.DDF6002, b =>
 			{
-				byte[] reply = Civ(Unchannel(b, 0xF1), address, icom.Answer);
-				return Channel(0xF1, reply);
+				return Channel(0xF1, Civ(Unchannel(b, 0xF1), address, icom.Answer));
 			});
 			var rx = Connected(link, l => new Receiver6002(Receiver.ReceiverType.ICOM_R9500, l));
 
