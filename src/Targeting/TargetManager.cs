@@ -100,7 +100,7 @@ namespace SolmeRix.Targeting {
       }
       UpdateAverageBearingDisplayForTarget handler = AverageBearingsUpdated;
       if (handler != null) {
-        handler(new AverageBeariingArgs { AverageBearings = averages.ToList() });
+        handler(new AverageBearingArgs { AverageBearings = averages.ToList() });
       }
     }
   }

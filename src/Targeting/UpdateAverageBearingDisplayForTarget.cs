@@ -1,4 +1,4 @@
 namespace SolmeRix.Targeting
 {
-    public delegate void UpdateAverageBearingDisplayForTarget(AverageBeariingArgs e);
+    public delegate void UpdateAverageBearingDisplayForTarget(AverageBearingArgs e);
 }

@@ -6,7 +6,7 @@ namespace SolmeRix.Targeting {
   /// <summary>
   /// Carries a list of averaged bearings to event handlers.
   /// </summary>
-  public class AverageBeariingArgs : EventArgs {
+  public class AverageBearingArgs : EventArgs {
     public List<Bearing> AverageBearings { get; set;}
   }
 }
