@@ -262,7 +262,7 @@ namespace SolmeRix.Tests
 			{
 				GeoSourceWithDFandRX site;
 				UnitStandIn unit = LoggedInMptSite(out site);
-				site.AntennSwitchingEnabled = true;
+				site.AntennaSwitchingEnabled = true;
 				foreach (var band in new[] { Tuple.Create(150.0, 0), Tuple.Create(300.0, 1), Tuple.Create(600.0, 2) })
 				{
 					site.Frequency = band.Item1;

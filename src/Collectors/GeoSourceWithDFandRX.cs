@@ -14,7 +14,7 @@ namespace SolmeRix.Collectors
 	public class GeoSourceWithDFandRX : GeoSourceWithDF
 	{
 		private Receiver receiver;
-		bool antennSwitchingEnabled;
+		bool antennaSwitchingEnabled;
 		private double savedFrequency;
 		private NMEACompass compass;
 		private NMEAGPS gps;
@@ -27,10 +27,10 @@ namespace SolmeRix.Collectors
 			get { return receiver; }
 		}
 
-		public bool AntennSwitchingEnabled
+		public bool AntennaSwitchingEnabled
 		{
-			get { return antennSwitchingEnabled; }
-			set { antennSwitchingEnabled = value; }
+			get { return antennaSwitchingEnabled; }
+			set { antennaSwitchingEnabled = value; }
 		}
 
 		public NMEACompass Compass
@@ -94,7 +94,7 @@ namespace SolmeRix.Collectors
 						receiver.SetRXToVFOMode(); // must be in VFO mode
 					}
 					receiver.Frequency = value;
-					if (antennSwitchingEnabled)
+					if (antennaSwitchingEnabled)
 					{
 						if (value > 500)
 							DirectionFinder.Antenna = DirectionFinder.ANTENNA.THF;
@@ -170,7 +170,7 @@ namespace SolmeRix.Collectors
 			MakeRXandDF();
 			if (sd.SourceType == GeoSource.GeoSourceType.MOBILE)
 			{
-				antennSwitchingEnabled = true;
+				antennaSwitchingEnabled = true;
 			}
 		}
 
