@@ -78,7 +78,7 @@ namespace SolmeRix.Tests
 				form.Show();
 				Assert.True(MessageLoop.WaitFor(() => SourceBucket.PrimarySource != null && SourceBucket.PrimarySource.BearingList.Count >= 3, 15000));
 				GeoSourceWithDFandRX primary = SourceBucket.PrimarySource;
-				SourceDisplay marker = SourceDisplayManager.GetSourceDisplayForsource(primary);
+				SourceDisplay marker = SourceDisplayManager.GetSourceDisplayForSource(primary);
 				Assert.NotNull(marker);
 				Assert.Same(form, marker.FindForm());
 				// The remote-site text control is the program's one instance, which later tests use:

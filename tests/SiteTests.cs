@@ -92,7 +92,7 @@ namespace SolmeRix.Tests
 
 		private static void ClickMarkerItem(GeoSource s, string text)
 		{
-			SourceDisplay marker = SourceDisplayManager.GetSourceDisplayForsource(s);
+			SourceDisplay marker = SourceDisplayManager.GetSourceDisplayForSource(s);
 			marker.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
 		}
 
@@ -114,7 +114,7 @@ namespace SolmeRix.Tests
 				Assert.Same(a, SourceBucket.PrimarySource);
 				Assert.True(SourceData.SourceDictionary[a.Guid].IsPrimary);
 				Assert.Equal(2, added);
-				Assert.NotNull(SourceDisplayManager.GetSourceDisplayForsource(b));
+				Assert.NotNull(SourceDisplayManager.GetSourceDisplayForSource(b));
 				Assert.True(radioModemStrip.Visible);
 
 				// A bearing of the primary on a new frequency moves the workstation and the other site.
@@ -138,7 +138,7 @@ namespace SolmeRix.Tests
 
 				ClickMarkerItem(a, "Delete");
 				Assert.Same(b, SourceBucket.PrimarySource);
-				Assert.Null(SourceDisplayManager.GetSourceDisplayForsource(a));
+				Assert.Null(SourceDisplayManager.GetSourceDisplayForSource(a));
 				Assert.Equal(1, removed);
 				Assert.False(radioModemStrip.Visible);
 			}
@@ -198,7 +198,7 @@ namespace SolmeRix.Tests
 			GeoSource m2 = SourceBucket.GetNewSavedMobileSource(a, b);
 			GeoSource m3 = SourceBucket.GetNewSavedMobileSource(a, b);
 			Assert.Equal(new[] { "Saved Mobile 1", "Saved Mobile 2", "Saved Mobile 3" }, new[] { m1.Name, m2.Name, m3.Name });
-			Assert.NotNull(SourceDisplayManager.GetSourceDisplayForsource(m3));
+			Assert.NotNull(SourceDisplayManager.GetSourceDisplayForSource(m3));
 			SourceBucket.DeleteRealTimeSource(m2);
 			Assert.Equal("Saved Mobile 2", SourceBucket.GetNewSavedMobileSource(a, b).Name);
 			SourceDisplayManager.RemoveDisplaySource(m1);
@@ -253,7 +253,7 @@ namespace SolmeRix.Tests
 			sdA.Color = Color.Red;
 			sdA.Size = 18;
 			SourceBucket.UpdateSource(sdA);
-			Assert.Equal(18, SourceDisplayManager.GetSourceDisplayForsource(a).Width);
+			Assert.Equal(18, SourceDisplayManager.GetSourceDisplayForSource(a).Width);
 			Assert.True(SourceBucket.RealTimeSourceBucket.IsDirty);
 			string file = Path.Combine(folder, "sites.xml");
 			Assert.True(SourceBucket.SaveLocalSources(file));
@@ -270,7 +270,7 @@ namespace SolmeRix.Tests
 			Assert.Equal(simFile, sd.GeoSourceData.ComParms.PortName);
 			Assert.Equal(ComConnection.ConnectionType.FILE, sd.GeoSourceData.ComParms.Type);
 			Assert.Equal(DirectionFinder.DF_TYPE.SIM, sd.GeoSourceData.DFType);
-			Assert.Equal(18, SourceDisplayManager.GetSourceDisplayForsource(primary).Width);
+			Assert.Equal(18, SourceDisplayManager.GetSourceDisplayForSource(primary).Width);
 			Assert.False(SourceBucket.RealTimeSourceBucket.IsDirty);
 		}
 
@@ -337,7 +337,7 @@ namespace SolmeRix.Tests
 				Assert.Equal(25, playback.SourceList.Single().RandomStdDevBase);
 				Assert.Equal(25, SourceData.SourceDictionary[a.Guid].GeoSourceData.RandomStdDevBase);
 				SourceDisplayManager.UpdateSourceDisplays();
-				Assert.Equal(SourceDisplay.MODE.Playback, SourceDisplayManager.GetSourceDisplayForsource(a).Mode);
+				Assert.Equal(SourceDisplay.MODE.Playback, SourceDisplayManager.GetSourceDisplayForSource(a).Mode);
 				Assert.NotSame(SourceBucket.RealTimeSourceBucket, playback);
 				Assert.Equal(collected.Select(b => b.Value), playback.BearingDisplayList.Select(d => d.Bearing.Value));
 				Assert.Equal(collected.Select(b => b.SiteTimeStamp), playback.BearingDisplayList.Select(d => d.Bearing.SiteTimeStamp));

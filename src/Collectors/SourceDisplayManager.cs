@@ -234,7 +234,7 @@ namespace SolmeRix.Collectors
             return unusedSourceDisplays;
         }
 
-        public static SourceDisplay GetSourceDisplayForsource(GeoSource s)
+        public static SourceDisplay GetSourceDisplayForSource(GeoSource s)
         {
             SourceDisplay toret;
             lock (sourceDisplayListLock)

@@ -142,7 +142,7 @@ namespace SolmeRix.Data
             {
                 SourceData.SourceDictionary[s.Guid].IsPrimary = false;
             }
-            InvalidateSourceDisplay(SourceDisplayManager.GetSourceDisplayForsource(s));
+            InvalidateSourceDisplay(SourceDisplayManager.GetSourceDisplayForSource(s));
             RealTimeSourceBucket.PrimarySourceRemoved?.Invoke(s, new EventArgs());
         }
 
@@ -170,7 +170,7 @@ namespace SolmeRix.Data
                     radioModemToolStrip.Hide();
                 }
             }
-            InvalidateSourceDisplay(SourceDisplayManager.GetSourceDisplayForsource(value));
+            InvalidateSourceDisplay(SourceDisplayManager.GetSourceDisplayForSource(value));
             RealTimeSourceBucket.IsDirty = true;
             if (RealTimeSourceBucket.PrimarySourceChanged != null)
             {
@@ -894,7 +894,7 @@ namespace SolmeRix.Data
         private void s_HeadingChanged(object sender, EventArgs e)
         {
             GeoSource s = (GeoSource)sender;
-            SourceDisplay sDisp = SourceDisplayManager.GetSourceDisplayForsource(s);
+            SourceDisplay sDisp = SourceDisplayManager.GetSourceDisplayForSource(s);
             if (s.Locality != GeoSource.GeoSourceLocality.LOCAL || ActiveBucket == null)
             {
                 if (sDisp != null)
@@ -907,7 +907,7 @@ namespace SolmeRix.Data
         private void s_LocationChanged(object sender, EventArgs e)
         {
             GeoSource s = (GeoSource)sender;
-            SourceDisplay sDisp = SourceDisplayManager.GetSourceDisplayForsource(s);
+            SourceDisplay sDisp = SourceDisplayManager.GetSourceDisplayForSource(s);
             if (s.Locality != GeoSource.GeoSourceLocality.LOCAL || ActiveBucket == null)
             {
                 if (sDisp != null)
@@ -1151,7 +1151,7 @@ namespace SolmeRix.Data
         {
             // Get the source that matches the GUID of the source data object
             var source = RealTimeSourceBucket.SourceList.Single(s => s.Guid == sd.GeoSourceData.GUID);
-            SourceDisplay sDisp = SourceDisplayManager.GetSourceDisplayForsource(source);
+            SourceDisplay sDisp = SourceDisplayManager.GetSourceDisplayForSource(source);
             source.Name = sd.GeoSourceData.Name;
             sDisp.BackColor = sd.Color;
             sDisp.Width = sd.Size;
