@@ -1223,7 +1223,7 @@ namespace SolmeRix.Data
             return sourceList.Where(s => s.Frequency == frequency);
         }
 
-        public IEnumerable<GeoSource> GetSourcesWitRemoteNetworkID(int id)
+        public IEnumerable<GeoSource> GetSourcesWithRemoteNetworkID(int id)
         {
             return sourceList.Where(s => s.NetworkID == id);
         }
