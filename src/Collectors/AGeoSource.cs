@@ -659,13 +659,13 @@ namespace SolmeRix.Collectors
 
          
 
-        public void MakeComConnection(ComConnection.ConnectionType dfConnectonType, ComConnectionParameters dfConnectionParameters, ComConnection.ConnectionType rxConnectonType, ComConnectionParameters rxConnectionParameters, STEncoder.EncoderType encoderType, STDecoder.DecoderType decoderType)
+        public void MakeComConnection(ComConnection.ConnectionType dfConnectionType, ComConnectionParameters dfConnectionParameters, ComConnection.ConnectionType rxConnectionType, ComConnectionParameters rxConnectionParameters, STEncoder.EncoderType encoderType, STDecoder.DecoderType decoderType)
         {
 
 
             // An unrecognized type leaves the previous connection in place. If there was none, the
             // event hookups below throw on null.
-            switch (dfConnectonType)
+            switch (dfConnectionType)
             {
                 case ComConnection.ConnectionType.SERIAL:
                     ComConnectionSerial serialConnection = new ComConnectionSerial(encoderType, decoderType);
@@ -687,7 +687,7 @@ namespace SolmeRix.Collectors
                     break;
             }
 
-            switch (rxConnectonType)
+            switch (rxConnectionType)
             {
                 case ComConnection.ConnectionType.SERIAL:
                     ComConnectionSerial serialConnection = new ComConnectionSerial(encoderType, decoderType);
