@@ -156,7 +156,7 @@ namespace SolmeRix.Collectors
         public static List<SourceDisplay> UpdateSourceDisplays(SourceBucket bucket, SourceDisplay.MODE newMode)
         {
             // this method updates the displayed sites ..
-            List<SourceDisplay> unusedSourceDisplays = new List<SourceDisplay>();
+            List<SourceDisplay> newSourceDisplays = new List<SourceDisplay>();
             List<SourceDisplay> list;
             lock (sourceDisplayListLock)
             {
@@ -198,9 +198,9 @@ namespace SolmeRix.Collectors
                 {
                     // this is a new site.....add display picture and assign mouse events...
                     disp = AddNewDisplaySource(s);
-					// Despite the name, this list holds only the panels newly created during this
-					// call, and it is what the method returns.
-					unusedSourceDisplays.Add(disp);
+					// This list holds only the panels newly created during this call, and it is
+					// what the method returns.
+					newSourceDisplays.Add(disp);
 				}
                 else
                 {
@@ -231,7 +231,7 @@ namespace SolmeRix.Collectors
 
                 disp.Invalidate();
             }
-            return unusedSourceDisplays;
+            return newSourceDisplays;
         }
 
         public static SourceDisplay GetSourceDisplayForSource(GeoSource s)
