@@ -184,8 +184,8 @@ namespace SolmeRix.Data
             bw.Write(Frequency);
             bw.Write(heading);
             bw.Write(LocalTimeStamp.ToBinary());
-            bw.Write(((Angle)Location.latitude).Value);
-            bw.Write(((Angle)Location.longitude).Value);
+            bw.Write(Location.latitude.Value);
+            bw.Write(Location.longitude.Value);
             bw.Write(SiteTimeStamp.ToBinary());
             bw.Write(GeoSourceID.ToString());
             bw.Write((int)geoSourceType);
