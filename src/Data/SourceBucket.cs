@@ -309,10 +309,10 @@ namespace SolmeRix.Data
 
         public static void RemoveSavedMobileSourcesNotOnFrequency()
         {
-            IEnumerable<GeoSource> savedMobileSourcesOnDiffFreq = RealTimeSourceBucket.GetSourcesOfType(GeoSource.GeoSourceType.SAVED_MOBILE);
+            IEnumerable<GeoSource> savedMobileSources = RealTimeSourceBucket.GetSourcesOfType(GeoSource.GeoSourceType.SAVED_MOBILE);
 
             List<GeoSource> mobiles = new List<GeoSource>();
-            foreach (GeoSource s in savedMobileSourcesOnDiffFreq.ToList())
+            foreach (GeoSource s in savedMobileSources.ToList())
             {
                 if (s.Frequency != frequency)
                 {
