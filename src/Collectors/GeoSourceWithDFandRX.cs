@@ -199,7 +199,6 @@ namespace SolmeRix.Collectors
 		{
 			DirectionFinder.DF_TYPE dfType = SourceData.SourceDictionary[guid].GeoSourceData.DFType;
 			Receiver.ReceiverType rxType = SourceData.SourceDictionary[guid].GeoSourceData.RXType;
-			byte dfAddress = (byte)SourceData.SourceDictionary[guid].GeoSourceData.DFAddress;
 			byte rxAddress = (byte)SourceData.SourceDictionary[guid].GeoSourceData.RXAddress;
 			if ((dfConnection == null) || (rxConnection == null))
 				return false;
