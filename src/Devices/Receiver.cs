@@ -403,7 +403,7 @@ namespace SolmeRix.Devices
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
                     break;
                 case ReceiverType.ICOM_R9500:
-                    cmdEncoder = new ReceiverCommandEndoderICOM_R9500();
+                    cmdEncoder = new ReceiverCommandEncoderICOM_R9500();
                     cmdDecoder = new ReceiverCommandDecoderR9500();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
@@ -430,7 +430,7 @@ namespace SolmeRix.Devices
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
                     break;
                 case ReceiverType.ICOM_R30:
-                    cmdEncoder = new ReceiverCommandEndoderICOM_R9500();
+                    cmdEncoder = new ReceiverCommandEncoderICOM_R9500();
                     cmdDecoder = new ReceiverCommandDecoderR30();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
@@ -1131,7 +1131,7 @@ namespace SolmeRix.Devices
                 FormatAndSend(cmdEncoder.MakeMemorySetCommand(102, 2 * bank + 2, sd.LowerFrequency, sd.Name, sd.StepSize));
                 FormatAndSend(cmdEncoder.MakeMemorySetCommand(102, 2 * bank + 3, sd.UpperFrequency, sd.Name, sd.StepSize));
             }
-            else if (cmdEncoder is ReceiverCommandEndoderICOM_R9500)
+            else if (cmdEncoder is ReceiverCommandEncoderICOM_R9500)
             {
                 // R9500-style encoders keep search limits in bank 12 as channel pairs: lower
                 // limit at channel 2n and upper at 2n+1 for search bank n.
@@ -1426,7 +1426,7 @@ namespace SolmeRix.Devices
                 }
 
             }
-            else if (cmdEncoder is ReceiverCommandEndoderICOM_R9500)
+            else if (cmdEncoder is ReceiverCommandEncoderICOM_R9500)
             {
                 SetR9500StepSize(SearchMemory[searchBank]);
             }

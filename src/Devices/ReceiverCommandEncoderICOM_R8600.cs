@@ -2,7 +2,7 @@ namespace SolmeRix.Devices {
 	//This is essentially the R9500 with a different set of bytes to represent banks.
 	//The R8600 has different banks for regular channels, scan channels, and search 
 	//channels.  Scan channels are banks 100-199, Search channels are 200-299.
-	public class ReceiverCommandEncoderICOM_R8600 : ReceiverCommandEndoderICOM_R9500 {
+	public class ReceiverCommandEncoderICOM_R8600 : ReceiverCommandEncoderICOM_R9500 {
 
 		/// <summary>
 		/// Reports 100 banks, matching the 100-199 scan and 200-299 search bank ranges the memory

@@ -55,7 +55,7 @@ namespace SolmeRix.Devices
                     break;
                 case Receiver.ReceiverType.ICOM_R9500:
                 case Receiver.ReceiverType.ICOM_R30:
-                    rcvCmdEncoder = new ReceiverCommandEndoderICOM_R9500();
+                    rcvCmdEncoder = new ReceiverCommandEncoderICOM_R9500();
                     break;
                 case Receiver.ReceiverType.ICOM_R8600:
                     rcvCmdEncoder = new ReceiverCommandEncoderICOM_R8600();

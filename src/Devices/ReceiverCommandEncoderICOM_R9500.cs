@@ -1,7 +1,7 @@
 namespace SolmeRix.Devices {
 
 	//This also applies to the R9500
-	public class ReceiverCommandEndoderICOM_R9500 : ReceiverCommandEncoder8500 {
+	public class ReceiverCommandEncoderICOM_R9500 : ReceiverCommandEncoder8500 {
 
 		public override int Banks {
 			get { return 0; }
