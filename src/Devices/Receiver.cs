@@ -371,7 +371,7 @@ namespace SolmeRix.Devices
                     cmdEncoder = new ReceiverCommandEncoderAOR_AR5001();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_SearchMemoryReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(cmdDecoder_PassFrequencyReceived);
 
                     RequiresResponse = true;
@@ -389,7 +389,7 @@ namespace SolmeRix.Devices
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_SearchMemoryReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(cmdDecoder_PassFrequencyReceived);
                     RequiresResponse = true;
                     break;
@@ -398,7 +398,7 @@ namespace SolmeRix.Devices
                     cmdDecoder = new ReceiverCommandDecoderMPT();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_SearchMemoryReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(cmdDecoder_PassFrequencyReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
                     break;
@@ -416,7 +416,7 @@ namespace SolmeRix.Devices
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_R8600MemoryChannelReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(CmdDecoder_PassFrequencyReceivedR8600);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_R8600SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_R8600SearchMemoryReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
                     RequiresResponse = true;
                     break;
@@ -425,7 +425,7 @@ namespace SolmeRix.Devices
                     cmdDecoder = new ReceiverCommandDecoderAOR_DV1();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_SearchMemoryReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(cmdDecoder_PassFrequencyReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
                     break;
@@ -511,7 +511,7 @@ namespace SolmeRix.Devices
             }
         }
 
-        private void cmdDecoder_SearchMemoryReceived(object sender, SearchBankEvenArgs e)
+        private void cmdDecoder_SearchMemoryReceived(object sender, SearchBankEventArgs e)
         {
             var searchData = searchMemory[e.Bank];
             // A zero lower limit marks an empty bank for all receivers except the R8600, whose
@@ -541,7 +541,7 @@ namespace SolmeRix.Devices
             }
         }
 
-        private void cmdDecoder_R8600SearchMemoryReceived(object sender, SearchBankEvenArgs e)
+        private void cmdDecoder_R8600SearchMemoryReceived(object sender, SearchBankEventArgs e)
         {
             var searchData = searchMemory[e.Bank];
             // Both limits zero means the bank is unused. Otherwise each message fills in one half;

@@ -33,7 +33,7 @@ namespace SolmeRix.Devices
         /// <summary>
         /// Raised for each search bank read from the receiver (frequencies in Hz as received)
         /// </summary>
-        public event EventHandler<SearchBankEvenArgs> SearchMemoryReceived;
+        public event EventHandler<SearchBankEventArgs> SearchMemoryReceived;
 
         /// <summary>
         /// Raised for each pass frequency read from the receiver
@@ -162,7 +162,7 @@ namespace SolmeRix.Devices
         {
             if (SearchMemoryReceived != null)
             {
-                SearchMemoryReceived(this, new SearchBankEvenArgs
+                SearchMemoryReceived(this, new SearchBankEventArgs
                 {
                     Bank = bank,
                     LowerFrequency = lowerFrequency,

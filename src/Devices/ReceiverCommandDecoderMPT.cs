@@ -82,7 +82,7 @@ namespace SolmeRix.Devices
             this.OnPassFrequencyReceived(e.Bank, e.Channel, e.Frequency);
         }
 
-        private void mptReceiverCommandDecoder_SearchMemoryReceived(object sender, SearchBankEvenArgs e)
+        private void mptReceiverCommandDecoder_SearchMemoryReceived(object sender, SearchBankEventArgs e)
         {
             this.OnSearchBankReceived(e.Bank, e.LowerFrequency, e.UpperFrequency, e.StepSize, e.Name);
         }

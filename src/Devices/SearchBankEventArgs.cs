@@ -5,7 +5,7 @@ namespace SolmeRix.Devices
     /// <summary>
     /// Event arguments for delivery search bank information
     /// </summary>
-    public class SearchBankEvenArgs: EventArgs
+    public class SearchBankEventArgs: EventArgs
     {
         /// <summary>
         /// Bank of the search
