@@ -233,7 +233,7 @@ namespace SolmeRix.Devices
         /// </summary>
         protected override bool DecodeMemoryChannel(string msgString)
         {
-            var freqStr = string.Empty;
+            var name = string.Empty;
             double frequency = 0;
             var tmpIndex = msgString.IndexOf("MX");
             var bankStr = msgString.Substring(tmpIndex + 2, 2);
@@ -267,11 +267,11 @@ namespace SolmeRix.Devices
                     {
                         // The channel name is everything after "TM", trimmed. With no "TM" it
                         // stays empty.
-                        freqStr = msgString.Substring(tmpIndex + 2);
-                        freqStr = freqStr.Trim();
+                        name = msgString.Substring(tmpIndex + 2);
+                        name = name.Trim();
                     }
                     // The frequency is passed as text in the current culture's format.
-                    this.OnMemoryBankReceived(bank, channel, frequency.ToString(), freqStr);
+                    this.OnMemoryBankReceived(bank, channel, frequency.ToString(), name);
                     return true;
                 }
                 else

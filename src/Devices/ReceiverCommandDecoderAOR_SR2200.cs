@@ -167,17 +167,17 @@ namespace SolmeRix.Devices
                         frequency = Math.Round(frequency, 6);
 
                         tmpIndex = msgString.IndexOf("TM");
-                        string freqString2;
+                        string name;
                         if (tmpIndex >= 0)
                         {
-                            freqString2 = msgString.Substring(tmpIndex + 2);
-                            freqString2 = freqString2.Trim();
+                            name = msgString.Substring(tmpIndex + 2);
+                            name = name.Trim();
                         }
                         else
                         {
-                            freqString2 = string.Empty;
+                            name = string.Empty;
                         }
-                        this.OnMemoryBankReceived(bank, channel, frequency.ToString(), freqString2);
+                        this.OnMemoryBankReceived(bank, channel, frequency.ToString(), name);
                         return true;
                     }
                     return false;
