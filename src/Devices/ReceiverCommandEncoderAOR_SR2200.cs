@@ -151,7 +151,7 @@ namespace SolmeRix.Devices {
 		public override byte[] MakeSetPassFrequencyCommand(int bank, double frequency) {
 			string pwString = string.Empty;
 			//activation occurs second below, so
-			bool z = searching;//has to go before the change
+			bool wasSearching = searching;//has to go before the change
 			// A pass frequency written while no search runs starts one with SS on its bank, then
 			// ends it with VA after the write.
 			if (!searching) {
@@ -162,7 +162,7 @@ namespace SolmeRix.Devices {
 			//DR-ZG20H's handbook squelch command on pass freq's is wrong.  This is correct.
 			double f = Math.Round(frequency * 1E6, MidpointRounding.AwayFromZero);
 			pwString += @"PW" + f.ToString("0000000000") + "\r\n";
-			if (!z) {
+			if (!wasSearching) {
 				pwString += @"VA" + "\r\n";
 				searching = false;
 			}
