@@ -56,7 +56,7 @@ namespace SolmeRix.Devices
         protected string hardwareVersion;
         protected string softwareVersion;
         private readonly DF_TYPE type;
-        private readonly double randomStdev;
+        private readonly double stdDev;
         private double randomStdDevBase;
         private Receiver.ReceiverType receiverType = Receiver.ReceiverType.OTHER;
         private ANTENNA antenna = ANTENNA.VHF;
@@ -76,7 +76,7 @@ namespace SolmeRix.Devices
             : base(connection)
         {
             this.type = type;
-            this.randomStdev = stdDev;
+            this.stdDev = stdDev;
             this.randomStdDevBase = stdDev;
         }
         #endregion
@@ -126,7 +126,7 @@ namespace SolmeRix.Devices
         /// </summary>
         public double StdDev
         {
-            get { return randomStdev; }
+            get { return stdDev; }
         }
 
         /// <summary>
