@@ -306,7 +306,7 @@ namespace SolmeRix.Devices
             progressBar1.Value = 0;
             // For a download the bar counts only the channels that need sending, not the whole
             // bank.
-            progressBar1.Maximum = receiver.GetNumberOfMemorysRequiringDownload(bankCombobox.SelectedIndex);
+            progressBar1.Maximum = receiver.GetNumberOfMemoriesRequiringDownload(bankCombobox.SelectedIndex);
             progressBar1.Visible = true;
             buttonPanel.Enabled = false;
             receiver.DownloadMemoryBank(bankCombobox.SelectedIndex);

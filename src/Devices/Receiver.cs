@@ -1241,7 +1241,7 @@ namespace SolmeRix.Devices
         /// <param name="bank"></param>
         /// <param name="channel"></param>
         /// <returns></returns>
-        public bool GetNextAvailbleChannelInBank(int bank, ref int channel)
+        public bool GetNextAvailableChannelInBank(int bank, ref int channel)
         {
             int i = 0;
             // A channel with frequency 0 is free. Returns false and leaves channel unchanged when
@@ -1313,7 +1313,7 @@ namespace SolmeRix.Devices
         /// </summary>
         /// <param name="bank"></param>
         /// <returns></returns>
-        public int GetNumberOfMemorysRequiringDownload(int bank)
+        public int GetNumberOfMemoriesRequiringDownload(int bank)
         {
             int count = 0;
 
