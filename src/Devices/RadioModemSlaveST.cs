@@ -8,8 +8,8 @@ namespace SolmeRix.Devices
 {
 	public class RadioModemSlaveST : RadioModemSlave
 	{
-		public RadioModemSlaveST(ComConnection connection, ToolStripMLActivityIndicator[] activiityIndicators)
-			: base(connection, activiityIndicators)
+		public RadioModemSlaveST(ComConnection connection, ToolStripMLActivityIndicator[] activityIndicators)
+			: base(connection, activityIndicators)
 		{
 		}
 		protected override bool DecodeReceivedMessage(byte[] rcvdData)
