@@ -14,7 +14,7 @@ namespace SolmeRix.Devices
         public override bool DecodeCommand(byte[] rcvdBytes)
         {
             // An empty array throws here, because index 0 is read without a length check.
-            if (rcvdBytes[0] == 0xFB)   // R30 returns an OK (FB) on items such as squelch level
+            if (rcvdBytes[0] == DecoderCIV.OK)   // R30 returns an OK (FB) on items such as squelch level
             {
                 // FB is reported as handled without changing any receiver state.
                 return true;

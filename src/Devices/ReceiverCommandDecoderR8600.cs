@@ -201,11 +201,11 @@ namespace SolmeRix.Devices
                                 return false;
                             }
                         }
-                    case 0xFB:
+                    case DecoderCIV.OK:
                         OnOkReceived();
                         return true;
                     // FA is accepted as handled without any action.
-                    case 0xFA:
+                    case DecoderCIV.NG:
                         return true;
                     default:
                         return base.DecodeCommand(rcvdBytes);
