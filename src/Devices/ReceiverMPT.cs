@@ -38,16 +38,16 @@ namespace SolmeRix.Devices
                     MessageSend msgSnd;
                     // Only ICOM_R8600 payloads whose first byte is 0x17 and that its encoder has not
                     // framed as CI-V yet are wrapped. Any other payload goes out exactly as given.
-                    if (type == ReceiverType.ICOM_R8600 && bytesToSend[0] == 0x17 && bytesToSend[2] != 0xFE)
+                    if (type == ReceiverType.ICOM_R8600 && bytesToSend[0] == 0x17 && bytesToSend[2] != DecoderCIV.preChr)
                     {
                         //This command is built by inserting the FE FE preamble and addresses after the first two bytes and FD at the end
                         Byte[] sendingBytes = new Byte[bytesToSend.Length + 5];
                         sendingBytes[0] = bytesToSend[0];
                         sendingBytes[1] = bytesToSend[1];
-                        sendingBytes[2] = 0xFE;
-                        sendingBytes[3] = 0xFE;
+                        sendingBytes[2] = DecoderCIV.preChr;
+                        sendingBytes[3] = DecoderCIV.preChr;
                         sendingBytes[4] = 0x96;
-                        sendingBytes[5] = 0xE0;
+                        sendingBytes[5] = DecoderCIV.compAdr;
                         // The source bytes from index 2 onward are copied to index 6 onward. The
                         // array is 5 bytes longer than the input, so the last slot stays free for
                         // FD. For example, a 4-byte input gives a 9-byte frame.
@@ -58,7 +58,7 @@ namespace SolmeRix.Devices
                         {
                             sendingBytes[j++] = bytesToSend[i];
                         }
-                        sendingBytes[sendingBytes.Length - 1] = 0xFD;
+                        sendingBytes[sendingBytes.Length - 1] = DecoderCIV.endChr;
                         msgSnd = new MessageSend(sendingBytes, Message.MessageType.MPT);
                     }
                     else
