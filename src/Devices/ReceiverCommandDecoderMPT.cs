@@ -201,7 +201,7 @@ namespace SolmeRix.Devices
             {
                 return;
             }
-            this.Volume = ((short)rcvdBytes[2]);
+            this.Volume = rcvdBytes[2];
         }
         private void ReceiverPassThrough(byte[] rcvdBytes)
         {

@@ -140,7 +140,7 @@ namespace SolmeRix.Devices {
 					mem[20] = (byte)0x05; //default step
 				} else {
 					mem[19] = (byte)1;
-					mem[20] = (byte)GetR8600StepIncrement(stepSize);
+					mem[20] = GetR8600StepIncrement(stepSize);
 				}
 
 				mem[22] = (byte)5; //Attenuator set to off(default)
@@ -234,8 +234,8 @@ namespace SolmeRix.Devices {
 
 			//step, the R8600 step code
 			byte[] stepHL = { 0x00, GetR8600StepIncrement(step) };
-			mem[pos++] = (byte)stepHL[0];
-			mem[pos++] = (byte)stepHL[1];
+			mem[pos++] = stepHL[0];
+			mem[pos++] = stepHL[1];
 
 			//auto
 			mem[pos++] = (byte)0x00;

@@ -58,8 +58,8 @@ namespace SolmeRix.Devices {
 
 				mem[++pos] = (byte)0x1A;
 				mem[++pos] = (byte)0;
-				mem[++pos] = (byte)SolmeRix.Communications.EncoderUtilities.bcd((uint)bank);
-				mem[++pos] = (byte)SolmeRix.Communications.EncoderUtilities.bcd((uint)channel);
+				mem[++pos] = SolmeRix.Communications.EncoderUtilities.bcd((uint)bank);
+				mem[++pos] = SolmeRix.Communications.EncoderUtilities.bcd((uint)channel);
 				mem[++pos] = (byte)0;
 				//Frequency (bcd)
 				foreach (byte b in SolmeRix.Communications.EncoderUtilities.freq2bcd(frequency,
@@ -68,7 +68,7 @@ namespace SolmeRix.Devices {
 				mem[++pos] = (byte)5;//FM
 				mem[++pos] = (byte)2;//Data mode set to Off
 				pos += 2;//skip
-				mem[++pos] = (byte)SolmeRix.Communications.EncoderUtilities.bcd(8);
+				mem[++pos] = SolmeRix.Communications.EncoderUtilities.bcd(8);
 				mem[++pos] = (byte)0x85;
 				pos += 2;//skip
 				mem[++pos] = (byte)0x23;
@@ -110,8 +110,8 @@ namespace SolmeRix.Devices {
 
 				mem[0] = 0x1a;
 				mem[1] = 0x00;
-				mem[2] = (byte)SolmeRix.Communications.EncoderUtilities.bcd((uint)bank);
-				mem[3] = (byte)SolmeRix.Communications.EncoderUtilities.bcd((uint)channel);
+				mem[2] = SolmeRix.Communications.EncoderUtilities.bcd((uint)bank);
+				mem[3] = SolmeRix.Communications.EncoderUtilities.bcd((uint)channel);
 				mem[4] = 0xFF;
 			}
 			return mem;
