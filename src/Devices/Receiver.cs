@@ -1637,14 +1637,14 @@ namespace SolmeRix.Devices
 
             var line = reader.ReadLine();
 
-            var tmp = line.TrimEnd(',').Split(',');
+            var headerFields = line.TrimEnd(',').Split(',');
 
             // Two columns per bank after the leading label column; an odd leftover column still
             // counts as a bank. The trailing comma the writer ends the header with is dropped
             // first. Example: header ",Bank0,Name,Bank1,Name," splits into 5 fields, so
             // (5-1)/2 = 2 banks, and 4 > 4 does not add a third.
-            maxBanks = (tmp.Length - 1) / 2;
-            if ((tmp.Length - 1) > maxBanks * 2)
+            maxBanks = (headerFields.Length - 1) / 2;
+            if ((headerFields.Length - 1) > maxBanks * 2)
             {
                 maxBanks++;
             }
