@@ -170,8 +170,8 @@ namespace SolmeRix.Devices
 
             // Blue marks channels that match the receiver and magenta marks channels still waiting
             // to be sent.
-            Receiver.ChannelData.ChannelStatus rms = (dataGridView1.Rows[e.RowIndex].DataBoundItem as Receiver.ChannelData).Status;
-            switch (rms)
+            Receiver.ChannelData.ChannelStatus status = (dataGridView1.Rows[e.RowIndex].DataBoundItem as Receiver.ChannelData).Status;
+            switch (status)
             {
                 case Receiver.ChannelData.ChannelStatus.VALID:
                     e.CellStyle.ForeColor = Color.Blue;
