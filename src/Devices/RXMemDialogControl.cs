@@ -170,8 +170,8 @@ namespace SolmeRix.Devices
 
             // Blue marks channels that match the receiver and magenta marks channels still waiting
             // to be sent.
-            Receiver.ChannelData.ChannelStatus rms = (dataGridView1.Rows[e.RowIndex].DataBoundItem as Receiver.ChannelData).Status;
-            switch (rms)
+            Receiver.ChannelData.ChannelStatus status = (dataGridView1.Rows[e.RowIndex].DataBoundItem as Receiver.ChannelData).Status;
+            switch (status)
             {
                 case Receiver.ChannelData.ChannelStatus.VALID:
                     e.CellStyle.ForeColor = Color.Blue;
@@ -306,7 +306,7 @@ namespace SolmeRix.Devices
             progressBar1.Value = 0;
             // For a download the bar counts only the channels that need sending, not the whole
             // bank.
-            progressBar1.Maximum = receiver.GetNumberOfMemorysRequiringDownload(bankCombobox.SelectedIndex);
+            progressBar1.Maximum = receiver.GetNumberOfMemoriesRequiringDownload(bankCombobox.SelectedIndex);
             progressBar1.Visible = true;
             buttonPanel.Enabled = false;
             receiver.DownloadMemoryBank(bankCombobox.SelectedIndex);

@@ -371,7 +371,7 @@ namespace SolmeRix.Devices
                     cmdEncoder = new ReceiverCommandEncoderAOR_AR5001();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_SearchMemoryReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(cmdDecoder_PassFrequencyReceived);
 
                     RequiresResponse = true;
@@ -389,7 +389,7 @@ namespace SolmeRix.Devices
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_SearchMemoryReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(cmdDecoder_PassFrequencyReceived);
                     RequiresResponse = true;
                     break;
@@ -398,12 +398,12 @@ namespace SolmeRix.Devices
                     cmdDecoder = new ReceiverCommandDecoderMPT();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_SearchMemoryReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(cmdDecoder_PassFrequencyReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
                     break;
                 case ReceiverType.ICOM_R9500:
-                    cmdEncoder = new ReceiverCommandEndoderICOM_R9500();
+                    cmdEncoder = new ReceiverCommandEncoderICOM_R9500();
                     cmdDecoder = new ReceiverCommandDecoderR9500();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
@@ -416,7 +416,7 @@ namespace SolmeRix.Devices
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_R8600MemoryChannelReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(CmdDecoder_PassFrequencyReceivedR8600);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_R8600SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_R8600SearchMemoryReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
                     RequiresResponse = true;
                     break;
@@ -425,12 +425,12 @@ namespace SolmeRix.Devices
                     cmdDecoder = new ReceiverCommandDecoderAOR_DV1();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
-                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEvenArgs>(cmdDecoder_SearchMemoryReceived);
+                    cmdDecoder.SearchMemoryReceived += new EventHandler<SearchBankEventArgs>(cmdDecoder_SearchMemoryReceived);
                     cmdDecoder.PassFrequencyReceived += new EventHandler<PassFrequencyEventArgs>(cmdDecoder_PassFrequencyReceived);
                     cmdDecoder.ModeReceived += new EventHandler(CmdDecoder_ModeReceived);
                     break;
                 case ReceiverType.ICOM_R30:
-                    cmdEncoder = new ReceiverCommandEndoderICOM_R9500();
+                    cmdEncoder = new ReceiverCommandEncoderICOM_R9500();
                     cmdDecoder = new ReceiverCommandDecoderR30();
                     cmdDecoder.FrequencyReceived += new EventHandler(cmdDecoder_FrequencyReceived);
                     cmdDecoder.MemoryChannelReceived += new ReceiverCommandDecoder.MemChannelEventHandler(cmdDecoder_MemoryChannelReceived);
@@ -511,7 +511,7 @@ namespace SolmeRix.Devices
             }
         }
 
-        private void cmdDecoder_SearchMemoryReceived(object sender, SearchBankEvenArgs e)
+        private void cmdDecoder_SearchMemoryReceived(object sender, SearchBankEventArgs e)
         {
             var searchData = searchMemory[e.Bank];
             // A zero lower limit marks an empty bank for all receivers except the R8600, whose
@@ -541,7 +541,7 @@ namespace SolmeRix.Devices
             }
         }
 
-        private void cmdDecoder_R8600SearchMemoryReceived(object sender, SearchBankEvenArgs e)
+        private void cmdDecoder_R8600SearchMemoryReceived(object sender, SearchBankEventArgs e)
         {
             var searchData = searchMemory[e.Bank];
             // Both limits zero means the bank is unused. Otherwise each message fills in one half;
@@ -1131,7 +1131,7 @@ namespace SolmeRix.Devices
                 FormatAndSend(cmdEncoder.MakeMemorySetCommand(102, 2 * bank + 2, sd.LowerFrequency, sd.Name, sd.StepSize));
                 FormatAndSend(cmdEncoder.MakeMemorySetCommand(102, 2 * bank + 3, sd.UpperFrequency, sd.Name, sd.StepSize));
             }
-            else if (cmdEncoder is ReceiverCommandEndoderICOM_R9500)
+            else if (cmdEncoder is ReceiverCommandEncoderICOM_R9500)
             {
                 // R9500-style encoders keep search limits in bank 12 as channel pairs: lower
                 // limit at channel 2n and upper at 2n+1 for search bank n.
@@ -1241,7 +1241,7 @@ namespace SolmeRix.Devices
         /// <param name="bank"></param>
         /// <param name="channel"></param>
         /// <returns></returns>
-        public bool GetNextAvailbleChannelInBank(int bank, ref int channel)
+        public bool GetNextAvailableChannelInBank(int bank, ref int channel)
         {
             int i = 0;
             // A channel with frequency 0 is free. Returns false and leaves channel unchanged when
@@ -1313,7 +1313,7 @@ namespace SolmeRix.Devices
         /// </summary>
         /// <param name="bank"></param>
         /// <returns></returns>
-        public int GetNumberOfMemorysRequiringDownload(int bank)
+        public int GetNumberOfMemoriesRequiringDownload(int bank)
         {
             int count = 0;
 
@@ -1426,7 +1426,7 @@ namespace SolmeRix.Devices
                 }
 
             }
-            else if (cmdEncoder is ReceiverCommandEndoderICOM_R9500)
+            else if (cmdEncoder is ReceiverCommandEncoderICOM_R9500)
             {
                 SetR9500StepSize(SearchMemory[searchBank]);
             }
@@ -1637,14 +1637,14 @@ namespace SolmeRix.Devices
 
             var line = reader.ReadLine();
 
-            var tmp = line.TrimEnd(',').Split(',');
+            var headerFields = line.TrimEnd(',').Split(',');
 
             // Two columns per bank after the leading label column; an odd leftover column still
             // counts as a bank. The trailing comma the writer ends the header with is dropped
             // first. Example: header ",Bank0,Name,Bank1,Name," splits into 5 fields, so
             // (5-1)/2 = 2 banks, and 4 > 4 does not add a third.
-            maxBanks = (tmp.Length - 1) / 2;
-            if ((tmp.Length - 1) > maxBanks * 2)
+            maxBanks = (headerFields.Length - 1) / 2;
+            if ((headerFields.Length - 1) > maxBanks * 2)
             {
                 maxBanks++;
             }

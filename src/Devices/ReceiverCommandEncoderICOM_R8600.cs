@@ -2,7 +2,7 @@ namespace SolmeRix.Devices {
 	//This is essentially the R9500 with a different set of bytes to represent banks.
 	//The R8600 has different banks for regular channels, scan channels, and search 
 	//channels.  Scan channels are banks 100-199, Search channels are 200-299.
-	public class ReceiverCommandEncoderICOM_R8600 : ReceiverCommandEndoderICOM_R9500 {
+	public class ReceiverCommandEncoderICOM_R8600 : ReceiverCommandEncoderICOM_R9500 {
 
 		/// <summary>
 		/// Reports 100 banks, matching the 100-199 scan and 200-299 search bank ranges the memory
@@ -140,7 +140,7 @@ namespace SolmeRix.Devices {
 					mem[20] = (byte)0x05; //default step
 				} else {
 					mem[19] = (byte)1;
-					mem[20] = (byte)GetR8600StepIncrement(stepSize);
+					mem[20] = GetR8600StepIncrement(stepSize);
 				}
 
 				mem[22] = (byte)5; //Attenuator set to off(default)
@@ -234,8 +234,8 @@ namespace SolmeRix.Devices {
 
 			//step, the R8600 step code
 			byte[] stepHL = { 0x00, GetR8600StepIncrement(step) };
-			mem[pos++] = (byte)stepHL[0];
-			mem[pos++] = (byte)stepHL[1];
+			mem[pos++] = stepHL[0];
+			mem[pos++] = stepHL[1];
 
 			//auto
 			mem[pos++] = (byte)0x00;
