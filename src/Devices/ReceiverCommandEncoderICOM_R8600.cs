@@ -132,18 +132,18 @@ namespace SolmeRix.Devices {
 				foreach (byte b in f) mem[pos++] = b;
 
 				//Mode
-				mem[12] = (byte)5;//FM
-				mem[13] = (byte)2;//Data mode set to Off
+				mem[12] = 5;//FM
+				mem[13] = 2;//Data mode set to Off
 												 //Step
 				if (stepSize == 0) {// use [Auto] Step
-					mem[19] = (byte)0;
-					mem[20] = (byte)0x05; //default step
+					mem[19] = 0;
+					mem[20] = 0x05; //default step
 				} else {
-					mem[19] = (byte)1;
+					mem[19] = 1;
 					mem[20] = GetR8600StepIncrement(stepSize);
 				}
 
-				mem[22] = (byte)5; //Attenuator set to off(default)
+				mem[22] = 5; //Attenuator set to off(default)
 
 				//Name
 				pos = 27;
@@ -210,27 +210,27 @@ namespace SolmeRix.Devices {
 			foreach (byte b in ef) mem[pos++] = b;
 
 			//mode 
-			mem[pos++] = (byte)5;//FM
+			mem[pos++] = 5;//FM
 
 			//data mode 
-			mem[pos++] = (byte)2;//off
+			mem[pos++] = 2;//off
 
 			//low limit
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
 
 			//high limit
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
 
 			//passband, not receiving
-			mem[pos++] = (byte)0x00;
+			mem[pos++] = 0x00;
 
 			//attenuator
-			mem[pos++] = (byte)0x00;
+			mem[pos++] = 0x00;
 
 			//pre-amp off
-			mem[pos++] = (byte)0x00;
+			mem[pos++] = 0x00;
 
 			//step, the R8600 step code
 			byte[] stepHL = { 0x00, GetR8600StepIncrement(step) };
@@ -238,19 +238,19 @@ namespace SolmeRix.Devices {
 			mem[pos++] = stepHL[1];
 
 			//auto
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
 
 			//repeats, not needed
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
-			mem[pos++] = (byte)0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
+			mem[pos++] = 0x00;
 
 			// The title argument is never written; only 35 of the 37 bytes are set and the last
 			// two stay zero.

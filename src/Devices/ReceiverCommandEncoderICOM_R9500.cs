@@ -56,35 +56,35 @@ namespace SolmeRix.Devices {
 			if (frequency > 0) {//for setting
 				mem = new byte[54];
 
-				mem[++pos] = (byte)0x1A;
-				mem[++pos] = (byte)0;
+				mem[++pos] = 0x1A;
+				mem[++pos] = 0;
 				mem[++pos] = SolmeRix.Communications.EncoderUtilities.bcd((uint)bank);
 				mem[++pos] = SolmeRix.Communications.EncoderUtilities.bcd((uint)channel);
-				mem[++pos] = (byte)0;
+				mem[++pos] = 0;
 				//Frequency (bcd)
 				foreach (byte b in SolmeRix.Communications.EncoderUtilities.freq2bcd(frequency,
 																																								5))
 					mem[++pos] = b;
-				mem[++pos] = (byte)5;//FM
-				mem[++pos] = (byte)2;//Data mode set to Off
+				mem[++pos] = 5;//FM
+				mem[++pos] = 2;//Data mode set to Off
 				pos += 2;//skip
 				mem[++pos] = SolmeRix.Communications.EncoderUtilities.bcd(8);
-				mem[++pos] = (byte)0x85;
+				mem[++pos] = 0x85;
 				pos += 2;//skip
-				mem[++pos] = (byte)0x23;
+				mem[++pos] = 0x23;
 				pos += 4;//skip
 				//Step
-				mem[++pos] = (byte)8;//default step
+				mem[++pos] = 8;//default step
 				pos++;//This is unknown
-				mem[++pos] = (byte)5;
-				mem[++pos] = (byte)0x00;
-				mem[++pos] = (byte)0x01;
+				mem[++pos] = 5;
+				mem[++pos] = 0x00;
+				mem[++pos] = 0x01;
 				pos++;
-				mem[++pos] = (byte)1;
+				mem[++pos] = 1;
 				// After this skip the fixed fields end at index 39, leaving 10 bytes for the name
 				// and the 54-byte buffer is exactly full.
 				pos += 13;
-				mem[++pos] = (byte)1;
+				mem[++pos] = 1;
 
 				//name:
 				int ns;
@@ -102,7 +102,7 @@ namespace SolmeRix.Devices {
 					pos += chars - 1;
 				}
 				for (int i = 0; i < ns; i++) {
-					mem[++pos] = (byte)0x20;
+					mem[++pos] = 0x20;
 				}
 			} else {//for deleting
 				// Delete form: header, BCD bank and channel, then 0xFF as the only data byte.
