@@ -141,7 +141,7 @@ namespace SolmeRix.Devices
         /// <summary>
         /// Reports a memory channel: frequency in MHz as text, and its name
         /// </summary>
-        protected void OnMemoryBankReceived(int bank, int channel, string frequency, string name)
+        protected void OnMemoryChannelReceived(int bank, int channel, string frequency, string name)
         {
             if (MemoryChannelReceived != null)
             {

@@ -98,7 +98,7 @@ namespace SolmeRix.Devices
                     OnOkReceived();
                     return true;
                 case DecoderCIV.NG:
-                    OnMemoryBankReceived(-2, -2, "0", string.Empty);
+                    OnMemoryChannelReceived(-2, -2, "0", string.Empty);
                     return true;
                 default:
                     return false;
@@ -121,7 +121,7 @@ namespace SolmeRix.Devices
 
             if (rcvdBytes[5] == emptyMemory)
             {
-                OnMemoryBankReceived(bank, channel, "0", string.Empty);
+                OnMemoryChannelReceived(bank, channel, "0", string.Empty);
                 return true;
             }
             if (rcvdBytes.Length < 10)
@@ -134,7 +134,7 @@ namespace SolmeRix.Devices
             {
                 name = Encoding.ASCII.GetString(rcvdBytes, memoryNameOffset, memoryNameLength).Trim();
             }
-            OnMemoryBankReceived(bank, channel, frequency.ToString(), name);
+            OnMemoryChannelReceived(bank, channel, frequency.ToString(), name);
             return true;
         }
 

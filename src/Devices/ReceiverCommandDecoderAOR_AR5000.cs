@@ -51,7 +51,7 @@ namespace SolmeRix.Devices
                         name = msgString.Substring(index + 2);
                         name = name.Trim();
                     }
-                    OnMemoryBankReceived(bankNum, chanNum, frequency.ToString(), name);
+                    OnMemoryChannelReceived(bankNum, chanNum, frequency.ToString(), name);
                     return true;
                 }
                 return false;
@@ -78,7 +78,7 @@ namespace SolmeRix.Devices
                     // Memory Bank and memory channel: the number after MX is the bank times 100
                     // plus the channel, as in DecodeMemoryChannel; "MX213" gives bank 2, channel 13.
                     Int32 chanNum = Int32.Parse(msgString.Substring(index + 2).Split(' ')[0]);
-                    OnMemoryBankReceived(chanNum / 100, chanNum % 100, "0", string.Empty);
+                    OnMemoryChannelReceived(chanNum / 100, chanNum % 100, "0", string.Empty);
                 }
                 index = msgString.IndexOf("SR");
                 if (index >= 0)

@@ -271,7 +271,7 @@ namespace SolmeRix.Devices
                         name = name.Trim();
                     }
                     // The frequency is passed as text in the current culture's format.
-                    this.OnMemoryBankReceived(bank, channel, frequency.ToString(), name);
+                    this.OnMemoryChannelReceived(bank, channel, frequency.ToString(), name);
                     return true;
                 }
                 else

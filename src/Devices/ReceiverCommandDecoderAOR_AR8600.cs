@@ -48,7 +48,7 @@ namespace SolmeRix.Devices
         {
             if ((vfoMode == Mode8600.MemoryManual) && line.Contains("---"))
             {
-                OnMemoryBankReceived(-1, -1, "0", string.Empty);
+                OnMemoryChannelReceived(-1, -1, "0", string.Empty);
                 return true;
             }
             if ((vfoMode == Mode8600.MemoryManual) && line.StartsWith("MR") && line.Contains("RF"))
@@ -99,7 +99,7 @@ namespace SolmeRix.Devices
             {
                 name = msgString.Substring(nameIndex + 2).Trim();
             }
-            OnMemoryBankReceived(bank, channel, frequency.ToString(), name);
+            OnMemoryChannelReceived(bank, channel, frequency.ToString(), name);
             return true;
         }
 

@@ -92,7 +92,7 @@ namespace SolmeRix.Devices
                         tagString = tmpString.Substring(tmpIndex + 2, 7);
                         tagString = tagString.Trim(new []{'\0', ' '});
                     }
-                    this.OnMemoryBankReceived(int.Parse(bankString), int.Parse(channelString), freqString, tagString);
+                    this.OnMemoryChannelReceived(int.Parse(bankString), int.Parse(channelString), freqString, tagString);
                     return true;
                 }
                 if (tmpString.Contains("20IF"))

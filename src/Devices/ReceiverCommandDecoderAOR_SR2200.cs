@@ -156,7 +156,7 @@ namespace SolmeRix.Devices
                     // An empty memory slot is reported with frequency text "0.0" and no name.
                     if (msgString.Contains("---"))
                     {
-                        this.OnMemoryBankReceived(bank, channel, "0.0", string.Empty);
+                        this.OnMemoryChannelReceived(bank, channel, "0.0", string.Empty);
                         return true;
                     }
                     if (msgString.Contains("RF"))
@@ -177,7 +177,7 @@ namespace SolmeRix.Devices
                         {
                             name = string.Empty;
                         }
-                        this.OnMemoryBankReceived(bank, channel, frequency.ToString(), name);
+                        this.OnMemoryChannelReceived(bank, channel, frequency.ToString(), name);
                         return true;
                     }
                     return false;

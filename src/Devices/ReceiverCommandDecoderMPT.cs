@@ -95,7 +95,7 @@ namespace SolmeRix.Devices
 
         private void mptReceiverCommandDecoder_MemoryChannelReceived(object sender, MemChannelEventArgs e)
         {
-            this.OnMemoryBankReceived(e.Bank, e.Channel, e.ChannelData.Frequency, e.ChannelData.Name);
+            this.OnMemoryChannelReceived(e.Bank, e.Channel, e.ChannelData.Frequency, e.ChannelData.Name);
         }
 
         public override bool DecodeCommand(byte[] rcvdBytes)

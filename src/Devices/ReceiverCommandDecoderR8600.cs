@@ -85,7 +85,7 @@ namespace SolmeRix.Devices
                                 }
                                 else
                                 {
-                                    OnMemoryBankReceived((int)bankNum, (int)chanNum, freqMHz.ToString(), name);
+                                    OnMemoryChannelReceived((int)bankNum, (int)chanNum, freqMHz.ToString(), name);
                                 }
                                 return true;
                             }
@@ -138,7 +138,7 @@ namespace SolmeRix.Devices
                                     }
                                     else
                                     {
-                                        OnMemoryBankReceived((int)bankNum, (int)chanNum, freqMHz.ToString(), name);
+                                        OnMemoryChannelReceived((int)bankNum, (int)chanNum, freqMHz.ToString(), name);
                                     }
                                     return true;                                    
                                 }

@@ -61,7 +61,7 @@ namespace SolmeRix.Devices
                                 // and the catch below turns that into unhandled.
                                 name = System.Text.Encoding.ASCII.GetString(rcvdBytes, 44, 10);
                             }
-                            OnMemoryBankReceived((int)bankNum, (int)chanNum, freqStr, name);
+                            OnMemoryChannelReceived((int)bankNum, (int)chanNum, freqStr, name);
                             commandHandled = true;
                         }
                         catch (Exception)
