@@ -6,7 +6,7 @@ namespace SolmeRix.Devices
     /// <summary>
     /// Decodes received commands for the AOR AR5000
     /// </summary>
-    public class ReceiverCommandDecoderAOR_AR5000 : ReceiverCommandDecoderAOR // Dreived Class of CmdFormat base class
+    public class ReceiverCommandDecoderAOR_AR5000 : ReceiverCommandDecoderAOR
     {
         #region [ ReceiverCommandDecoderAOR_AR5000 Members]
         protected override bool DecodeMemoryChannel(string msgString)

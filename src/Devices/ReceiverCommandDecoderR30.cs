@@ -5,7 +5,7 @@ namespace SolmeRix.Devices
     /// <summary>
     /// Decodes received commands for the IC-R30
     /// </summary>
-    public class ReceiverCommandDecoderR30 : ReceiverCommandDecoderR9500 // Dreived Class of CmdFormat base class
+    public class ReceiverCommandDecoderR30 : ReceiverCommandDecoderR9500
     {
         #region [ ReceiverCommandDecoderR9500 Members ]
         /// <summary>

@@ -6,7 +6,7 @@ namespace SolmeRix.Devices
     /// <summary>
     /// Decodes received commands for the IC-R8600
     /// </summary>
-    public class ReceiverCommandDecoderR8600 : ReceiverCommandDecoderR9500 // Dreived Class of CmdFormat base class
+    public class ReceiverCommandDecoderR8600 : ReceiverCommandDecoderR9500
     {
         #region [ ReceiverCommandDecoderR8600 Overridden Members ]
 

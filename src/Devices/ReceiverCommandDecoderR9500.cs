@@ -6,7 +6,7 @@ namespace SolmeRix.Devices
     /// <summary>
     /// Decodes received commands for the IC-R9500
     /// </summary>
-    public class ReceiverCommandDecoderR9500 : ReceiverCommandDecoder8500 // Dreived Class of CmdFormat base class
+    public class ReceiverCommandDecoderR9500 : ReceiverCommandDecoder8500
     {
         #region [ Local Constants ]
         private const byte modeCmd = 0x06;
