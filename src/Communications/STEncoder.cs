@@ -171,9 +171,9 @@ namespace SolmeRix.Communications
             return newByte;
         }
 
-        public static byte[] MakeUint32Command(int cmdNmber, int cmd)
+        public static byte[] MakeUint32Command(int cmdNumber, int cmd)
         {
-            return MakeUint32Command(cmdNmber, (UInt32)cmd);
+            return MakeUint32Command(cmdNumber, (UInt32)cmd);
         }
     }
 
