@@ -108,7 +108,7 @@ namespace SolmeRix.Communications
         private static XDocument GetSiteDocument(GeoSource s)
         {
             // Frequency is held in MHz and sent as whole Hz, e.g. 145.5 MHz becomes 145500000.
-            long kHz = (long)Math.Round(s.Frequency * 1000000.0, MidpointRounding.AwayFromZero);
+            long hertz = (long)Math.Round(s.Frequency * 1000000.0, MidpointRounding.AwayFromZero);
 
             XDocument docToSend = new XDocument(
                 new XDeclaration("1.0", "utf-8", "yes"),
@@ -119,7 +119,7 @@ namespace SolmeRix.Communications
                     new XElement("location",
                         new XAttribute("latitude", ((Angle)s.GeoLocation.latitude).Value),
                         new XAttribute("longitude", ((Angle)s.GeoLocation.longitude).Value)),
-                    new XElement("frequency", kHz), // integer in Hz
+                    new XElement("frequency", hertz), // integer in Hz
                     new XElement("heading", s.Heading),
                     new XElement("enabled", s.Enabled)
                     ));
@@ -136,13 +136,13 @@ namespace SolmeRix.Communications
         {
             XDocument docToSend = GetSiteDocument(s);
             // Same MHz to whole-Hz conversion as the site frequency, rounded half away from zero.
-            long kHz = (long)Math.Round(b.Frequency * 1000000.0, MidpointRounding.AwayFromZero);
+            long hertz = (long)Math.Round(b.Frequency * 1000000.0, MidpointRounding.AwayFromZero);
 
             XElement bearingElement;
             bearingElement = new XElement("bearing",
                 new XAttribute("time", b.LocalTimeStamp), // date time
                 new XElement("value", b.Value),
-                new XElement("frequency", kHz),  // integer Hz
+                new XElement("frequency", hertz),  // integer Hz
                 new XElement("smeter", b.SMeter),
                 new XElement("stddev", b.StdDev),
                 new XElement("location",
@@ -233,8 +233,8 @@ namespace SolmeRix.Communications
                                         case "frequency":
                                             // Reads the value as whole Hz and scales to MHz with 6
                                             // decimals, e.g. 145500000 becomes 145.5.
-                                            double kHz = (long)element;
-                                            double megaHz = Math.Round(kHz * 0.000001, 6);
+                                            double hertz = (long)element;
+                                            double megaHz = Math.Round(hertz * 0.000001, 6);
                                             if (FrequencyChanged != null)
                                             {
                                                 // The frequency in MHz is passed as the sender, with
