@@ -117,8 +117,8 @@ namespace SolmeRix.Communications
                     new XAttribute("name", s.Name),
                     new XAttribute("type", (int)s.Type),
                     new XElement("location",
-                        new XAttribute("latitude", ((Angle)s.GeoLocation.latitude).Value),
-                        new XAttribute("longitude", ((Angle)s.GeoLocation.longitude).Value)),
+                        new XAttribute("latitude", s.GeoLocation.latitude.Value),
+                        new XAttribute("longitude", s.GeoLocation.longitude.Value)),
                     new XElement("frequency", hertz), // integer in Hz
                     new XElement("heading", s.Heading),
                     new XElement("enabled", s.Enabled)
@@ -146,8 +146,8 @@ namespace SolmeRix.Communications
                 new XElement("smeter", b.SMeter),
                 new XElement("stddev", b.StdDev),
                 new XElement("location",
-                    new XAttribute("latitude", ((Angle)b.Location.latitude).Value),
-                    new XAttribute("longitude", ((Angle)b.Location.longitude).Value)));
+                    new XAttribute("latitude", b.Location.latitude.Value),
+                    new XAttribute("longitude", b.Location.longitude.Value)));
 
             // The bearing travels inside the site document so the receiver knows which site
             // produced it.
@@ -200,7 +200,7 @@ namespace SolmeRix.Communications
         {
             // The indexer throws KeyNotFoundException for a session that never connected or was
             // already removed.
-            ClientDataVPN currentClient = (ClientDataVPN)vpnClientDictionary[client];
+            ClientDataVPN currentClient = vpnClientDictionary[client];
             switch (progress)
             {
                 case 0: // got a message from a client

@@ -571,11 +571,11 @@ namespace SolmeRix.Communications
             XElement mapElem =
                         new XElement("map",
                             new XElement("upperleft",
-                                new XAttribute("latitude", ((Angle)currentMap.UpperLeft.latitude).Value),
-                                new XAttribute("longitude", ((Angle)currentMap.UpperLeft.longitude).Value)),
+                                new XAttribute("latitude", currentMap.UpperLeft.latitude.Value),
+                                new XAttribute("longitude", currentMap.UpperLeft.longitude.Value)),
                             new XElement("lowerright",
-                                new XAttribute("latitude", ((Angle)currentMap.LowerRight.latitude).Value),
-                                new XAttribute("longitude", ((Angle)currentMap.LowerRight.longitude).Value)),
+                                new XAttribute("latitude", currentMap.LowerRight.latitude.Value),
+                                new XAttribute("longitude", currentMap.LowerRight.longitude.Value)),
                             new XElement("img", imCode)
                         );
             return mapElem;
@@ -754,8 +754,8 @@ namespace SolmeRix.Communications
                         new XAttribute("time", b.LocalTimeStamp),
                         new XElement("value", b.Value),
                         new XElement("frequency", intFreq),
-                        new XElement("location", new XAttribute("latitude", ((Angle)b.Location.latitude).Value),
-                                                 new XAttribute("longitude", ((Angle)b.Location.longitude).Value)));
+                        new XElement("location", new XAttribute("latitude", b.Location.latitude.Value),
+                                                 new XAttribute("longitude", b.Location.longitude.Value)));
 
                     xSite.Add(xBearing);
                 }

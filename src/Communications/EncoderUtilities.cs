@@ -36,7 +36,7 @@ namespace SolmeRix.Communications
 
             foreach (byte b in bcd)
             {
-                d += bcd2Int(b) * (double)Math.Pow(10, i);
+                d += bcd2Int(b) * Math.Pow(10, i);
                 i -= 2;
             }
             return d;
@@ -68,12 +68,12 @@ namespace SolmeRix.Communications
 
         public static byte[] int2bcd(uint i)
         {
-            return double2bcd((double)i);
+            return double2bcd(i);
         }
 
         public static byte[] int2bcd(uint i, int nBytes)
         {
-            return double2bcd((double)i, nBytes);
+            return double2bcd(i, nBytes);
         }
 
         public static byte[] double2bcd(double d)

@@ -357,7 +357,7 @@ namespace SolmeRix.Communications
                     break;
 
                 case 2:
-                    length |= (int)data << 8;
+                    length |= data << 8;
                     if (length < 2)
                     {
                         state = 0;
