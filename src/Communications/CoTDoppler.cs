@@ -77,8 +77,6 @@ namespace SolmeRix.Communications
 
 {
 
-            String xmlString = "";
-
             // Throws if location is null, so location must be set before conversion.
             XDocument CoT_Doc = new XDocument(
                         new XDeclaration("1.0", "utf-8", "yes"),
@@ -98,10 +96,9 @@ namespace SolmeRix.Communications
                                 new XAttribute("le", location.le)),
                             new XElement("detail")));
 
-            xmlString = CoT_Doc.ToString();
 
 
-            return (xmlString);
+            return CoT_Doc.ToString();
 
         }
 

@@ -80,8 +80,7 @@ namespace SolmeRix.Communications
 
         void s_LocationChanged(object sender, EventArgs e)
         {
-            GeoSource s = (GeoSource)sender;
-            SendSiteStatus(s);
+            SendSiteStatus((GeoSource)sender);
          }
 
         /// <summary>
@@ -128,8 +127,7 @@ namespace SolmeRix.Communications
 
         void s_BearingAdded(object sender, BearingArgs e)
         {
-            GeoSource s = (GeoSource)sender;
-            SendBearing(s, e.Value);               
+            SendBearing((GeoSource)sender, e.Value);               
         }
 
         void SendBearing(GeoSource s, Bearing b)

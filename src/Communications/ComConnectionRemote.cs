@@ -296,7 +296,6 @@ namespace SolmeRix.Communications
 
         void s_BearingAdded(object sender, BearingArgs e)
         {
-            GeoSource s = (GeoSource)sender;
             foreach (KeyValuePair<ComConnectionIPTCPServerSession, ClientDataRemote> client in clientConnections)
             {
                 if (client.Value.Collect)

@@ -98,10 +98,9 @@ namespace SolmeRix.Communications
         private bool CheckCRCRemote(uint crc)
         {
             byte[] totalData = new byte[index + 2];
-            int len = index;            
 
-            totalData[0] = (byte)(len & 0xFF);
-            totalData[1] = (byte)((len >> 8) & 0xFF);
+            totalData[0] = (byte)(index & 0xFF);
+            totalData[1] = (byte)((index >> 8) & 0xFF);
 
             Buffer.BlockCopy(rcvBuffer, 0, totalData, 2, index);
 
