@@ -201,7 +201,7 @@ namespace SolmeRix.Communications
             ClientDataVPN currentClient = vpnClientDictionary[client];
             switch (progress)
             {
-                case 0: // got a message from a client
+                case dataReceived: // got a message from a client
                     // Drains the whole queue so every message received before this progress report
                     // is handled.
                     while (!currentClient.MessageQueueEmpty)
@@ -272,7 +272,7 @@ namespace SolmeRix.Communications
                     }// while client queue nonempty
                     break;
 
-                case 1:
+                case clientClosed:
                     vpnClientDictionary.Remove(client);
                     break;
 

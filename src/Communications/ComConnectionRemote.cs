@@ -137,8 +137,8 @@ namespace SolmeRix.Communications
 
     public abstract class ComConnectionIPTCPServer
     {
-        const int dataReceived = 0;
-        const int clientClosed = 1;
+        protected const int dataReceived = 0;
+        protected const int clientClosed = 1;
 
         int portNumber;
         protected SocketTools.SocketWrench socket;
@@ -266,9 +266,6 @@ namespace SolmeRix.Communications
 
     public class ComConnectionIPTCPServerRemote : ComConnectionIPTCPServer
     {
-        const int dataReceived = 0;
-        const int clientClosed = 1;
-
         Dictionary<ComConnectionIPTCPServerSession, ClientDataRemote> clientConnections;
         MapDescription currentMap = null;
 
