@@ -8,14 +8,14 @@ namespace SolmeRix.Communications
         {
             byte[] encCiv = new byte[data.Length + 5];
 
-            encCiv[0] = encCiv[1] = 0xFE;
+            encCiv[0] = encCiv[1] = DecoderCIV.preChr;
 
             encCiv[2] = address;
-            encCiv[3] = 0xE0;
+            encCiv[3] = DecoderCIV.compAdr;
 
             Buffer.BlockCopy(data, 0, encCiv, 4, data.Length);
 
-            encCiv[encCiv.Length - 1] = 0xFD;
+            encCiv[encCiv.Length - 1] = DecoderCIV.endChr;
 
             return encCiv;
         }
