@@ -37,11 +37,11 @@ namespace SolmeRix.Communications
             set { sentFrom = value; }
         }
 
-        private string receiver;
+        private string sentTo;
         public string SentTo
         {
-            get { return this.receiver; }
-            set { this.receiver = value; }
+            get { return this.sentTo; }
+            set { this.sentTo = value; }
         }
     }
 }
