@@ -85,8 +85,7 @@ namespace SolmeRix.Communications
             status = ConnectionStatus.Idle;
             SendQueue = new Queue<MessageSend>();
             ReceiveQueue = new Queue<MessageReceived>();
-            System.Threading.TimerCallback tcb = ComDeviceReady;
-            connectTimer = new System.Threading.Timer(tcb, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            connectTimer = new System.Threading.Timer(ComDeviceReady, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
             portBusyEvent = new System.Threading.AutoResetEvent(false);
         }
 
