@@ -80,8 +80,7 @@ namespace SolmeRix.Communications
 
         void s_LocationChanged(object sender, EventArgs e)
         {
-            GeoSource s = (GeoSource)sender;
-            SendSiteStatus(s);
+            SendSiteStatus((GeoSource)sender);
          }
 
         /// <summary>
@@ -108,7 +107,7 @@ namespace SolmeRix.Communications
         private static XDocument GetSiteDocument(GeoSource s)
         {
             // Frequency is held in MHz and sent as whole Hz, e.g. 145.5 MHz becomes 145500000.
-            long kHz = (long)Math.Round(s.Frequency * 1000000.0, MidpointRounding.AwayFromZero);
+            long hertz = (long)Math.Round(s.Frequency * 1000000.0, MidpointRounding.AwayFromZero);
 
             XDocument docToSend = new XDocument(
                 new XDeclaration("1.0", "utf-8", "yes"),
@@ -117,9 +116,9 @@ namespace SolmeRix.Communications
                     new XAttribute("name", s.Name),
                     new XAttribute("type", (int)s.Type),
                     new XElement("location",
-                        new XAttribute("latitude", ((Angle)s.GeoLocation.latitude).Value),
-                        new XAttribute("longitude", ((Angle)s.GeoLocation.longitude).Value)),
-                    new XElement("frequency", kHz), // integer in Hz
+                        new XAttribute("latitude", s.GeoLocation.latitude.Value),
+                        new XAttribute("longitude", s.GeoLocation.longitude.Value)),
+                    new XElement("frequency", hertz), // integer in Hz
                     new XElement("heading", s.Heading),
                     new XElement("enabled", s.Enabled)
                     ));
@@ -128,26 +127,25 @@ namespace SolmeRix.Communications
 
         void s_BearingAdded(object sender, BearingArgs e)
         {
-            GeoSource s = (GeoSource)sender;
-            SendBearing(s, e.Value);               
+            SendBearing((GeoSource)sender, e.Value);               
         }
 
         void SendBearing(GeoSource s, Bearing b)
         {
             XDocument docToSend = GetSiteDocument(s);
             // Same MHz to whole-Hz conversion as the site frequency, rounded half away from zero.
-            long kHz = (long)Math.Round(b.Frequency * 1000000.0, MidpointRounding.AwayFromZero);
+            long hertz = (long)Math.Round(b.Frequency * 1000000.0, MidpointRounding.AwayFromZero);
 
             XElement bearingElement;
             bearingElement = new XElement("bearing",
                 new XAttribute("time", b.LocalTimeStamp), // date time
                 new XElement("value", b.Value),
-                new XElement("frequency", kHz),  // integer Hz
+                new XElement("frequency", hertz),  // integer Hz
                 new XElement("smeter", b.SMeter),
                 new XElement("stddev", b.StdDev),
                 new XElement("location",
-                    new XAttribute("latitude", ((Angle)b.Location.latitude).Value),
-                    new XAttribute("longitude", ((Angle)b.Location.longitude).Value)));
+                    new XAttribute("latitude", b.Location.latitude.Value),
+                    new XAttribute("longitude", b.Location.longitude.Value)));
 
             // The bearing travels inside the site document so the receiver knows which site
             // produced it.
@@ -200,10 +198,10 @@ namespace SolmeRix.Communications
         {
             // The indexer throws KeyNotFoundException for a session that never connected or was
             // already removed.
-            ClientDataVPN currentClient = (ClientDataVPN)vpnClientDictionary[client];
+            ClientDataVPN currentClient = vpnClientDictionary[client];
             switch (progress)
             {
-                case 0: // got a message from a client
+                case dataReceived: // got a message from a client
                     // Drains the whole queue so every message received before this progress report
                     // is handled.
                     while (!currentClient.MessageQueueEmpty)
@@ -233,8 +231,8 @@ namespace SolmeRix.Communications
                                         case "frequency":
                                             // Reads the value as whole Hz and scales to MHz with 6
                                             // decimals, e.g. 145500000 becomes 145.5.
-                                            double kHz = (long)element;
-                                            double megaHz = Math.Round(kHz * 0.000001, 6);
+                                            double hertz = (long)element;
+                                            double megaHz = Math.Round(hertz * 0.000001, 6);
                                             if (FrequencyChanged != null)
                                             {
                                                 // The frequency in MHz is passed as the sender, with
@@ -274,7 +272,7 @@ namespace SolmeRix.Communications
                     }// while client queue nonempty
                     break;
 
-                case 1:
+                case clientClosed:
                     vpnClientDictionary.Remove(client);
                     break;
 

@@ -137,8 +137,8 @@ namespace SolmeRix.Communications
 
     public abstract class ComConnectionIPTCPServer
     {
-        const int dataReceived = 0;
-        const int clientClosed = 1;
+        protected const int dataReceived = 0;
+        protected const int clientClosed = 1;
 
         int portNumber;
         protected SocketTools.SocketWrench socket;
@@ -266,9 +266,6 @@ namespace SolmeRix.Communications
 
     public class ComConnectionIPTCPServerRemote : ComConnectionIPTCPServer
     {
-        const int dataReceived = 0;
-        const int clientClosed = 1;
-
         Dictionary<ComConnectionIPTCPServerSession, ClientDataRemote> clientConnections;
         MapDescription currentMap = null;
 
@@ -296,7 +293,6 @@ namespace SolmeRix.Communications
 
         void s_BearingAdded(object sender, BearingArgs e)
         {
-            GeoSource s = (GeoSource)sender;
             foreach (KeyValuePair<ComConnectionIPTCPServerSession, ClientDataRemote> client in clientConnections)
             {
                 if (client.Value.Collect)
@@ -571,11 +567,11 @@ namespace SolmeRix.Communications
             XElement mapElem =
                         new XElement("map",
                             new XElement("upperleft",
-                                new XAttribute("latitude", ((Angle)currentMap.UpperLeft.latitude).Value),
-                                new XAttribute("longitude", ((Angle)currentMap.UpperLeft.longitude).Value)),
+                                new XAttribute("latitude", currentMap.UpperLeft.latitude.Value),
+                                new XAttribute("longitude", currentMap.UpperLeft.longitude.Value)),
                             new XElement("lowerright",
-                                new XAttribute("latitude", ((Angle)currentMap.LowerRight.latitude).Value),
-                                new XAttribute("longitude", ((Angle)currentMap.LowerRight.longitude).Value)),
+                                new XAttribute("latitude", currentMap.LowerRight.latitude.Value),
+                                new XAttribute("longitude", currentMap.LowerRight.longitude.Value)),
                             new XElement("img", imCode)
                         );
             return mapElem;
@@ -754,8 +750,8 @@ namespace SolmeRix.Communications
                         new XAttribute("time", b.LocalTimeStamp),
                         new XElement("value", b.Value),
                         new XElement("frequency", intFreq),
-                        new XElement("location", new XAttribute("latitude", ((Angle)b.Location.latitude).Value),
-                                                 new XAttribute("longitude", ((Angle)b.Location.longitude).Value)));
+                        new XElement("location", new XAttribute("latitude", b.Location.latitude.Value),
+                                                 new XAttribute("longitude", b.Location.longitude.Value)));
 
                     xSite.Add(xBearing);
                 }
