@@ -7,10 +7,7 @@ namespace SolmeRix.Communications
     /// </summary>
     public class ClientDataVPN:ClientData
     {
-        /// <summary>
-        /// Name lower-case and unit not stated by the code.
-        /// </summary>
-        public double frequency {get; set;}
+        public double Frequency {get; set;}
         
         public ClientDataVPN() : base()
         {

@@ -206,7 +206,7 @@ namespace SolmeRix.Communications
 
     public class ComConnectionIPUDP : ComConnectionIP
     {
-        #region UDP thread event overrides
+        #region constructors
         public ComConnectionIPUDP(STEncoder.EncoderType encoderType, STDecoder.DecoderType decoderType)
             : base(encoderType, decoderType)
         {
