@@ -129,7 +129,7 @@ namespace SolmeRix {
             base.OnPaint(pe);
         }
 
-        // get/set numbre of items in one row
+        // get/set number of items in one row
         protected override int NCols { 
           get { return base.NCols;} 
           set { base.NCols = value;}

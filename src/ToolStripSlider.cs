@@ -11,7 +11,7 @@ using Doppler.DopControls;
 
 namespace SolmeRix
 {
-  // this class allows you to use the AdvancedTrackber control with the ToolStrip control
+  // this class allows you to use the AdvancedTrackBar control with the ToolStrip control
   [DesignerCategory("code")]
   [ToolStripItemDesignerAvailability(ToolStripItemDesignerAvailability.ToolStrip |
     ToolStripItemDesignerAvailability.ContextMenuStrip |    
