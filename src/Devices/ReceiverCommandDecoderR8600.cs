@@ -167,10 +167,10 @@ namespace SolmeRix.Devices
 
                     case 0x05:   // Set operating frequency or VFO
                         
-                        double setFreqncy = EncoderUtilities.bcd2freq(rcvdBytes, 1);
-                        if (setFreqncy > 0)
+                        double setFrequency = EncoderUtilities.bcd2freq(rcvdBytes, 1);
+                        if (setFrequency > 0)
                         {
-                            this.Frequency = setFreqncy / 1000000; // frequency in MHz
+                            this.Frequency = setFrequency / 1000000; // frequency in MHz
                             return true;
                         }
                         else

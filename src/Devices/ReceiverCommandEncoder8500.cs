@@ -51,20 +51,20 @@ namespace SolmeRix.Devices
         /// </summary>
         public override byte[] MakeSquelchCommand(int squelch)
         {
-            var meassageBytes = new byte[] { levelCommand, squelchCommand, 0, 0 };
+            var messageBytes = new byte[] { levelCommand, squelchCommand, 0, 0 };
             var tmpBytes = EncoderUtilities.short2bcd((short)squelch);
-            meassageBytes[2] = tmpBytes[1];
-            meassageBytes[3] = tmpBytes[0];
-            return meassageBytes;
+            messageBytes[2] = tmpBytes[1];
+            messageBytes[3] = tmpBytes[0];
+            return messageBytes;
         }
         public override byte[] MakeVolumeCommand(int volLevel)
         {
-            var meassageBytes = new byte[] { levelCommand, volumeCommand, 0, 0 };
+            var messageBytes = new byte[] { levelCommand, volumeCommand, 0, 0 };
             var tmpBytes = EncoderUtilities.short2bcd((short)volLevel);
-            meassageBytes[2] = tmpBytes[1];
-            meassageBytes[3] = tmpBytes[0];
+            messageBytes[2] = tmpBytes[1];
+            messageBytes[3] = tmpBytes[0];
 
-            return meassageBytes;
+            return messageBytes;
 
         }
         public override byte[] MakeGetFrequencyCommand()
