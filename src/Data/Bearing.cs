@@ -31,9 +31,9 @@ namespace SolmeRix.Data
             LocalTimeStamp = TimeSynchronizer.Now;
         }
 
-        /*  Createa a new Bearing object using a specific geoSource object.
+        /*  Creates a new Bearing object using a specific geoSource object.
          *  Depending on the geoSource object, the bearingvalue, site timestamp
-         *  ,standard deviaton of calibration, and geoSourceGUID are defined
+         *  ,standard deviation of calibration, and geoSourceGUID are defined
          *  Bearing must recognize if the GeoSource is from a mobile platform.
          *  If so, accommodate cloning geo data from this geoSource so as
          *  to store it as a bearing
